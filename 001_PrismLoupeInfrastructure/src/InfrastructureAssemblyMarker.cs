@@ -1,0 +1,8 @@
+/*
+ * An empty sealed class that declares no members, state or behaviour.
+ */
+namespace PrismLoupe.Infrastructure;
+
+public sealed class InfrastructureAssemblyMarker
+{
+}

@@ -1,0 +1,39 @@
+/*
+ * Expands a non-empty list of frame indices into a playback order using one of three repeat modes.
+ * RepeatEachFrame and RepeatWholeSequence produce selectedFrames.Count times repeatCount entries,
+ * and ReplicateFirst produces repeatCount entries.
+ */
+using PrismLoupe.Core.Operations;
+
+namespace PrismLoupe.Processing.Frames;
+
+public static class FrameSequencePlanner
+{
+    public static IReadOnlyList<long> Plan(IReadOnlyList<long> selectedFrames, int repeatCount, FrameRepeatMode mode)
+    {
+        ArgumentNullException.ThrowIfNull(selectedFrames);
+        if (selectedFrames.Count == 0) throw new ArgumentException("At least one frame is required.", nameof(selectedFrames));
+        if (repeatCount <= 0) throw new ArgumentOutOfRangeException(nameof(repeatCount));
+
+        // Capacity is count times repeats. The checked multiply throws OverflowException on an
+        // overflowing product instead of wrapping.
+        var result = new List<long>(checked(selectedFrames.Count * repeatCount));
+        // For frames [4, 7] and repeatCount 2, RepeatEachFrame gives 4, 4, 7, 7;
+        // RepeatWholeSequence gives 4, 7, 4, 7; and ReplicateFirst gives 4, 4.
+        switch (mode)
+        {
+            case FrameRepeatMode.RepeatEachFrame:
+                foreach (var frame in selectedFrames) for (var i = 0; i < repeatCount; i++) result.Add(frame);
+                break;
+            case FrameRepeatMode.RepeatWholeSequence:
+                for (var i = 0; i < repeatCount; i++) result.AddRange(selectedFrames);
+                break;
+            case FrameRepeatMode.ReplicateFirst:
+                for (var i = 0; i < repeatCount; i++) result.Add(selectedFrames[0]);
+                break;
+            default:
+                throw new ArgumentOutOfRangeException(nameof(mode));
+        }
+        return result;
+    }
+}

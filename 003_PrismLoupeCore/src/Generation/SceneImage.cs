@@ -1,0 +1,27 @@
+/*
+ * Defines the enums for how a source image is fitted into the frame area and which scene category
+ * a generated scene draws from.
+ */
+using PrismLoupe.Core.Imaging;
+using PrismLoupe.Core.Native;
+using System.Buffers.Binary;
+using System.IO.MemoryMappedFiles;
+
+namespace PrismLoupe.Core.Generation;
+
+public enum ImageFitMode
+{
+    Stretch,
+    CenterCrop,
+    Letterbox,
+    Tile
+}
+
+public enum SceneCategory
+{
+    City,
+    Galaxy,
+    Objects,
+    Crowd,
+    Pedestrians
+}

@@ -1,0 +1,32 @@
+/*
+ * Defines the kinds of frame transform a request can name and the modes for repeating frames.
+ */
+using PrismLoupe.Core.Imaging;
+using System.Buffers;
+using System.Buffers.Binary;
+
+namespace PrismLoupe.Core.Operations;
+
+public enum FrameTransformKind
+{
+    NumericConvert,
+    EndianSwap,
+    Shift,
+    RgbLayout,
+    YuvLayout,
+    RgbToYuv,
+    YuvToRgb,
+    GrayToRgb,
+    RgbToGray,
+    GrayToYuv,
+    YuvToGray,
+    UvFill,
+    Resize
+}
+
+public enum FrameRepeatMode
+{
+    EachFrame,
+    Sequence,
+    FirstFrameOnly
+}

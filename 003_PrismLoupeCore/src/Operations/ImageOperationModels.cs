@@ -1,0 +1,62 @@
+/*
+ * Describes one conversion job and its outcome: a request record carries the required source,
+ * frame range, destination spec and transform kind plus optional tuning values with defaults,
+ * while separate records report progress and list written and skipped paths.
+ */
+using PrismLoupe.Core.Imaging;
+
+namespace PrismLoupe.Core.Operations;
+
+public enum FrameTransformKind
+{
+    NumericBitDepth,
+    LeftShiftPack16,
+    Convert
+}
+
+public sealed record FrameTransformRequest
+{
+    public required FileSource Source { get; init; }
+
+    public required FrameRange FrameRange { get; init; }
+
+    public required ImageSpec DestinationSpec { get; init; }
+
+    public required FrameTransformKind Kind { get; init; }
+
+    public PrismLoupe.Core.Imaging.NumericConversionMode NumericMode { get; init; } = PrismLoupe.Core.Imaging.NumericConversionMode.HighBit;
+
+    public PrismLoupe.Core.Imaging.OverflowPolicy OverflowPolicy { get; init; } = PrismLoupe.Core.Imaging.OverflowPolicy.Saturate;
+
+    /// <summary>
+    /// Zero unless set; ShiftLeft picks the direction and defaults to left.
+    /// </summary>
+    public int ShiftCount { get; init; }
+
+    public bool ShiftLeft { get; init; } = true;
+
+    public PrismLoupe.Core.Imaging.ColorMatrix ColorMatrix { get; init; } = PrismLoupe.Core.Imaging.ColorMatrix.Bt709;
+
+    public PrismLoupe.Core.Imaging.ColorRange ColorRange { get; init; }
+
+    public byte UValue { get; init; } = 128;
+
+    public byte VValue { get; init; } = 128;
+
+    public ResizeFilter ResizeFilter { get; init; } = ResizeFilter.Bicubic;
+
+    public bool AutoStretch { get; init; }
+}
+
+public sealed record OperationProgress(string Stage, long CompletedBytes, long TotalBytes)
+{
+    /// <summary>
+    /// Divides completed by total bytes, so 50 of 200 gives 0.25; a zero total reports 1 instead of
+    /// dividing by zero.
+    /// </summary>
+    public double Fraction => TotalBytes == 0 ? 1 : (double)CompletedBytes / TotalBytes;
+}
+
+public sealed record ExportResult(
+    IReadOnlyList<string> OutputPaths,
+    IReadOnlyList<string> SkippedPaths);

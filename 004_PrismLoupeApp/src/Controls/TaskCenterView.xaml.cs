@@ -1,0 +1,3 @@
+using System.Windows.Controls;
+namespace PrismLoupe.App.Controls;
+public partial class TaskCenterView : UserControl { public TaskCenterView() { InitializeComponent(); } }
