@@ -95,16 +95,16 @@ public sealed class TextCompareService : ITextCompareService
             while (i < endA || j < endB)
             {
                 var k = kinds is not null ? kinds[i - baseA, j - baseB] : (TextDifferenceKind?)null;
-                (CharacterDifference d, CharacterDifference l) = i < endA && j < endB && k is not (TextDifferenceKind.Added or TextDifferenceKind.Deleted)
+                (CharacterDifference d, CharacterDifference l) = i < endA && j < endB && k is not (TextDifferenceKind.Added or TextDifferenceKind.Removed)
                     ? CharacterRange(a[i], b[j], options) : default;
                 // Without a table, lines pair in order while both sides remain, then leftovers
                 // become Deleted and then Added. For 3 left lines and 1 right line this gives
                 // Modified, Deleted, Deleted.
-                if (i < endA && j < endB && k is not (TextDifferenceKind.Added or TextDifferenceKind.Deleted))
+                if (i < endA && j < endB && k is not (TextDifferenceKind.Added or TextDifferenceKind.Removed))
                 {
-                    rows.Add(new(TextDifferenceKind.Modified, i + 1, j + 1, left[i], right[j], d, l)); i++; j++;
+                    rows.Add(new(TextDifferenceKind.Changed, i + 1, j + 1, left[i], right[j], d, l)); i++; j++;
                 }
-                else if (i < endA && k != TextDifferenceKind.Added) { rows.Add(new(TextDifferenceKind.Deleted, i + 1, null, left[i], null)); i++; }
+                else if (i < endA && k != TextDifferenceKind.Added) { rows.Add(new(TextDifferenceKind.Removed, i + 1, null, left[i], null)); i++; }
                 else { rows.Add(new(TextDifferenceKind.Added, null, j + 1, null, right[j])); j++; }
                 changes++; Report();
             }
@@ -182,7 +182,7 @@ public sealed class TextCompareService : ITextCompareService
 
     private static async Task<Encoding> DetectAsync(string path, TextEncodingMode mode, CancellationToken token)
     {
-        if (mode != TextEncodingMode.AutoDetect) return EncodingFor(mode);
+        if (mode != TextEncodingMode.Auto) return EncodingFor(mode);
         byte[] bom = new byte[4];
         await using var stream = File.OpenRead(path);
         // Up to four bytes are read, and only marks found in the first three are recognized.
@@ -200,17 +200,17 @@ public sealed class TextCompareService : ITextCompareService
     /// </summary>
     private static Encoding EncodingFor(TextEncodingMode m) => m switch
     {
-        TextEncodingMode.Utf16Le => Encoding.Unicode,
-        TextEncodingMode.Utf16Be => Encoding.BigEndianUnicode,
-        TextEncodingMode.SystemDefault => Encoding.GetEncoding(0),
-        TextEncodingMode.Gb18030 => Encoding.GetEncoding(54936), _ => new UTF8Encoding(false, true)
+        TextEncodingMode.Utf16LittleEndian => Encoding.Unicode,
+        TextEncodingMode.Utf16BigEndian => Encoding.BigEndianUnicode,
+        TextEncodingMode.Ansi => Encoding.GetEncoding(0),
+        TextEncodingMode.GB18030 => Encoding.GetEncoding(54936), _ => new UTF8Encoding(false, true)
     };
 
     private static string Normalize(string value, TextCompareOptions o)
     {
         // Ignore drops every whitespace character, so "  Foo bar " with IgnoreCase becomes
         // "FOOBAR".
-        var text = o.Whitespace switch { WhitespaceMode.Trim => value.Trim(), WhitespaceMode.Ignore => new string(value.Where(c => !char.IsWhiteSpace(c)).ToArray()), _ => value };
+        var text = o.Whitespace switch { WhitespaceMode.Trim => value.Trim(), WhitespaceMode.IgnoreAll => new string(value.Where(c => !char.IsWhiteSpace(c)).ToArray()), _ => value };
         return o.IgnoreCase ? text.ToUpperInvariant() : text;
     }
 
@@ -237,7 +237,7 @@ public sealed class TextCompareService : ITextCompareService
                 int match = diagonal + 150 - Similarity(a[i], b[j]), delete = next[j] + 100, insert = next[j + 1] + 100;
                 diagonal = next[j]; next[j] = Math.Min(match, Math.Min(insert, delete));
                 // Ties prefer Modified, then Deleted, then Added.
-                actions[i, j] = next[j] == match ? TextDifferenceKind.Modified : next[j] == delete ? TextDifferenceKind.Deleted : TextDifferenceKind.Added;
+                actions[i, j] = next[j] == match ? TextDifferenceKind.Changed : next[j] == delete ? TextDifferenceKind.Removed : TextDifferenceKind.Added;
             }
         }
         return actions;

@@ -78,7 +78,7 @@ public sealed class TaskQueue : ITaskQueue, IAsyncDisposable
             else if (work.Record.Status == AppTaskStatus.Running)
             {
                 cancellation = _cancellations[id];
-                work.Record.Status = AppTaskStatus.Cancelling;
+                work.Record.Status = AppTaskStatus.CancelRequested;
                 work.Record.Message = "正在取消";
                 AddLog(work.Record, "已请求取消。");
             }
@@ -192,7 +192,7 @@ public sealed class TaskQueue : ITaskQueue, IAsyncDisposable
                         record.Progress = 1;
                         record.Message = "已完成";
                         AddLog(record, "任务成功完成。");
-                        record.Status = AppTaskStatus.Completed;
+                        record.Status = AppTaskStatus.Succeeded;
                     }
                 }
                 RaiseChanged();
@@ -201,7 +201,7 @@ public sealed class TaskQueue : ITaskQueue, IAsyncDisposable
         catch (OperationCanceledException) when (_shutdown.IsCancellationRequested) { }
     }
 
-    private static bool IsTerminal(AppTaskStatus status) => status is AppTaskStatus.Completed or AppTaskStatus.Failed or AppTaskStatus.Canceled;
+    private static bool IsTerminal(AppTaskStatus status) => status is AppTaskStatus.Succeeded or AppTaskStatus.Failed or AppTaskStatus.Canceled;
     private static void AddLog(AppTaskRecord record, string text)
     {
         // The log has its own lock because the log callback adds to it outside _gate.

@@ -72,7 +72,7 @@ public sealed class PreviewRenderer : IPreviewRenderer
         for (int i = 0; i < pixels.Length; i += 4) pixels[i + 3] = pixels[i];
         // mode is later XORed with each pixel's position in its 2x2 tile to give a site number;
         // for Rggb, pixel (0,0) is site 0.
-        int mode = spec.Bayer switch { BayerPattern.Rggb => 0, BayerPattern.Bggr => 1, BayerPattern.Grbg => 2, BayerPattern.Gbrg => 3, _ => throw new ArgumentOutOfRangeException(nameof(spec)) }, stride = spec.Width * 4;
+        int mode = spec.Bayer switch { BayerPattern.RGGB => 0, BayerPattern.BGGR => 1, BayerPattern.GRBG => 2, BayerPattern.GBRG => 3, _ => throw new ArgumentOutOfRangeException(nameof(spec)) }, stride = spec.Width * 4;
         for (int y = 0; y < spec.Height; y++)
         {
             // On the top and bottom rows the missing neighbour is replaced by the one on the
@@ -123,7 +123,7 @@ public sealed class PreviewRenderer : IPreviewRenderer
             int source = row * layout.Planes[0].RowStrideBytes;
             // Bgra8 already matches the output byte order, so each row is copied without per-pixel
             // reads.
-            if (spec.PixelFormat == PixelFormatId.Bgra8) { frame.Slice(source, spec.Width * 4).CopyTo(destination.Slice(target)); target += spec.Width * 4; continue; }
+            if (spec.PixelFormat == PixelFormatId.Bgra32) { frame.Slice(source, spec.Width * 4).CopyTo(destination.Slice(target)); target += spec.Width * 4; continue; }
             for (int x = 0; x < spec.Width; x++) { var (r, g, b, a) = ReadColor(frame, spec.PixelFormat, layout, x, row); destination[target++] = b; destination[target++] = g; destination[target++] = r; destination[target++] = a; }
         }
     }
@@ -131,17 +131,17 @@ public sealed class PreviewRenderer : IPreviewRenderer
     {
         // Three-byte packed formats get opaque alpha, while the four-byte formats below keep the
         // source's alpha byte.
-        if (format is PixelFormatId.Rgb8 or PixelFormatId.Bgr8) { int p = PlanePixel(layout.Planes[0], x, y, 3); return format == PixelFormatId.Bgr8 ? (frame[p + 2], frame[p + 1], frame[p], (byte)255) : (frame[p], frame[p + 1], frame[p + 2], (byte)255); }
+        if (format is PixelFormatId.Rgb24 or PixelFormatId.Bgr24) { int p = PlanePixel(layout.Planes[0], x, y, 3); return format == PixelFormatId.Bgr24 ? (frame[p + 2], frame[p + 1], frame[p], (byte)255) : (frame[p], frame[p + 1], frame[p + 2], (byte)255); }
         // Planar formats take one byte from each of the first three planes; Bgr8Planar swaps the
         // first and third.
-        if (format is PixelFormatId.Rgb8Planar or PixelFormatId.Bgr8Planar) { byte first = SamplePlane(frame, layout.Planes[0], x, y), second = SamplePlane(frame, layout.Planes[1], x, y), third = SamplePlane(frame, layout.Planes[2], x, y); return format == PixelFormatId.Bgr8Planar ? (third, second, first, (byte)255) : (first, second, third, (byte)255); }
+        if (format is PixelFormatId.Rgb24Planar or PixelFormatId.Bgr24Planar) { byte first = SamplePlane(frame, layout.Planes[0], x, y), second = SamplePlane(frame, layout.Planes[1], x, y), third = SamplePlane(frame, layout.Planes[2], x, y); return format == PixelFormatId.Bgr24Planar ? (third, second, first, (byte)255) : (first, second, third, (byte)255); }
         int s = PlanePixel(layout.Planes[0], x, y, 4);
         return format switch
         {
-            PixelFormatId.Argb8 => (frame[s + 1], frame[s + 2], frame[s + 3], frame[s]),
-            PixelFormatId.Rgba8 => (frame[s], frame[s + 1], frame[s + 2], frame[s + 3]),
-            PixelFormatId.Bgra8 => (frame[s + 2], frame[s + 1], frame[s], frame[s + 3]),
-            PixelFormatId.Abgr8 => (frame[s + 3], frame[s + 2], frame[s + 1], frame[s]),
+            PixelFormatId.Argb32 => (frame[s + 1], frame[s + 2], frame[s + 3], frame[s]),
+            PixelFormatId.Rgba32 => (frame[s], frame[s + 1], frame[s + 2], frame[s + 3]),
+            PixelFormatId.Bgra32 => (frame[s + 2], frame[s + 1], frame[s], frame[s + 3]),
+            PixelFormatId.Abgr32 => (frame[s + 3], frame[s + 2], frame[s + 1], frame[s]),
             _ => throw new ArgumentException("RGB format required.")
         };
     }
@@ -155,6 +155,6 @@ public sealed class PreviewRenderer : IPreviewRenderer
     /// Both this test and IsYuv rely on each format family forming a contiguous run in
     /// PixelFormatId.
     /// </summary>
-    private static bool IsNumericGray(PixelFormatId format) => format >= PixelFormatId.GrayU8 && format <= PixelFormatId.GrayF32;
+    private static bool IsNumericGray(PixelFormatId format) => format >= PixelFormatId.GrayU8 && format <= PixelFormatId.GrayS32;
     private static bool IsYuv(PixelFormatId format) => format >= PixelFormatId.Nv12 && format <= PixelFormatId.Yuv444P;
 }

@@ -19,21 +19,21 @@ public sealed record SamplePlane(string Name, PlaneLayout Plane, int ComponentOf
         {
             var letters = plane.Component switch
             {
-                PlaneComponent.Luminance => "L",
-                PlaneComponent.RedOnly => "R",
-                PlaneComponent.GreenOnly => "G",
-                PlaneComponent.BlueOnly => "B",
-                PlaneComponent.LumaY => "Y",
+                PlaneComponent.Gray => "L",
+                PlaneComponent.Red => "R",
+                PlaneComponent.Green => "G",
+                PlaneComponent.Blue => "B",
+                PlaneComponent.Luma => "Y",
                 PlaneComponent.ChromaU => "U",
                 PlaneComponent.ChromaV => "V",
-                PlaneComponent.Nv12Chroma => "UV",
-                PlaneComponent.Nv21Chroma => "VU",
-                PlaneComponent.Rgb24 => "RGB",
-                PlaneComponent.Bgr24 => "BGR",
-                PlaneComponent.Argb32 => "ARGB",
-                PlaneComponent.Rgba32 => "RGBA",
-                PlaneComponent.Bgra32 => "BGRA",
-                PlaneComponent.Abgr32 => "ABGR",
+                PlaneComponent.ChromaUv => "UV",
+                PlaneComponent.ChromaVu => "VU",
+                PlaneComponent.PackedRgb => "RGB",
+                PlaneComponent.PackedBgr => "BGR",
+                PlaneComponent.PackedArgb => "ARGB",
+                PlaneComponent.PackedRgba => "RGBA",
+                PlaneComponent.PackedBgra => "BGRA",
+                PlaneComponent.PackedAbgr => "ABGR",
                 _ => throw new NotSupportedException(),
             };
             // Each letter is one byte position inside the sample, so for ARGB the letter index 2
@@ -63,7 +63,7 @@ public sealed record SamplePlane(string Name, PlaneLayout Plane, int ComponentOf
     {
         // Gray planes keep every byte of a multi-byte sample. Every other component takes one byte
         // per sample.
-        var stride = Plane.Component == PlaneComponent.Luminance ? Plane.BytesPerSample : 1;
+        var stride = Plane.Component == PlaneComponent.Gray ? Plane.BytesPerSample : 1;
         var result = new byte[checked(Width * Height * stride)];
         for (var y = 0; y < Height; y++)
         {
@@ -123,9 +123,9 @@ public sealed record SamplePlane(string Name, PlaneLayout Plane, int ComponentOf
         // and scaleX 2, samples 1 to 3 are read.
         var rightSample = (right - 1) / scaleX + 1;
         var bottomSample = (bottom - 1) / scaleY + 1;
-        var wide = Plane.Component == PlaneComponent.Luminance
-            && spec.PixelFormat != PixelFormat.Gray8;
-        var black = wide ? NumericPixelCodec.Range(spec).Min : 0;
+        var wide = Plane.Component == PlaneComponent.Gray
+            && spec.PixelFormat != PixelFormatId.GrayU8;
+        var black = wide ? NumericPixelCodec.Range(spec).Minimum : 0;
         // Subtraction binds tighter than the shift, so each value becomes (decoded − black) >>
         // shift. Depths above 16 bits are reduced to 16 bits, which sets the needed bin count.
         var shift = Math.Max(0, spec.EffectiveBitDepth - 16);

@@ -102,7 +102,7 @@ public sealed class ImageMathFileService : IImageMathFileService
         // Skip touches nothing and reports zero bytes and frames with the skipped flag set.
         if (File.Exists(fullPath) && policy == OverwritePolicy.Skip) return new TransformResult(fullPath, 0L, 0L, true);
         string target = fullPath;
-        if (File.Exists(target) && policy == OverwritePolicy.Rename)
+        if (File.Exists(target) && policy == OverwritePolicy.AutoRename)
         {
             string directory = Path.GetDirectoryName(target)!; string name = Path.GetFileNameWithoutExtension(target); string extension = Path.GetExtension(target);
             // For an existing "out.raw" this tries "out (1).raw", then "out (2).raw", until a name

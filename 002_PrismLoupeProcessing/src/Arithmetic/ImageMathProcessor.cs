@@ -44,7 +44,7 @@ public sealed class ImageMathProcessor
         return output;
     }
     /// <summary>Averages 1 to 16 same-shape frames.</summary>
-    public byte[] Mean(IReadOnlyList<ReadOnlyMemory<byte>> frames, ImageSpec spec, IReadOnlyList<double>? weights = null, IntegerRoundingMode rounding = IntegerRoundingMode.Round)
+    public byte[] Mean(IReadOnlyList<ReadOnlyMemory<byte>> frames, ImageSpec spec, IReadOnlyList<double>? weights = null, IntegerRoundingMode rounding = IntegerRoundingMode.ToNearest)
     {
         // The count is checked before frames[0] is touched, so an empty list throws the range
         // error rather than an index error.
@@ -61,7 +61,7 @@ public sealed class ImageMathProcessor
             // Example: samples 3 and 4 with equal weights average 3.5, which gives 4 under Round
             // and Ceiling and 3 under Floor and Truncate. For -3.5, Round gives -4, Floor gives
             // -4, and Truncate and Ceiling give -3.
-            double average = acc / sum; long value = rounding switch { IntegerRoundingMode.Round => (long)Math.Round(average, MidpointRounding.AwayFromZero), IntegerRoundingMode.Floor => (long)Math.Floor(average), IntegerRoundingMode.Truncate => (long)Math.Truncate(average), IntegerRoundingMode.Ceiling => (long)Math.Ceiling(average), _ => throw new ArgumentOutOfRangeException(nameof(rounding)) };
+            double average = acc / sum; long value = rounding switch { IntegerRoundingMode.ToNearest => (long)Math.Round(average, MidpointRounding.AwayFromZero), IntegerRoundingMode.Floor => (long)Math.Floor(average), IntegerRoundingMode.Truncate => (long)Math.Truncate(average), IntegerRoundingMode.Ceiling => (long)Math.Ceiling(average), _ => throw new ArgumentOutOfRangeException(nameof(rounding)) };
             // Unlike Arithmetic, Mean accepts no policy; the rounded value is always encoded with
             // Saturate.
             NumericPixelCodec.Encode(value, output.AsSpan(offset), spec, OverflowPolicy.Saturate);
@@ -72,5 +72,5 @@ public sealed class ImageMathProcessor
     /// Relies on the gray formats forming a contiguous run in PixelFormatId from GrayU8 to GrayF32.
     /// The int.MaxValue check lets callers cast FrameSizeBytes to int for the output array.
     /// </summary>
-    private FrameLayout Validate(ImageSpec spec, int length) { if (spec.PixelFormat is < PixelFormatId.GrayU8 or > PixelFormatId.GrayF32) throw new ArgumentException("Numeric gray format required."); var layout = _calculator.Calculate(spec); if (layout.FrameSizeBytes > int.MaxValue || length != layout.FrameSizeBytes) throw new ArgumentException("Frame length does not match the specification."); return layout; }
+    private FrameLayout Validate(ImageSpec spec, int length) { if (spec.PixelFormat is < PixelFormatId.GrayU8 or > PixelFormatId.GrayS32) throw new ArgumentException("Numeric gray format required."); var layout = _calculator.Calculate(spec); if (layout.FrameSizeBytes > int.MaxValue || length != layout.FrameSizeBytes) throw new ArgumentException("Frame length does not match the specification."); return layout; }
 }

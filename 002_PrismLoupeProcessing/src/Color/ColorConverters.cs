@@ -40,10 +40,10 @@ public sealed class RgbLayoutConverter
             // WriteRgb sets alpha to 255, so when both sides carry an alpha byte the source alpha
             // is copied over it. Argb16Int and Bgra16Int keep alpha in the fourth byte and the
             // others keep it in the first, matching ReadRgb and WriteRgb.
-            if (sourceSpec.PixelFormat is >= PixelFormatId.Rgba16Int and <= PixelFormatId.Abgr16Int && destinationSpec.PixelFormat is >= PixelFormatId.Rgba16Int and <= PixelFormatId.Abgr16Int)
+            if (sourceSpec.PixelFormat is >= PixelFormatId.Argb32 and <= PixelFormatId.Abgr32 && destinationSpec.PixelFormat is >= PixelFormatId.Argb32 and <= PixelFormatId.Abgr32)
             {
-                var sourceOffset = y * sourceLayout.Planes[0].RowStrideBytes + x * 4 + (sourceSpec.PixelFormat is PixelFormatId.Argb16Int or PixelFormatId.Bgra16Int ? 3 : 0);
-                var destinationOffset = y * destinationLayout.Planes[0].RowStrideBytes + x * 4 + (destinationSpec.PixelFormat is PixelFormatId.Argb16Int or PixelFormatId.Bgra16Int ? 3 : 0);
+                var sourceOffset = y * sourceLayout.Planes[0].RowStrideBytes + x * 4 + (sourceSpec.PixelFormat is PixelFormatId.Rgba32 or PixelFormatId.Bgra32 ? 3 : 0);
+                var destinationOffset = y * destinationLayout.Planes[0].RowStrideBytes + x * 4 + (destinationSpec.PixelFormat is PixelFormatId.Rgba32 or PixelFormatId.Bgra32 ? 3 : 0);
                 output[destinationOffset] = source[sourceOffset];
             }
         }
@@ -61,7 +61,7 @@ public sealed class RgbLayoutConverter
             var offset = checked((int)(plane.OffsetBytes + (long)y * plane.RowStrideBytes + x * 3));
             return pixelFormat == PixelFormatId.Rgb24 ? (source[offset], source[offset + 1], source[offset + 2]) : (source[offset + 2], source[offset + 1], source[offset]);
         }
-        if (pixelFormat is >= PixelFormatId.Rgba16Int and <= PixelFormatId.Abgr16Int)
+        if (pixelFormat is >= PixelFormatId.Argb32 and <= PixelFormatId.Abgr32)
         {
             var plane = layout.Planes[0];
             var offset = checked((int)(plane.OffsetBytes + (long)y * plane.RowStrideBytes + x * 4));
@@ -69,18 +69,18 @@ public sealed class RgbLayoutConverter
             // alpha, B, G, R, the mirror of Rgba16Int's alpha, R, G, B.
             return pixelFormat switch
             {
-                PixelFormatId.Rgba16Int => (source[offset + 1], source[offset + 2], source[offset + 3]),
-                PixelFormatId.Argb16Int => (source[offset], source[offset + 1], source[offset + 2]),
-                PixelFormatId.Bgra16Int => (source[offset + 2], source[offset + 1], source[offset]),
+                PixelFormatId.Argb32 => (source[offset + 1], source[offset + 2], source[offset + 3]),
+                PixelFormatId.Rgba32 => (source[offset], source[offset + 1], source[offset + 2]),
+                PixelFormatId.Bgra32 => (source[offset + 2], source[offset + 1], source[offset]),
                 _ => (source[offset + 3], source[offset + 2], source[offset + 1]),
             };
         }
-        if (pixelFormat is PixelFormatId.PlanarRgb24 or PixelFormatId.PlanarGbr24)
+        if (pixelFormat is PixelFormatId.Rgb24Planar or PixelFormatId.Bgr24Planar)
         {
             var r = ReadSample(source, layout.Planes[0], x, y); var g = ReadSample(source, layout.Planes[1], x, y); var b = ReadSample(source, layout.Planes[2], x, y);
             // For PlanarGbr24 the code treats plane 0 as blue and plane 2 as red, so those two
             // samples swap.
-            return pixelFormat == PixelFormatId.PlanarRgb24 ? (r, g, b) : (b, g, r);
+            return pixelFormat == PixelFormatId.Rgb24Planar ? (r, g, b) : (b, g, r);
         }
         throw new ArgumentException("RGB packed or planar format required.");
     }
@@ -98,22 +98,22 @@ public sealed class RgbLayoutConverter
             else { destination[offset] = b; destination[offset + 1] = g; destination[offset + 2] = r; }
             return;
         }
-        if (pixelFormat is >= PixelFormatId.Rgba16Int and <= PixelFormatId.Abgr16Int)
+        if (pixelFormat is >= PixelFormatId.Argb32 and <= PixelFormatId.Abgr32)
         {
             var plane = layout.Planes[0];
             var offset = checked((int)(plane.OffsetBytes + (long)y * plane.RowStrideBytes + x * 4));
             switch (pixelFormat)
             {
-                case PixelFormatId.Rgba16Int: destination[offset] = 255; destination[offset + 1] = r; destination[offset + 2] = g; destination[offset + 3] = b; break;
-                case PixelFormatId.Argb16Int: destination[offset] = r; destination[offset + 1] = g; destination[offset + 2] = b; destination[offset + 3] = 255; break;
-                case PixelFormatId.Bgra16Int: destination[offset] = b; destination[offset + 1] = g; destination[offset + 2] = r; destination[offset + 3] = 255; break;
+                case PixelFormatId.Argb32: destination[offset] = 255; destination[offset + 1] = r; destination[offset + 2] = g; destination[offset + 3] = b; break;
+                case PixelFormatId.Rgba32: destination[offset] = r; destination[offset + 1] = g; destination[offset + 2] = b; destination[offset + 3] = 255; break;
+                case PixelFormatId.Bgra32: destination[offset] = b; destination[offset + 1] = g; destination[offset + 2] = r; destination[offset + 3] = 255; break;
                 default: destination[offset] = 255; destination[offset + 1] = b; destination[offset + 2] = g; destination[offset + 3] = r; break;
             }
             return;
         }
-        if (pixelFormat is PixelFormatId.PlanarRgb24 or PixelFormatId.PlanarGbr24)
+        if (pixelFormat is PixelFormatId.Rgb24Planar or PixelFormatId.Bgr24Planar)
         {
-            if (pixelFormat == PixelFormatId.PlanarRgb24) { WriteSample(destination, layout.Planes[0], x, y, r); WriteSample(destination, layout.Planes[1], x, y, g); WriteSample(destination, layout.Planes[2], x, y, b); }
+            if (pixelFormat == PixelFormatId.Rgb24Planar) { WriteSample(destination, layout.Planes[0], x, y, r); WriteSample(destination, layout.Planes[1], x, y, g); WriteSample(destination, layout.Planes[2], x, y, b); }
             else { WriteSample(destination, layout.Planes[0], x, y, b); WriteSample(destination, layout.Planes[1], x, y, g); WriteSample(destination, layout.Planes[2], x, y, r); }
             return;
         }
@@ -195,7 +195,7 @@ public sealed class YuvConverter
         // A first chroma plane marked Cb or CbCr makes it the U source. Otherwise U comes from
         // plane 2 when there are three planes, or from the second byte of each pair when there are
         // two.
-        var uFirst = c0.Component is PlaneComponent.Cb or PlaneComponent.CbCr;
+        var uFirst = c0.Component is PlaneComponent.ChromaU or PlaneComponent.ChromaUv;
         var u = uFirst || combinedUV ? c0 : layout.Planes[2];
         var v = !uFirst || combinedUV ? c0 : layout.Planes[2];
         var yOffset = checked((int)y.OffsetBytes + x * y.RowStrideBytes);
@@ -278,13 +278,13 @@ public sealed class YuvConverter
         var yPlane = layout.Planes[0];
         for (var row = 0; row < spec.Height; row++) for (var x = 0; x < spec.Width; x++) y[row * spec.Width + x] = data[checked((int)(yPlane.OffsetBytes + (long)row * yPlane.RowStrideBytes + x))];
         var (sampleX, sampleY) = Subsampling(spec.PixelFormat);
-        var u0 = layout.Planes.FirstOrDefault(p => p.Component == PlaneComponent.Cb); var v0 = layout.Planes.FirstOrDefault(p => p.Component == PlaneComponent.Cr);
-        var uv = layout.Planes.FirstOrDefault(p => p.Component is PlaneComponent.CbCr or PlaneComponent.CrCb);
+        var u0 = layout.Planes.FirstOrDefault(p => p.Component == PlaneComponent.ChromaU); var v0 = layout.Planes.FirstOrDefault(p => p.Component == PlaneComponent.ChromaV);
+        var uv = layout.Planes.FirstOrDefault(p => p.Component is PlaneComponent.ChromaUv or PlaneComponent.ChromaVu);
         for (var row = 0; row < spec.Height; row++) for (var x = 0; x < spec.Width; x++)
         {
             var sx = x / sampleX; var sy = row / sampleY; var i = row * spec.Width + x;
             // Each pair is two bytes, and CrCb stores V first.
-            if (uv is not null) { var o = checked((int)(uv.OffsetBytes + (long)sy * uv.RowStrideBytes + sx * 2)); var cr = uv.Component == PlaneComponent.CrCb; u[i] = data[o + (cr ? 1 : 0)]; v[i] = data[o + (cr ? 0 : 1)]; }
+            if (uv is not null) { var o = checked((int)(uv.OffsetBytes + (long)sy * uv.RowStrideBytes + sx * 2)); var cr = uv.Component == PlaneComponent.ChromaVu; u[i] = data[o + (cr ? 1 : 0)]; v[i] = data[o + (cr ? 0 : 1)]; }
             else if (u0 is not null && v0 is not null) { u[i] = data[checked((int)(u0.OffsetBytes + (long)sy * u0.RowStrideBytes + sx))]; v[i] = data[checked((int)(v0.OffsetBytes + (long)sy * v0.RowStrideBytes + sx))]; }
             else throw new ArgumentException("YUV format required.");
         }
@@ -306,9 +306,9 @@ public sealed class YuvConverter
             {
                 var (sampleU, sampleV) = Average(u, v, spec.Width, spec.Height, px * sx, pr * sy, sx, sy);
                 var offset = checked((int)(plane.OffsetBytes + (long)pr * plane.RowStrideBytes + px * plane.BytesPerSample));
-                if (plane.Component == PlaneComponent.Cb) output[offset] = sampleU;
-                else if (plane.Component == PlaneComponent.Cr) output[offset] = sampleV;
-                else { var swap = plane.Component != PlaneComponent.CbCr; output[offset] = swap ? sampleV : sampleU; output[offset + 1] = swap ? sampleU : sampleV; }
+                if (plane.Component == PlaneComponent.ChromaU) output[offset] = sampleU;
+                else if (plane.Component == PlaneComponent.ChromaV) output[offset] = sampleV;
+                else { var swap = plane.Component != PlaneComponent.ChromaUv; output[offset] = swap ? sampleV : sampleU; output[offset + 1] = swap ? sampleU : sampleV; }
             }
         return output;
     }
@@ -329,9 +329,9 @@ public sealed class YuvConverter
     /// </summary>
     private static (int WidthSamples, int HeightSamples) Subsampling(PixelFormatId format) => format switch
     {
-        PixelFormatId.I420 or PixelFormatId.I420_10Le or PixelFormatId.Nv12 or PixelFormatId.Nv21 => (2, 2),
-        PixelFormatId.I422 or PixelFormatId.I422_10Le or PixelFormatId.Yuyv422 or PixelFormatId.Uyvy422 => (2, 1),
-        PixelFormatId.I444 or PixelFormatId.I444_10Le or PixelFormatId.Y800 or PixelFormatId.Y10 => (1, 1),
+        PixelFormatId.I420 or PixelFormatId.Yv12 or PixelFormatId.Nv12 or PixelFormatId.Nv21 => (2, 2),
+        PixelFormatId.I422 or PixelFormatId.Yv16 or PixelFormatId.Nv16 or PixelFormatId.Nv61 => (2, 1),
+        PixelFormatId.Yuv444P or PixelFormatId.Yvu444P or PixelFormatId.Yuv444SpUv or PixelFormatId.Yuv444SpVu => (1, 1),
         _ => throw new ArgumentException("YUV format required.")
     };
     /// <summary>

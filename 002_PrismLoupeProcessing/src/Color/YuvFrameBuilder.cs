@@ -64,14 +64,14 @@ public sealed class YuvFrameBuilder
                 var row = result.AsSpan(
                     checked((int)(plane.OffsetBytes + (long)y * plane.RowStrideBytes)),
                     plane.ActiveRowBytes);
-                if (plane.Component == PlaneComponent.U) { row.Fill(u); continue; }
-                if (plane.Component == PlaneComponent.V) { row.Fill(v); continue; }
+                if (plane.Component == PlaneComponent.ChromaU) { row.Fill(u); continue; }
+                if (plane.Component == PlaneComponent.ChromaV) { row.Fill(v); continue; }
                 // Any component other than U or V is written in pairs: UVInterleaved puts u first,
                 // and every other component puts v first.
                 for (var i = 0; i < row.Length; i += 2)
                 {
-                    row[i] = plane.Component == PlaneComponent.UVInterleaved ? u : v;
-                    row[i + 1] = plane.Component == PlaneComponent.UVInterleaved ? v : u;
+                    row[i] = plane.Component == PlaneComponent.ChromaUv ? u : v;
+                    row[i + 1] = plane.Component == PlaneComponent.ChromaUv ? v : u;
                 }
             }
         }

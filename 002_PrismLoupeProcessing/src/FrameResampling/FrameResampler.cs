@@ -45,7 +45,7 @@ internal static class FrameResampler
             var destinationPlane = destinationLayout.Planes[index];
             var sampleBytes = sourcePlane.BytesPerSample;
             var linear = sourcePlane.Component == PlaneComponent.Gray &&
-                source.PixelFormat != PrismLoupe.Core.Imaging.PixelFormat.RawBayer;
+                source.Bayer == BayerPattern.None;
             // Horizontal offsets are scaled by bytes per sample and vertical offsets by the row
             // stride, so their sum is a byte offset within the plane.
             var horizontal = BuildSamples(sourcePlane.WidthSamples, destinationPlane.WidthSamples,
@@ -85,7 +85,7 @@ internal static class FrameResampler
                                 NumericPixelCodec.Decode(frame[source10..], source),
                                 NumericPixelCodec.Decode(frame[source11..], source),
                                 horizontal0.Weight, vertical0.Weight),
-                            bytes.AsSpan(output), source, OverflowPolicy.SaturateAndMarkClipped);
+                            bytes.AsSpan(output), source, OverflowPolicy.Saturate);
                         continue;
                     }
                     // Each byte is blended on its own, with no decoding of multi-byte values.

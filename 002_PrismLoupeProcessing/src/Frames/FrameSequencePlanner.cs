@@ -22,13 +22,13 @@ public static class FrameSequencePlanner
         // RepeatWholeSequence gives 4, 7, 4, 7; and ReplicateFirst gives 4, 4.
         switch (mode)
         {
-            case FrameRepeatMode.RepeatEachFrame:
+            case FrameRepeatMode.EachFrame:
                 foreach (var frame in selectedFrames) for (var i = 0; i < repeatCount; i++) result.Add(frame);
                 break;
-            case FrameRepeatMode.RepeatWholeSequence:
+            case FrameRepeatMode.Sequence:
                 for (var i = 0; i < repeatCount; i++) result.AddRange(selectedFrames);
                 break;
-            case FrameRepeatMode.ReplicateFirst:
+            case FrameRepeatMode.FirstFrameOnly:
                 for (var i = 0; i < repeatCount; i++) result.Add(selectedFrames[0]);
                 break;
             default:

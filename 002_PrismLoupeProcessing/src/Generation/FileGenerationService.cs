@@ -117,7 +117,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
                         // the buffer unchanged. Render clears the frame first, so skipping it is
                         // what keeps frame 0's pixels. Numeric output, any frame variation other
                         // than Static, and every clip frame are rendered anew each time.
-                        if (clip is not null || frameIndex == 0 || request.Mode == GenerationMode.Numeric || request.FrameMode != Core.Generation.FrameVariation.Static)
+                        if (clip is not null || frameIndex == 0 || request.Mode == GenerationMode.UniformRandom || request.FrameMode != Core.Generation.FrameVariation.Repeat)
                         {
                             Render(target, request, request.OutputSpec, layout, source, random, frameIndex, cancellationToken);
                         }
@@ -134,7 +134,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
                     var target = frame.AsSpan(0, checked((int)layout.FrameSizeBytes));
                     // Same static-frame rule as the clip loop; the pooled buffer keeps frame 0
                     // between iterations.
-                    if (frameIndex == 0 || request.Mode == GenerationMode.Numeric || request.FrameMode != Core.Generation.FrameVariation.Static)
+                    if (frameIndex == 0 || request.Mode == GenerationMode.UniformRandom || request.FrameMode != Core.Generation.FrameVariation.Repeat)
                         Render(target, request, request.OutputSpec, layout, source, random, frameIndex, cancellationToken);
                     await stream.WriteAsync(frame.AsMemory(0, target.Length), cancellationToken).ConfigureAwait(false);
                     progress?.Report(new OperationProgress("生成文件", checked((frameIndex + 1) * (long)layout.FrameSizeBytes), outputBytes));
@@ -182,7 +182,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         // Formats from Yuv420p8LimitedStudio onward in the enum's declared order get an even
         // width, for example 961 becomes 960. The height is rounded down to even only when the
         // full height is even, so an odd full height keeps its parity.
-        if (outputSpec.PixelFormat >= PixelFormatId.Yuv420p8LimitedStudio) { width = Math.Max(2, width & ~1); if (outputSpec.Height % 2 == 0) height = Math.Max(2, height & ~1); }
+        if (outputSpec.PixelFormat >= PixelFormatId.Nv12) { width = Math.Max(2, width & ~1); if (outputSpec.Height % 2 == 0) height = Math.Max(2, height & ~1); }
         // Clearing RowStrideBytes lets the calculator choose the default row stride for the
         // smaller width.
         var thumbnailSpec = outputSpec with { Width = width, Height = height, RowStrideBytes = null };
@@ -196,7 +196,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
             {
                 await clip!.ReadExactlyAsync(source.AsMemory(), token).ConfigureAwait(false);
             }, token).ConfigureAwait(false);
-        else if (request.Mode == GenerationMode.Numeric)
+        else if (request.Mode == GenerationMode.UniformRandom)
         {
             // Counts the random draws in one full-size frame. For 8-bit storage that is one per
             // active byte, and for 16-bit storage one per sample, which matches how RenderNumeric
@@ -205,9 +205,9 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
             var samplesPerFrame = _layoutCalculator.Calculate(outputSpec).Planes.Sum(plane => (long)plane.ActiveRowBytes * plane.HeightSamples) / (outputSpec.StorageBitDepth / 8);
             random.Absorb((ulong)(frameIndex * samplesPerFrame));
         }
-        else if (request.FrameMode == Core.Generation.FrameVariation.Static)
+        else if (request.FrameMode == Core.Generation.FrameVariation.Repeat)
             frameIndex = 0;
-        else if (request.FrameMode == Core.Generation.FrameVariation.Noise && frameIndex > 0)
+        else if (request.FrameMode == Core.Generation.FrameVariation.LightNoise && frameIndex > 0)
             random.Absorb((ulong)(frameIndex - 1) * (ulong)outputSpec.Width * (ulong)outputSpec.Height);
         Render(frame, request, thumbnailSpec, layout, source, random, frameIndex, token);
         token.ThrowIfCancellationRequested();
@@ -222,7 +222,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         if (request.FrameCount <= 0) throw new ArgumentOutOfRangeException(nameof(request.FrameCount), "帧数至少为 1。");
         // A dynamic scene with more than one frame shifts by PixelsPerFrame each frame, so the
         // shift must be positive. Clips, numeric output and single frames are exempt.
-        if (request.FrameCount > 1 && !request.IsClip && request.Mode != GenerationMode.Numeric && request.FrameMode == Core.Generation.FrameVariation.Dynamic && request.PixelsPerFrame <= 0)
+        if (request.FrameCount > 1 && !request.IsClip && request.Mode != GenerationMode.UniformRandom && request.FrameMode == Core.Generation.FrameVariation.ScrollRight && request.PixelsPerFrame <= 0)
         { throw new ArgumentOutOfRangeException(nameof(request.PixelsPerFrame), "每帧位移须大于 0。"); }
     }
 
@@ -244,7 +244,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         // Numeric mode needs no picture and gets null. File mode loads the one-channel raw
         // picture. Clip mode gets an empty 1280×720×3 buffer that the decoder fills per frame.
         // Scene mode gets the stored scene, or null when none exists, and Render then draws one.
-        return request.Mode == GenerationMode.Numeric ? null : request.Mode == GenerationMode.File ? await ReadFileInputAsync(request.DefaultImagePath, cancellationToken).ConfigureAwait(false) : request.IsClip ? new byte[SceneWidth * SceneHeight * 3] : await ReadSceneAsync(request, cancellationToken).ConfigureAwait(false);
+        return request.Mode == GenerationMode.UniformRandom ? null : request.Mode == GenerationMode.DefaultImage ? await ReadFileInputAsync(request.DefaultImagePath, cancellationToken).ConfigureAwait(false) : request.IsClip ? new byte[SceneWidth * SceneHeight * 3] : await ReadSceneAsync(request, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -294,7 +294,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
     {
         // Clearing zeroes stride padding and any area a fitted picture leaves uncovered.
         frame.Clear();
-        if (request.Mode == GenerationMode.Numeric)
+        if (request.Mode == GenerationMode.UniformRandom)
         {
             RenderNumeric(frame, request with { OutputSpec = spec }, layout, random);
             return;
@@ -309,11 +309,11 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         var destinationWidth = request.OutputSpec.Width;
         // Horizontal shift in output pixels, wrapped to the output width. For example, with width
         // 1920 and 8 pixels per frame, frame 300 gives 300×8 = 2400, which wraps to 480.
-        var offset = !request.IsClip && request.FrameMode == Core.Generation.FrameVariation.Dynamic ? (int)(frameIndex % destinationWidth * request.PixelsPerFrame % destinationWidth) : 0;
+        var offset = !request.IsClip && request.FrameMode == Core.Generation.FrameVariation.ScrollRight ? (int)(frameIndex % destinationWidth * request.PixelsPerFrame % destinationWidth) : 0;
         // The source's own size is 1280×720 for clips and 3840×2160 otherwise; spec's size is the
         // size to fill, which is smaller for previews.
         var resized = ResizeRgb(source, spec.Width, spec.Height, request.OutputSpec, request.FitMode, sourceChannels, offset, request.IsClip ? SceneWidth : SceneJpegWidth, request.IsClip ? SceneHeight : SceneJpegHeight);
-        if (!request.IsClip && !generated && frameIndex > 0 && request.FrameMode == Core.Generation.FrameVariation.Noise)
+        if (!request.IsClip && !generated && frameIndex > 0 && request.FrameMode == Core.Generation.FrameVariation.LightNoise)
         {
             // ResizeRgb can return the source array itself, which may be the cached scene.
             // Perturbing it in place would alter the cache and every later frame.
@@ -335,10 +335,9 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         // them to the output format.
         var image = new ImageSpec { Width = spec.Width, Height = spec.Height, PixelFormat = PixelFormatId.Rgb24, StorageBitDepth = 8, EffectiveBitDepth = 8 };
         var source_ = _layoutCalculator.CalculateFileSource(request.SceneCategory.ToString(), resized.Length, image);
-        // The conversion kind follows the enum's declared order. Formats up to Gray12Signed use
-        // RGB/YUV conversion, those before Yuv420p8LimitedStudio use chroma resampling, and the
-        // rest use packed-pixel packing.
-        var operation = new PrismLoupe.Core.Operations.FrameTransformRequest { Source = source_, FrameRange = new(0, 1), DestinationSpec = spec, AutoStretch = request.AutoStretchRange, Kind = spec.PixelFormat <= PixelFormatId.Gray12Signed ? PrismLoupe.Core.Operations.FrameTransformKind.RgbYuvConversion : spec.PixelFormat < PixelFormatId.Yuv420p8LimitedStudio ? PrismLoupe.Core.Operations.FrameTransformKind.ChromaResample : PrismLoupe.Core.Operations.FrameTransformKind.PackedPixelPacking };
+        // The conversion kind follows the enum's declared order: gray formats take RGB-to-gray,
+        // RGB formats (before Nv12) an RGB layout change, and YUV formats RGB-to-YUV.
+        var operation = new PrismLoupe.Core.Operations.FrameTransformRequest { Source = source_, FrameRange = new(0, 1), DestinationSpec = spec, AutoStretch = request.AutoStretchRange, Kind = spec.PixelFormat <= PixelFormatId.GrayS32 ? PrismLoupe.Core.Operations.FrameTransformKind.RgbToGray : spec.PixelFormat < PixelFormatId.Nv12 ? PrismLoupe.Core.Operations.FrameTransformKind.RgbLayout : PrismLoupe.Core.Operations.FrameTransformKind.RgbToYuv };
         var transformer = new PrismLoupe.Processing.Pipeline.FrameTransformer(_layoutCalculator);
         transformer.Transform(resized, operation, cancellationToken).CopyTo(frame);
     }
@@ -383,7 +382,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
     private static void RenderNumeric(Span<byte> frame, GenerationRequest request, FrameLayout layout, SplitMix64 random)
     {
         var spec = request.OutputSpec;
-        if (spec.PixelFormat is PixelFormatId.Gray10 or PixelFormatId.Gray10Signed or PixelFormatId.Gray12 or PixelFormatId.Gray12Signed)
+        if (spec.PixelFormat is PixelFormatId.GrayU16 or PixelFormatId.GrayS16)
         {
             // NumericRange defaults to the format's full range and rejects bounds outside it.
             var range = NumericRange(spec, request.MinimumValue, request.MaximumValue);
@@ -396,11 +395,11 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
             return;
         }
         long minimum, maximum;
-        if (spec.PixelFormat != PixelFormatId.Gray8Signed)
+        if (spec.PixelFormat != PixelFormatId.GrayS8)
         { minimum = request.MinimumValue ?? 0; maximum = request.MaximumValue ?? 255; }
         else
             (minimum, maximum) = NumericRange(spec, request.MinimumValue, request.MaximumValue);
-        if (minimum < (spec.PixelFormat == PixelFormatId.Gray8Signed ? -128 : 0) || maximum > 255 || minimum > maximum) throw new ArgumentOutOfRangeException(nameof(request), "Random range is invalid for the selected format.");
+        if (minimum < (spec.PixelFormat == PixelFormatId.GrayS8 ? -128 : 0) || maximum > 255 || minimum > maximum) throw new ArgumentOutOfRangeException(nameof(request), "Random range is invalid for the selected format.");
         foreach (var plane in layout.Planes)
             for (var row = 0; row < plane.HeightSamples; row++)
             {
@@ -420,11 +419,11 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
     {
         // Gray formats stretch inside WriteGray through their lookup table; later formats in the
         // enum order are stretched here on the bytes themselves.
-        if (request.AutoStretchRange && request.OutputSpec.PixelFormat > PixelFormatId.Gray12Signed) pixels = StretchContrast(pixels);
+        if (request.AutoStretchRange && request.OutputSpec.PixelFormat > PixelFormatId.GrayS16) pixels = StretchContrast(pixels);
         var spec = request.OutputSpec;
         switch (spec.PixelFormat)
         {
-            case PixelFormatId.Gray8 or PixelFormatId.Gray8Signed or PixelFormatId.Gray10 or PixelFormatId.Gray10Signed or PixelFormatId.Gray12 or PixelFormatId.Gray12Signed:
+            case PixelFormatId.GrayU8 or PixelFormatId.GrayS8 or PixelFormatId.GrayU16 or PixelFormatId.GrayS16:
                 WriteGray(frame, pixels, spec, layout.Planes[0], request.AutoStretchRange);
                 return;
             case PixelFormatId.Rgb24 or PixelFormatId.Bgr24:
@@ -489,7 +488,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         // A 64-bit shift would wrap, so 64 bits uses an all-ones mask directly.
         var mask = unchecked((ulong)(spec.EffectiveBitDepth == 64 ? -1L : (1L << spec.EffectiveBitDepth) - 1));
         var raw = unchecked((ulong)value) & mask;
-        if (spec.BitAlignment == BitAlignment.MostSignificant) raw <<= spec.StorageBitDepth - spec.EffectiveBitDepth;
+        if (spec.BitAlignment == BitAlignment.MsbAligned) raw <<= spec.StorageBitDepth - spec.EffectiveBitDepth;
         if (spec.StorageBitDepth == 8) frame[offset] = (byte)raw;
         else if (spec.StorageBitDepth == 16)
         {
@@ -507,7 +506,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
     /// </summary>
     private static (long minimum, long maximum) NumericRange(ImageSpec spec, long? minimum, long? maximum)
     {
-        var signed = spec.PixelFormat is PixelFormatId.Gray8Signed or PixelFormatId.Gray10Signed or PixelFormatId.Gray12Signed;
+        var signed = spec.PixelFormat is PixelFormatId.GrayS8 or PixelFormatId.GrayS16;
         var minDefault = signed ? -(1L << (spec.EffectiveBitDepth - 1)) : 0;
         var maxDefault = signed ? (1L << (spec.EffectiveBitDepth - 1)) - 1 : (1L << spec.EffectiveBitDepth) - 1;
         var low = minimum ?? minDefault; var high = maximum ?? maxDefault;
@@ -556,7 +555,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         var horizontalRatio = (double)destination.Width / outputWidth; var verticalRatio = (double)destination.Height / outputHeight;
         // Fit uses the smaller scale so the whole source fits inside; any mode other than Fit
         // takes the larger, which is used by the fill branch in SourceMap.
-        var ratio = fitMode == ImageFitMode.Fit ? Math.Min(horizontalRatio, verticalRatio) : Math.Max(horizontalRatio, verticalRatio);
+        var ratio = fitMode == ImageFitMode.Letterbox ? Math.Min(horizontalRatio, verticalRatio) : Math.Max(horizontalRatio, verticalRatio);
         var xMap = SourceMap(sourceWidth, destination.Width, outputWidth, horizontalOffset, fitMode, ratio);
         var yMap = SourceMap(sourceHeight, destination.Height, outputHeight, 0, fitMode, ratio);
         for (var y = 0; y < sourceHeight; y++)
@@ -606,7 +605,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
             // Render keeps offset below destinationExtent, so adding the extent once is enough to
             // wrap a negative position.
             var d = (long)index * destinationExtent / length - offset; if (d < 0) d += destinationExtent;
-            result[index] = fitMode switch { ImageFitMode.Tile => (int)(d % sourceExtent), ImageFitMode.Stretch => (int)(d * sourceExtent / destinationExtent), ImageFitMode.Fit when d < start || d >= start + scaledExtent => -1, _ => Math.Clamp((int)((d - start) / ratio), 0, sourceExtent - 1) };
+            result[index] = fitMode switch { ImageFitMode.Tile => (int)(d % sourceExtent), ImageFitMode.Stretch => (int)(d * sourceExtent / destinationExtent), ImageFitMode.Letterbox when d < start || d >= start + scaledExtent => -1, _ => Math.Clamp((int)((d - start) / ratio), 0, sourceExtent - 1) };
         }
         return result;
     }
@@ -624,8 +623,8 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
             var value = (byte)Math.Clamp(10 + y * 24 / SceneJpegHeight, 0, 255);
             frame.AsSpan(y * SceneJpegWidth, SceneJpegWidth).Fill(value);
         }
-        if (category == SceneCategory.Cars) DrawCars(frame, random, frameIndex);
-        else if (category == SceneCategory.Fireworks) DrawFireworks(frame, random, frameIndex);
+        if (category == SceneCategory.City) DrawCars(frame, random, frameIndex);
+        else if (category == SceneCategory.Galaxy) DrawFireworks(frame, random, frameIndex);
         else DrawPedestrians(frame, random, frameIndex);
         return frame;
     }

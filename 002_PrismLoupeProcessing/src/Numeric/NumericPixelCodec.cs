@@ -110,7 +110,7 @@ public static class NumericPixelCodec
             }
             return value;
         }
-        if (mode == NumericConversionMode.LinearNormalize)
+        if (mode == NumericConversionMode.ScaleFullRange)
         {
             var (sourceMinimum, sourceMaximum) = Range(source);
             var (targetMinimum, targetMaximum) = Range(destination);
@@ -175,7 +175,7 @@ public static class NumericPixelCodec
             var rowOffset = checked((int)(plane.OffsetBytes + row * (long)plane.RowStrideBytes));
             for (var column = 0; column < spec.Width; column++)
             {
-                var value = spec.PixelFormat == PixelFormatId.UnsignedInteger
+                var value = spec.PixelFormat == PixelFormatId.GrayU8
                     ? frame[rowOffset + column]
                     : Decode(frame.Slice(rowOffset + column * plane.BytesPerSample), spec);
                 low = Math.Min(low, value);
@@ -210,8 +210,8 @@ public static class NumericPixelCodec
             return (long)wide;
         return policy switch
         {
-            OverflowPolicy.Clamp => wide < minimum ? minimum : maximum,
-            OverflowPolicy.Reject => throw new OverflowException(
+            OverflowPolicy.Saturate => wide < minimum ? minimum : maximum,
+            OverflowPolicy.Error => throw new OverflowException(
                 "Shift result exceeds destination range."),
             OverflowPolicy.Wrap => ResolveOverflow(
                 (long)(wide % (maximum - minimum + 1)),
@@ -267,8 +267,8 @@ public static class NumericPixelCodec
         OverflowPolicy policy)
     {
         if (value >= minimum && value <= maximum) return value;
-        if (policy == OverflowPolicy.Clamp) return Math.Clamp(value, minimum, maximum);
-        if (policy == OverflowPolicy.Reject)
+        if (policy == OverflowPolicy.Saturate) return Math.Clamp(value, minimum, maximum);
+        if (policy == OverflowPolicy.Error)
             throw new OverflowException("Numeric value exceeds destination range.");
         var mask = (1UL << bits) - 1UL;
         var raw = (ulong)value & mask;
@@ -281,8 +281,8 @@ public static class NumericPixelCodec
     /// Three formats count as signed, and every other numeric format is treated as unsigned.
     /// </summary>
     private static bool IsSigned(ImageSpec spec) =>
-        spec.PixelFormat is PixelFormatId.SignedInteger or PixelFormatId.FixedPoint
-            or PixelFormatId.DepthQuantized;
+        spec.PixelFormat is PixelFormatId.GrayS8 or PixelFormatId.GrayS16
+            or PixelFormatId.GrayS32;
 
     /// <summary>
     /// The range test relies on the declared order of PixelFormatId, from UnsignedInteger through
@@ -292,8 +292,8 @@ public static class NumericPixelCodec
     {
         ArgumentNullException.ThrowIfNull(spec);
         if (spec.PixelFormat is
-            < PixelFormatId.UnsignedInteger or
-            > PixelFormatId.DepthQuantized)
+            < PixelFormatId.GrayU8 or
+            > PixelFormatId.GrayS32)
         {
             throw new ArgumentException("A single-channel numeric format is required.", nameof(spec));
         }

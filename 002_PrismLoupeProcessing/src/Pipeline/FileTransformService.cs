@@ -100,7 +100,7 @@ public sealed class FileTransformService : IFileTransformService
 
         // For example, with a 3-frame range and RepeatCount 4, WholeEntries writes 4 frames and
         // the other modes write 12. This matches the sequence that EnumerateIndices yields.
-        long frameCount = request.Mode == FrameRepeatMode.WholeEntries
+        long frameCount = request.Mode == FrameRepeatMode.FirstFrameOnly
             ? request.RepeatCount
             : checked(request.FrameRange.Count * request.RepeatCount);
         // Frames are copied without change, so the size uses the source frame size.
@@ -173,7 +173,7 @@ public sealed class FileTransformService : IFileTransformService
 
             // Overwriting is allowed only under Replace. Under the rename policy, a file that
             // appeared at the chosen name after the check makes Move throw.
-            File.Move(temporary, destination, policy == OverwritePolicy.Replace);
+            File.Move(temporary, destination, policy == OverwritePolicy.Overwrite);
             return new TransformResult(destination, durableOutputBytes, frameCount, false);
         }
         finally
@@ -208,7 +208,7 @@ public sealed class FileTransformService : IFileTransformService
     /// </summary>
     private static IEnumerable<long> EnumerateIndices(FrameRepeatRequest request)
     {
-        if (request.Mode == FrameRepeatMode.WholeEntries)
+        if (request.Mode == FrameRepeatMode.FirstFrameOnly)
         {
             for (int repeat = 0; repeat < request.RepeatCount; repeat++)
                 yield return request.FrameRange.StartIndexInclusive;
@@ -237,7 +237,7 @@ public sealed class FileTransformService : IFileTransformService
     private static string? ResolveDestination(string path, OverwritePolicy policy)
     {
         // A missing file, or the Replace policy, keeps the requested path.
-        if (!File.Exists(path) || policy == OverwritePolicy.Replace)
+        if (!File.Exists(path) || policy == OverwritePolicy.Overwrite)
             return path;
         if (policy == OverwritePolicy.Skip)
             return null;

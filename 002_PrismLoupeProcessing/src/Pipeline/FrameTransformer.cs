@@ -44,7 +44,7 @@ public sealed class FrameTransformer
         var source = request.Source.ImageSpec;
         var destination = request.DestinationSpec;
         // Resampling skips everything below, including the Bayer handling and AutoStretch.
-        if (request.Kind == FrameTransformKind.Resample)
+        if (request.Kind == FrameTransformKind.Resize)
             return FrameResampler.ResampleFrame(sourceFrame, request, _calculator, token);
 
         // Only GrayToRgb and GrayToYuv demosaic a Bayer source; every other kind treats Bayer data
@@ -71,7 +71,7 @@ public sealed class FrameTransformer
                 : RgbToYuv(rgb, rgbSpec, destination, request.ColorMatrix, request.ColorRange);
         }
         if (request.AutoStretch &&
-            request.Kind is FrameTransformKind.RgbToLayout or FrameTransformKind.RgbToYuv)
+            request.Kind is FrameTransformKind.RgbLayout or FrameTransformKind.RgbToYuv)
         {
             // RGB sources are first turned into BGRA32 so AutoStretch can walk 4-byte pixels. Both
             // source and sourceFrame are then replaced, so the switch below converts the stretched
@@ -83,7 +83,7 @@ public sealed class FrameTransformer
             sourceFrame = converted;
         }
         if (request.AutoStretch &&
-            request.Kind is FrameTransformKind.YuvToLayout or FrameTransformKind.YuvToRgb)
+            request.Kind is FrameTransformKind.YuvLayout or FrameTransformKind.YuvToRgb)
         {
             // The input span is read-only, so the bytes are copied before being rewritten in
             // place.
@@ -91,7 +91,7 @@ public sealed class FrameTransformer
             var plane = _calculator.Calculate(source).Planes[0];
             // The range is measured by reading plane 0 as one-byte Gray8 samples with the source's
             // dimensions.
-            var numeric = Rgb(source) with { PixelFormat = PixelFormatId.Gray8 };
+            var numeric = Rgb(source) with { PixelFormat = PixelFormatId.GrayU8 };
             var (minimum, maximum) = NumericPixelCodec.FrameRange(
                 sourceBuffer, numeric, plane, false);
             var limitedRange = request.ColorRange == ColorRange.Limited;
@@ -127,8 +127,8 @@ public sealed class FrameTransformer
             FrameTransformKind.EndianSwap => Convert(sourceFrame, source, destination),
             FrameTransformKind.Shift => Shift(sourceFrame, source, destination,
                 request.ShiftCount, request.ShiftLeft, request.OverflowPolicy),
-            FrameTransformKind.RgbToLayout => _rgb.Convert(sourceFrame, source, destination),
-            FrameTransformKind.YuvToLayout => _yuv.ConvertLayout(sourceFrame, source, destination),
+            FrameTransformKind.RgbLayout => _rgb.Convert(sourceFrame, source, destination),
+            FrameTransformKind.YuvLayout => _yuv.ConvertLayout(sourceFrame, source, destination),
             FrameTransformKind.RgbToYuv => RgbToYuv(sourceFrame, source, destination,
                 request.ColorMatrix, request.ColorRange),
             FrameTransformKind.YuvToRgb => YuvToRgb(sourceFrame, source, destination,
@@ -141,7 +141,7 @@ public sealed class FrameTransformer
                 request.ColorMatrix, request.ColorRange, request.AutoStretch),
             FrameTransformKind.YuvToGray => YuvRangeConvert(sourceFrame, source, destination,
                 request.ColorRange, request.AutoStretch),
-            FrameTransformKind.ConstantYuvChroma => _yuvFrame.Fill(sourceFrame, source, destination,
+            FrameTransformKind.UvFill => _yuvFrame.Fill(sourceFrame, source, destination,
                 request.UValue, request.VValue),
             _ => throw new ArgumentOutOfRangeException(nameof(request))
         };
@@ -212,14 +212,14 @@ public sealed class FrameTransformer
         var sampleSize = source.StorageBitDepth / 8;
         var pixelSize = destination.StorageBitDepth / 8;
         // Frame-based stretching applies only to RangeNormalize; other modes ignore autoStretch.
-        var rangeStretch = autoStretch && mode == NumericConversionMode.RangeNormalize;
+        var rangeStretch = autoStretch && mode == NumericConversionMode.ScaleFullRange;
         // With stretching, the input range comes from the frame's actual samples; otherwise it is
         // the nominal range of the source format.
         var (minimum, maximum) = rangeStretch
             ? NumericPixelCodec.FrameRange(frame, source, input, true)
             : NumericPixelCodec.Range(source);
         var (targetMinimum, targetMaximum) = NumericPixelCodec.Range(destination);
-        if (mode == NumericConversionMode.RangeNormalize && sampleSize == 1)
+        if (mode == NumericConversionMode.ScaleFullRange && sampleSize == 1)
         {
             // The table holds 256 encoded destination samples; for a 4-byte destination that is
             // 1024 stack bytes.
@@ -228,7 +228,7 @@ public sealed class FrameTransformer
             {
                 // For signed 8-bit data the raw byte is reinterpreted, so index 200 scales the
                 // value -56. This lets the table still be indexed by the raw byte.
-                var value = source.PixelFormat == PixelFormatId.Gray8Signed ? unchecked((sbyte)index) : index;
+                var value = source.PixelFormat == PixelFormatId.GrayS8 ? unchecked((sbyte)index) : index;
                 var scaled = NumericPixelCodec.Scale(value, minimum, maximum,
                     targetMinimum, targetMaximum);
                 NumericPixelCodec.Encode(scaled, lookup.Slice(index * pixelSize), destination, policy);
@@ -255,9 +255,9 @@ public sealed class FrameTransformer
             return output;
         }
         // Gray16 -> Gray8 rounded divide-by-257 fast path.
-        if (!rangeStretch && mode == NumericConversionMode.RangeNormalize &&
-            source.PixelFormat == PixelFormatId.Gray16 &&
-            destination.PixelFormat == PixelFormatId.Gray8 &&
+        if (!rangeStretch && mode == NumericConversionMode.ScaleFullRange &&
+            source.PixelFormat == PixelFormatId.GrayU16 &&
+            destination.PixelFormat == PixelFormatId.GrayU8 &&
             source.EffectiveBitDepth == 16 && destination.EffectiveBitDepth == 8 &&
             source.BitAlignment == BitAlignment.LsbAligned)
         {
@@ -440,8 +440,8 @@ public sealed class FrameTransformer
             grayscale[index] = (byte)((2126 * rgbFrame[offset] + 7152 * rgbFrame[offset + 1] +
                 722 * rgbFrame[offset + 2] + 5000) / 10000);
         }
-        return Convert(grayscale, rgb with { PixelFormat = PixelFormatId.Gray8 },
-            destination, NumericConversionMode.RangeNormalize, OverflowPolicy.ClampToDestination,
+        return Convert(grayscale, rgb with { PixelFormat = PixelFormatId.GrayU8 },
+            destination, NumericConversionMode.ScaleFullRange, OverflowPolicy.Saturate,
             autoStretch);
     }
 
@@ -473,8 +473,8 @@ public sealed class FrameTransformer
         if (range == ColorRange.Limited && (!autoStretch || output.Min() == output.Max()))
             for (var index = 0; index < output.Length; index++)
                 output[index] = (byte)NumericPixelCodec.Scale(output[index], 16, 235, 0, 255);
-        return Convert(output, Rgb(source) with { PixelFormat = PixelFormatId.Gray8 },
-            destination, NumericConversionMode.RangeNormalize, OverflowPolicy.ClampToDestination,
+        return Convert(output, Rgb(source) with { PixelFormat = PixelFormatId.GrayU8 },
+            destination, NumericConversionMode.ScaleFullRange, OverflowPolicy.Saturate,
             autoStretch);
     }
 
@@ -509,7 +509,7 @@ public sealed class FrameTransformer
     /// Only these three gray formats count as signed; every other format counts as unsigned.
     /// </summary>
     private static bool Signed(ImageSpec source) => source.PixelFormat is
-        PixelFormatId.Gray8Signed or PixelFormatId.Gray16Signed or PixelFormatId.Gray32Signed;
+        PixelFormatId.GrayS8 or PixelFormatId.GrayS16 or PixelFormatId.GrayS32;
 
     /// <summary>
     /// Reads the pixel in B, G, R order. Bt601 uses weights of 0.299, 0.587 and 0.114, and any

@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Xml.Serialization;
-using PrismLoupe.Core.Runtime;
 
 namespace PrismLoupe.Core.Compare;
 
@@ -23,8 +22,8 @@ public sealed record TextDifference(
     int? RightLineNumber,
     string? LeftText,
     string? RightText,
-    CharacterDifference? LeftCharacterDifference,
-    CharacterDifference? RightCharacterDifference);
+    CharacterDifference? LeftCharacterDifference = null,
+    CharacterDifference? RightCharacterDifference = null);
 
 public sealed record CharacterDifference(int Start, int Length)
 {

@@ -5,7 +5,6 @@
  * vary from one another.
  */
 using PrismLoupe.Core.Analysis;
-using PrismLoupe.Core.Native;
 using PrismLoupe.Core.Operations;
 using System.Buffers.Binary;
 using System.Security.Cryptography;

@@ -3,7 +3,6 @@
  * a generated scene draws from.
  */
 using PrismLoupe.Core.Imaging;
-using PrismLoupe.Core.Native;
 using System.Buffers.Binary;
 using System.IO.MemoryMappedFiles;
 

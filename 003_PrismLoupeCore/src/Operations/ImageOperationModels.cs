@@ -7,13 +7,6 @@ using PrismLoupe.Core.Imaging;
 
 namespace PrismLoupe.Core.Operations;
 
-public enum FrameTransformKind
-{
-    NumericBitDepth,
-    LeftShiftPack16,
-    Convert
-}
-
 public sealed record FrameTransformRequest
 {
     public required FileSource Source { get; init; }
@@ -24,7 +17,7 @@ public sealed record FrameTransformRequest
 
     public required FrameTransformKind Kind { get; init; }
 
-    public PrismLoupe.Core.Imaging.NumericConversionMode NumericMode { get; init; } = PrismLoupe.Core.Imaging.NumericConversionMode.HighBit;
+    public PrismLoupe.Core.Imaging.NumericConversionMode NumericMode { get; init; } = PrismLoupe.Core.Imaging.NumericConversionMode.Shift;
 
     public PrismLoupe.Core.Imaging.OverflowPolicy OverflowPolicy { get; init; } = PrismLoupe.Core.Imaging.OverflowPolicy.Saturate;
 
@@ -43,7 +36,7 @@ public sealed record FrameTransformRequest
 
     public byte VValue { get; init; } = 128;
 
-    public ResizeFilter ResizeFilter { get; init; } = ResizeFilter.Bicubic;
+    public ResizeFilter ResizeFilter { get; init; } = ResizeFilter.Bilinear;
 
     public bool AutoStretch { get; init; }
 }
