@@ -174,7 +174,7 @@ public partial class MainWindow : Window
         if (_comparison.WindowState == WindowState.Minimized)
             _comparison.WindowState = WindowState.Maximized;
         _comparison.Activate();
-        _comparison.AddFiles(paths, startPlayback: false);
+        _comparison.AddFiles(paths, replaceLeft: false);
     }
 
     /// <summary>
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
         if (main.CurrentContent is TaskCenterViewModel or AboutViewModel or SettingsViewModel)
             return;
 
-        var paths = PathInput.ClipboardFiles(allowFolders: true);
+        var paths = PathInput.ClipboardFiles(includeFolders: true);
         if (paths.Length == 0)
             return;
 
@@ -299,7 +299,7 @@ public partial class MainWindow : Window
             tool.InputPath = files[0];
             return;
         }
-        if (main.IsGeneratePage && main.Generation.Mode == Core.Generation.GenerationMode.VideoRaw)
+        if (main.IsGeneratePage && main.Generation.Mode == Core.Generation.GenerationMode.DefaultImage)
         {
             main.Generation.DefaultImagePath = files[0];
             return;

@@ -358,7 +358,7 @@ public partial class HistogramWindow : Window
         var spec = _source.ImageSpec;
         // Positions are read in Area coordinates, which are image pixels because Area carries the
         // scale transform.
-        SetArea(_selection!.At(e.GetPosition(Area), spec.Width, spec.Height));
+        SetArea(_selection!.Value.At(e.GetPosition(Area), spec.Width, spec.Height));
     }
 
     internal void SetArea(Int32Rect next)
@@ -489,7 +489,7 @@ public partial class HistogramWindow : Window
                     // Reports frames first, first+8, first+16… and only when more than one frame
                     // is scanned.
                     if (last > first && (n - first) % 8 == 0)
-                        progress.Report(n);
+                        ((IProgress<long>)progress).Report(n);
                 }
                 return planes.Select((p, i) => new HistogramSeries(p.Name, bins[i])).ToArray();
             }, token);
@@ -498,7 +498,7 @@ public partial class HistogramWindow : Window
             token.ThrowIfCancellationRequested();
             _series = series;
             // Only Gray bins are shifted by the codec range's low value; other planes start at 0.
-            _offset = channel == "Gray" ? NumericPixelCodec.Range(spec).Low : 0;
+            _offset = channel == "Gray" ? NumericPixelCodec.Range(spec).Minimum : 0;
             // For depths above 16, each bin covers 2^(depth−16) values, e.g. 32-bit gives a step
             // of 65536. Below that the step is 1.
             _step = 1L << Math.Max(0, spec.EffectiveBitDepth - 16);

@@ -33,8 +33,8 @@ namespace PrismLoupe.App.Controls
             // and neither shows the RGB view; otherwise both sides fall back to luminance.
             var native = leftSource is not null && rightSource is not null
                          && gray == (rightSource.Layout.Planes[0].Component == PlaneComponent.Gray)
-                         && leftSource.Channel != Processing.Color.YuvView.RGB
-                         && rightSource.Channel != Processing.Color.YuvView.RGB;
+                         && leftSource.Channel != Processing.Color.YuvView.Color
+                         && rightSource.Channel != Processing.Color.YuvView.Color;
             // For gray images the bin count follows the bit depth. Depths above 16 or differing
             // value ranges fall back to luminance, and the range minimum becomes the offset added
             // to displayed values.
@@ -46,7 +46,7 @@ namespace PrismLoupe.App.Controls
                          == Processing.Numeric.NumericPixelCodec.Range(rightSource!.Spec);
                 if (native)
                 {
-                    offset = Processing.Numeric.NumericPixelCodec.Range(leftSource.Spec).Min;
+                    offset = Processing.Numeric.NumericPixelCodec.Range(leftSource.Spec).Minimum;
                 }
             }
             var (nameA, a) = Collect(left, leftSource, native, gray == true, bits, roi, token);

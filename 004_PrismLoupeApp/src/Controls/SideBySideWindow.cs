@@ -445,8 +445,8 @@ public partial class SideBySideWindow : Window
     /// </summary>
     static int Storage(PixelFormatId format) => format switch
     {
-        PixelFormatId.Bayer10 or PixelFormatId.Bayer12 => 16,
-        PixelFormatId.Rgb48 or PixelFormatId.Rgb64 => 32,
+        PixelFormatId.GrayU16 or PixelFormatId.GrayS16 => 16,
+        PixelFormatId.GrayU32 or PixelFormatId.GrayS32 => 32,
         _ => 8
     };
     /// <summary>
@@ -478,7 +478,7 @@ public partial class SideBySideWindow : Window
             PixelFormat = format,
             EffectiveBitDepth = bits,
             StorageBitDepth = Storage(format),
-            Bayer = format is PixelFormatId.Gray8 or PixelFormatId.Bayer10 ? (BayerPattern)RawBayer.SelectedItem : BayerPattern.None,
+            Bayer = format is PixelFormatId.GrayU8 or PixelFormatId.GrayU16 ? (BayerPattern)RawBayer.SelectedItem : BayerPattern.None,
             ByteOrder = (ByteOrder)RawOrder.SelectedItem,
             BitAlignment = (BitAlignment)RawAlignment.SelectedItem
         };
@@ -492,7 +492,7 @@ public partial class SideBySideWindow : Window
         // Only luma items that are raw or not yet detected get the new spec; U/V views keep
         // theirs.
         for (int i = 0; i < _items.Count; i++)
-            if (_items[i].Channel == YuvView.Luma && (_items[i].Kind is null or MediaFile.InputKind.Raw))
+            if (_items[i].Channel == YuvView.Y && (_items[i].Kind is null or MediaFile.InputKind.Raw))
                 _items[i] = new Item(_items[i].Path, _rawSpec);
         SelectA.SelectedIndex = a;
         SelectB.SelectedIndex = b;
@@ -632,7 +632,7 @@ public partial class SideBySideWindow : Window
             _busy = false;
             UpdateInfo(_hover);
             Hint.Text = !_roi.IsEmpty ? RoiDescription
-                : a.Channel != YuvView.Luma && b.Channel != YuvView.Luma ? "U / V 分量" : $"{_items.Count} 个文件";
+                : a.Channel != YuvView.Y && b.Channel != YuvView.Y ? "U / V 分量" : $"{_items.Count} 个文件";
             // Preloads only when there are more than two items and no multi-frame input, which
             // suits stepping through stills.
             if (_items.Count > 2 && _total == 1)
@@ -788,7 +788,7 @@ public partial class SideBySideWindow : Window
         }
         else
         {
-            if (item.Kind == MediaFile.InputKind.Raw && item.Channel == YuvView.Luma)
+            if (item.Kind == MediaFile.InputKind.Raw && item.Channel == YuvView.Y)
                 RawOptions.Visibility = Visibility.Visible;
             var media = item.Video ?? await _viewer.OpenComparisonAsync(item.Path, item.Spec, item.Kind.Value, token);
             // Media opened by this call and not yet stored on the item is disposed before
@@ -1148,8 +1148,8 @@ public partial class SideBySideWindow : Window
         public string Path { get; } = path;
         public ImageSpec Spec { get; } = spec;
         public YuvView Channel { get; init; }
-        public string Key => Channel == YuvView.Luma ? Path : Path + "|" + Channel;
-        public string Name => (Channel == YuvView.Luma ? "" : Channel + "  ·  ") + System.IO.Path.GetFileName(Path);
+        public string Key => Channel == YuvView.Y ? Path : Path + "|" + Channel;
+        public string Name => (Channel == YuvView.Y ? "" : Channel + "  ·  ") + System.IO.Path.GetFileName(Path);
         public override string ToString() => Name;
         public DateTime Modified { get; } = File.GetLastWriteTimeUtc(path);
         public MediaFile.InputKind? Kind { get; set; }

@@ -47,7 +47,7 @@ public sealed class AppTaskRunner : IAppTaskRunner
         // catches a change made before subscribing.
         EventHandler changed = (_, _) =>
         {
-            if (record.Status == AppTaskStatus.Cancelled) completion.TrySetCanceled();
+            if (record.Status == AppTaskStatus.Canceled) completion.TrySetCanceled();
         };
         _queue.Changed += changed;
         changed(null, EventArgs.Empty);

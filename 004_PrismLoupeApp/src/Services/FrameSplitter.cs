@@ -84,7 +84,7 @@ static class FrameSplitter
             // A cancel after the last frame still stops before anything reaches the destination.
             token.ThrowIfCancellationRequested();
             Publish(stage, directory, token);
-            return new(directory, written, range.Count);
+            return new(directory, written, range.Count, false);
         }
         finally
         {

@@ -160,7 +160,7 @@ public sealed class MediaFile : IDisposable
         {
             Width = source.PixelWidth,
             Height = source.PixelHeight,
-            PixelFormat = gray16 ? PixelFormatId.Mono16Be : gray8 ? PixelFormatId.Mono8 : PixelFormatId.Bgra32,
+            PixelFormat = gray16 ? PixelFormatId.GrayU16 : gray8 ? PixelFormatId.GrayU8 : PixelFormatId.Bgra32,
             StorageBitDepth = gray16 ? 16 : 8,
             EffectiveBitDepth = gray16 ? 16 : 8
         };
@@ -256,7 +256,7 @@ public sealed class MediaFile : IDisposable
         Directory.CreateDirectory(directory);
         // Rename tries "name (1).ext", "name (2).ext" and so on, always built from the requested
         // name. For example, with a.png and a (1).png present, it saves a (2).png.
-        if (policy == OverwritePolicy.Rename)
+        if (policy == OverwritePolicy.AutoRename)
             for (var i = 1; File.Exists(final); i++)
                 final = Path.Combine(directory, $"{Path.GetFileNameWithoutExtension(path)} ({i}){Path.GetExtension(path)}");
         // The temp file sits in the destination folder so the final Move stays on one volume. Its
@@ -311,15 +311,15 @@ public sealed class MediaFile : IDisposable
                     BitmapSource bitmap;
                     // Unbayered 8-bit grey goes into PNG unchanged, using the spec's row stride
                     // when one is set.
-                    if (encoder is PngBitmapEncoder && spec.PixelFormat == PixelFormatId.Mono8 && spec.Bayer == BayerPattern.None)
+                    if (encoder is PngBitmapEncoder && spec.PixelFormat == PixelFormatId.GrayU8 && spec.Bayer == BayerPattern.None)
                         bitmap = BitmapSource.Create(spec.Width, spec.Height, 96, 96, PixelFormats.Gray8, null,
                             frame, spec.RowStrideBytes ?? spec.Width);
-                    else if (encoder is PngBitmapEncoder && spec.PixelFormat == PixelFormatId.Mono16Be && spec.Bayer == BayerPattern.None)
+                    else if (encoder is PngBitmapEncoder && spec.PixelFormat == PixelFormatId.GrayU16 && spec.Bayer == BayerPattern.None)
                     {
                         // Each sample is decoded according to the spec, passed through Scale from
                         // 0..Max to 0..65535 and written back little-endian in place, overwriting
                         // frame, before becoming a Gray16 bitmap.
-                        var effective = NumericPixelCodec.Range(spec).Max;
+                        var effective = NumericPixelCodec.Range(spec).Maximum;
                         for (var i = 0; i < frame.Length; i += 2)
                             BinaryPrimitives.WriteUInt16LittleEndian(frame.AsSpan(i),
                                 (ushort)NumericPixelCodec.Scale(NumericPixelCodec.Decode(frame.AsSpan(i), spec), 0, effective, 0, 65535));

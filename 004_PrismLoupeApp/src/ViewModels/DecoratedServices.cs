@@ -28,7 +28,7 @@ sealed class HistogramTaskService : IHistogramService
     /// </summary>
     public Task<HistogramScanResult> ScanGrayAsync(FileSource source, long sampleEvery,
         IProgress<OperationProgress>? progress, CancellationToken cancellationToken)
-        => _tasks.RunAsync("全文件直方图", operation: (p, ct) => _inner.ScanGrayAsync(source, sampleEvery, p, ct),
+        => _tasks.RunAsync("全文件直方图", outputPath: null, operation: (p, ct) => _inner.ScanGrayAsync(source, sampleEvery, p, ct),
             uiProgress: progress, cancellationToken: cancellationToken);
 }
 
@@ -43,15 +43,15 @@ sealed class ChecksumTaskService : IChecksumService
     /// </summary>
     public Task<string> ComputeWholeFileMd5Async(string path, IProgress<OperationProgress>? progress,
         CancellationToken cancellationToken)
-        => _tasks.RunAsync("文件 MD5", operation: (p, ct) => _inner.ComputeWholeFileMd5Async(path, p, ct),
+        => _tasks.RunAsync("文件 MD5", outputPath: null, operation: (p, ct) => _inner.ComputeWholeFileMd5Async(path, p, ct),
             uiProgress: progress, cancellationToken: cancellationToken);
     public Task<string> ComputeFrameMd5Async(FileSource source, long frameIndex,
         IProgress<OperationProgress>? progress, CancellationToken cancellationToken)
-        => _tasks.RunAsync("帧 MD5", operation: (p, ct) => _inner.ComputeFrameMd5Async(source, frameIndex, p, ct),
+        => _tasks.RunAsync("帧 MD5", outputPath: null, operation: (p, ct) => _inner.ComputeFrameMd5Async(source, frameIndex, p, ct),
             uiProgress: progress, cancellationToken: cancellationToken);
     public Task<string> ComputeFrameRangeMd5Async(FileSource source, FrameRange frameRange,
         IProgress<OperationProgress>? progress, CancellationToken cancellationToken)
-        => _tasks.RunAsync("帧范围 MD5", operation: (p, ct) => _inner.ComputeFrameRangeMd5Async(source, frameRange, p, ct),
+        => _tasks.RunAsync("帧范围 MD5", outputPath: null, operation: (p, ct) => _inner.ComputeFrameRangeMd5Async(source, frameRange, p, ct),
             uiProgress: progress, cancellationToken: cancellationToken);
 }
 

@@ -30,7 +30,7 @@ public sealed partial class GenerateFileViewModel : ObservableObject
     /// <summary>
     /// OnModeChanged also resets PreviewNumber and Variation whenever this value changes.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsScene), nameof(IsRaw), nameof(IsRandom), nameof(HasSource))] private GenerationMode _mode = GenerationMode.Scene;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsScene), nameof(IsRaw), nameof(IsRandom), nameof(HasSource))] private GenerationMode _mode = GenerationMode.RandomScene;
     [ObservableProperty] private SceneCategory _sceneCategory = SceneCategory.City;
     [ObservableProperty] private PixelFormatId _pixelFormat;
     [ObservableProperty] private ImageFitMode _fitMode;
@@ -47,7 +47,7 @@ public sealed partial class GenerateFileViewModel : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Is16Bit), nameof(HasByteOrder))] private int _storageBitDepth = 8;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(MultiFrame), nameof(ShowStep), nameof(ShowNoiseSeed), nameof(CanVary), nameof(FrameDescription))] private long _frameCount = 1;
     [ObservableProperty] private long _previewNumber = 1;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowStep), nameof(ShowNoiseSeed))] private FrameVariation _variation = FrameVariation.NoiseSeed;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowStep), nameof(ShowNoiseSeed))] private FrameVariation _variation = FrameVariation.LightNoise;
     [ObservableProperty] private int _pixelsPerFrame = 8;
     [ObservableProperty] private string _seedText = "12345";
     [ObservableProperty] private string _outputPath = string.Empty;
@@ -85,7 +85,7 @@ public sealed partial class GenerateFileViewModel : ObservableObject
         if (configured.Length > 0 && Directory.Exists(Path.Combine(AppContext.BaseDirectory, configured))) root = Path.GetFullPath(configured, AppContext.BaseDirectory);
         // The Scene local function captures root, so this list must be built after root is
         // settled.
-        Scenes = [Scene(SceneCategory.City, "城市"), Scene(SceneCategory.Galaxy, "星系"), Scene(SceneCategory.Sunflower, "静物"), Scene(SceneCategory.Market, "集市"), Scene(SceneCategory.Pedestrians, "行人 · 3s")];
+        Scenes = [Scene(SceneCategory.City, "城市"), Scene(SceneCategory.Galaxy, "星系"), Scene(SceneCategory.Objects, "静物"), Scene(SceneCategory.Crowd, "集市"), Scene(SceneCategory.Pedestrians, "行人 · 3s")];
         PropertyChanged += (_, e) =>
         {
             // FrameSizeText and SequenceHint are computed on read, so each needs a manual notice
@@ -111,7 +111,7 @@ public sealed partial class GenerateFileViewModel : ObservableObject
         }
     }
 
-    public IReadOnlyList<GenerationMode> Modes { get; } = [GenerationMode.Scene, GenerationMode.Raw, GenerationMode.Random];
+    public IReadOnlyList<GenerationMode> Modes { get; } = [GenerationMode.RandomScene, GenerationMode.DefaultImage, GenerationMode.UniformRandom];
     public IReadOnlyList<PixelFormatId> Formats { get; } = Enum.GetValues<PixelFormatId>();
     public IReadOnlyList<ImageFitMode> FitModes { get; } = Enum.GetValues<ImageFitMode>();
     public IReadOnlyList<ByteOrder> ByteOrders { get; } = Enum.GetValues<ByteOrder>();
@@ -119,9 +119,9 @@ public sealed partial class GenerateFileViewModel : ObservableObject
     private static readonly string SceneRoot = Path.Combine(AppContext.BaseDirectory, "assets", "scenes");
     public IReadOnlyList<SceneChoice> Scenes { get; }
     private static readonly string OriginalRaw = Path.Combine(AppContext.BaseDirectory, "assets", "default", "default_3840x2160_u8c1.raw");
-    public bool IsScene => Mode == GenerationMode.Scene;
-    public bool IsRaw => Mode == GenerationMode.Raw;
-    public bool IsRandom => Mode == GenerationMode.Random;
+    public bool IsScene => Mode == GenerationMode.RandomScene;
+    public bool IsRaw => Mode == GenerationMode.DefaultImage;
+    public bool IsRandom => Mode == GenerationMode.UniformRandom;
     public bool HasSource => !IsRandom;
     public bool Is16Bit => StorageBitDepth == 16;
     public bool HasByteOrder => StorageBitDepth > 8;
@@ -138,8 +138,8 @@ public sealed partial class GenerateFileViewModel : ObservableObject
     /// </summary>
     public bool CanVary => MultiFrame && HasSource && !IsClip;
     public string FrameDescription => IsClip ? "实拍行人" : MultiFrame ? "逐帧随机" : "单帧";
-    public bool ShowStep => CanVary && Variation == FrameVariation.Step;
-    public bool ShowNoiseSeed => CanVary && Variation == FrameVariation.NoiseSeed;
+    public bool ShowStep => CanVary && Variation == FrameVariation.ScrollRight;
+    public bool ShowNoiseSeed => CanVary && Variation == FrameVariation.LightNoise;
     /// <summary>
     /// The first matching branch wins. A clip written as raw or video shows its length at 25 fps;
     /// for example, 75 frames reads as 3 seconds.
@@ -152,7 +152,7 @@ public sealed partial class GenerateFileViewModel : ObservableObject
         MediaFile.IsVideo(PathInput.Clean(OutputPath)) ? $"25 fps   ·   {FrameCount / 25.0:0.##} 秒" :
         MediaFile.IsEncoded(PathInput.Clean(OutputPath)) ? "静态图只支持单帧，请改用 RAW 或 H.264 / H.265。" :
         IsRandom ? "每帧使用新的随机样本。" :
-        Variation switch { FrameVariation.Same => "所有帧与首帧完全相同。", FrameVariation.Step => "整幅画面右移，越过右边缘的部分从左侧进入。", _ => "首帧保留原画面，后续帧叠加轻微亮度变化和噪声。" };
+        Variation switch { FrameVariation.Repeat => "所有帧与首帧完全相同。", FrameVariation.ScrollRight => "整幅画面右移，越过右边缘的部分从左侧进入。", _ => "首帧保留原画面，后续帧叠加轻微亮度变化和噪声。" };
     public string FrameSizeText
     {
         get
@@ -268,7 +268,7 @@ public sealed partial class GenerateFileViewModel : ObservableObject
     {
         PreviewNumber = 1;
         // Scene mode defaults to NoiseSeed variation and the other modes to Same.
-        Variation = value == GenerationMode.Scene ? FrameVariation.NoiseSeed : FrameVariation.Same;
+        Variation = value == GenerationMode.RandomScene ? FrameVariation.LightNoise : FrameVariation.Repeat;
         // IsClip and the flags built on it depend on Mode and SceneCategory, so they are notified
         // here.
         RefreshSequenceOptions();
@@ -297,8 +297,8 @@ public sealed partial class GenerateFileViewModel : ObservableObject
     /// </summary>
     partial void OnPixelFormatChanged(PixelFormatId value) => (EffectiveBitDepth, StorageBitDepth) = value switch
     {
-        PixelFormatId.F16 or PixelFormatId.F16P => (16, 16),
-        PixelFormatId.F32 or PixelFormatId.F32P => (32, 32),
+        PixelFormatId.GrayU16 or PixelFormatId.GrayS16 => (16, 16),
+        PixelFormatId.GrayU32 or PixelFormatId.GrayS32 => (32, 32),
         _ => (8, 8)
     };
 
@@ -356,7 +356,7 @@ public sealed partial class GenerateFileViewModel : ObservableObject
             var progress = new Progress<OperationProgress>(value => ProgressPercent = value.Fraction * 100);
             var destination = OutputPath;
             // The overwrite setting is read once, when the job starts.
-            var policy = _settings.Current.ProcessingValue.OverwriteExisting ? OverwritePolicy.Overwrite : OverwritePolicy.RenameNewFile;
+            var policy = _settings.Current.ProcessingValue.OverwriteExisting ? OverwritePolicy.Overwrite : OverwritePolicy.AutoRename;
             var result = await _tasks.RunAsync("生成文件", destination, async (p, ct) =>
             {
                 GenerationResult? generated = null;

@@ -43,14 +43,14 @@ public sealed partial class ImageMathViewModel:ObservableObject
     /// Only formats whose enum value is at or below Gray32Float are offered, which is the same
     /// bound that opened files are checked against.
     /// </summary>
-    public IReadOnlyList<PixelFormatId> Formats { get; } = [..Enum.GetValues<PixelFormatId>().Where(f=>(int)f<=(int)PixelFormatId.Gray32Float)];
+    public IReadOnlyList<PixelFormatId> Formats { get; } = [..Enum.GetValues<PixelFormatId>().Where(f=>(int)f<=(int)PixelFormatId.GrayS32)];
     public IReadOnlyList<ImageArithmeticKind> ArithmeticKinds { get; } = Enum.GetValues<ImageArithmeticKind>();
     public IReadOnlyList<IntegerRoundingMode> RoundingModes { get; } = Enum.GetValues<IntegerRoundingMode>();
     public ImageMathViewModel(ImageMathPageMode mode,IImageMathFileService service,IFrameLayoutCalculator calculator,IAppTaskRunner tasks,ISettingsService settings){Mode=mode;_service=service;_calculator=calculator;_tasks=tasks;_settings=settings;}
     public ImageMathPageMode Mode { get; }
     public bool IsMean=>Mode==ImageMathPageMode.Mean;
     public bool IsArithmetic=>!IsMean;
-    public bool Is16Bit=>Format is PixelFormatId.Gray16Signed or PixelFormatId.Gray16Unsigned;
+    public bool Is16Bit=>Format is PixelFormatId.GrayS16 or PixelFormatId.GrayU16;
     public string Title=>Mode==ImageMathPageMode.Mean?"多图均值合成":"双图像素加减";
     public string Description=>Mode==ImageMathPageMode.Mean?"对最多 16 个同规格输入逐像素求均值，可设置权重和整数舍入方式。":"对两个同规格输入逐像素相加或相减，结果使用饱和策略避免数值回绕。";
     public string InputHint=>Mode==ImageMathPageMode.Mean?"选择 2–16 个文件；路径将用分号分隔":"必须恰好选择两个文件（A 与 B）";
@@ -66,7 +66,7 @@ public sealed partial class ImageMathViewModel:ObservableObject
             if(IsArithmetic&&paths.Length!=2)throw new ArgumentException("图像加减需要两个输入文件。");
             // The job below reads these locals rather than the bound properties, so edits made in
             // the UI during a run do not reach it.
-            var rawSpec=CreateSpec();var output=OutputPath;var first=FirstFrame;var last=LastFrame;var rounding=RoundingMode;var kind=ArithmeticKind;var policy=_settings.Current.ProcessingValue.OverwriteExisting?OverwritePolicy.Replace:OverwritePolicy.Fail;
+            var rawSpec=CreateSpec();var output=OutputPath;var first=FirstFrame;var last=LastFrame;var rounding=RoundingMode;var kind=ArithmeticKind;var policy=_settings.Current.ProcessingValue.OverwriteExisting?OverwritePolicy.Overwrite:OverwritePolicy.Skip;
             // Entries may be split by an ASCII or full-width comma and are parsed with the
             // invariant culture, so "1.5" works in any locale. Blank text gives null weights. A
             // non-numeric or empty entry throws and ends in the general error handler. The number
@@ -86,7 +86,7 @@ public sealed partial class ImageMathViewModel:ObservableObject
                         // check, so the finally block disposes it even when that check throws.
                         var input=await MediaFile.OpenAsync(path,rawSpec,_calculator,ct);
                         inputs.Add(input);
-                        if((int)input.Source.ImageSpec.PixelFormat>(int)PixelFormatId.Gray32Float)throw new InvalidDataException("图像运算仅支持单通道数据，请先将彩色图转换为灰度图。");
+                        if((int)input.Source.ImageSpec.PixelFormat>(int)PixelFormatId.GrayS32)throw new InvalidDataException("图像运算仅支持单通道数据，请先将彩色图转换为灰度图。");
                     }
                     var sources=inputs.Select(i=>i.Source).ToArray();
                     // For example, inputs with 100 and 80 complete frames give available 80. With
@@ -122,7 +122,7 @@ public sealed partial class ImageMathViewModel:ObservableObject
     {
         // Gray16 formats map to 16 bits, Gray32Float and Rgb32Float map to 32, and everything else
         // maps to 8.
-        var bits=Format==PixelFormatId.Gray16Signed||Format==PixelFormatId.Gray16Unsigned?16:Format==PixelFormatId.Gray32Float||Format==PixelFormatId.Rgb32Float?32:8;
+        var bits=Format==PixelFormatId.GrayS16||Format==PixelFormatId.GrayU16?16:Format==PixelFormatId.GrayS32||Format==PixelFormatId.GrayU32?32:8;
         // Only 16-bit formats keep the user's effective depth. For example, Gray16Unsigned with 12
         // gives storage 16 and effective 12. Other formats use the storage depth.
         var effective=bits==16?EffectiveBitDepth:bits;
@@ -134,5 +134,5 @@ public sealed partial class ImageMathViewModel:ObservableObject
     /// This uses the same mapping as CreateSpec, so switching format resets the effective depth to
     /// the full storage depth. A 16-bit format then starts at 16, which the user can lower.
     /// </summary>
-    partial void OnFormatChanged(PixelFormatId value){EffectiveBitDepth=value==PixelFormatId.Gray16Signed||value==PixelFormatId.Gray16Unsigned?16:value==PixelFormatId.Gray32Float||value==PixelFormatId.Rgb32Float?32:8;}
+    partial void OnFormatChanged(PixelFormatId value){EffectiveBitDepth=value==PixelFormatId.GrayS16||value==PixelFormatId.GrayU16?16:value==PixelFormatId.GrayS32||value==PixelFormatId.GrayU32?32:8;}
 }

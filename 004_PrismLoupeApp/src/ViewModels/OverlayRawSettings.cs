@@ -22,7 +22,7 @@ public sealed partial class OverlayRawSettings : ObservableObject
     [ObservableProperty] private BitAlignment _bitAlignment;
     [ObservableProperty] private BayerPattern _bayer;
 
-    public bool SupportsBayer => Format is PixelFormatId.RawBayer8 or PixelFormatId.RawBayer10;
+    public bool SupportsBayer => Format is PixelFormatId.GrayU8 or PixelFormatId.GrayU16;
 
     public bool Is16Bit => Storage(Format) == 16;
 
@@ -34,8 +34,8 @@ public sealed partial class OverlayRawSettings : ObservableObject
     /// </summary>
     private static int Storage(PixelFormatId value) => value switch
     {
-        PixelFormatId.MonoPacked10 or PixelFormatId.RawBayer10 => 16,
-        PixelFormatId.RawRgb32Bit or PixelFormatId.RawBgr32Bit => 32,
+        PixelFormatId.GrayS16 or PixelFormatId.GrayU16 => 16,
+        PixelFormatId.GrayU32 or PixelFormatId.GrayS32 => 32,
         _ => 8,
     };
 

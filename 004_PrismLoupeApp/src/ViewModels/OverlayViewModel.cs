@@ -15,7 +15,6 @@ using PrismLoupe.Core.Imaging;
 using PrismLoupe.Core.IO;
 using PrismLoupe.Core.Settings;
 using PrismLoupe.Processing.Analysis;
-using PrismLoupe.Processing.IO;
 using System.IO;
 using System.Windows.Media.Imaging;
 
@@ -73,7 +72,7 @@ public sealed partial class OverlayViewModel : ObservableObject, IDisposable
     /// &amp;&amp; binds tighter than ||, so Side always shows the divider and AlphaBlend shows it
     /// only when PartialBlend is set.
     /// </summary>
-    public bool ShowDivider => Mode == OverlayMode.Side || Mode == OverlayMode.AlphaBlend && PartialBlend;
+    public bool ShowDivider => Mode == OverlayMode.Swipe || Mode == OverlayMode.AlphaBlend && PartialBlend;
     [ObservableProperty] private BitmapSource? _firstBitmap;
     [ObservableProperty][NotifyPropertyChangedFor(nameof(HasImage))] private BitmapSource? _bitmap;
     public bool HasImage => Bitmap is not null;
@@ -229,7 +228,7 @@ public sealed partial class OverlayViewModel : ObservableObject, IDisposable
         // A single-frame source is read at index 0 for any requested index.
         using var data = await reader.ReadFrameAsync(source, source.CompleteFrameCount == 1 ? 0 : index, null, token);
         return await Task.Run(() => {
-            var frame = renderer.Render(data.Memory.Span, source.ImageSpec, ColorMatrix.Identity, ColorRange.Full);
+            var frame = renderer.Render(data.Memory.Span, source.ImageSpec, ColorMatrix.Bt709, ColorRange.Full);
             return (frame, Image(frame));
         }, token);
     }
@@ -265,7 +264,7 @@ public sealed partial class OverlayViewModel : ObservableObject, IDisposable
                 // more pass.
                 _dirty = false;
                 // Side mode needs no compositing and shows B's preview directly.
-                if (Mode == OverlayMode.Side) { _layer = second; Bitmap = _secondBitmap; }
+                if (Mode == OverlayMode.Swipe) { _layer = second; Bitmap = _secondBitmap; }
                 else {
                     // Settings are read on the calling thread before the pool thread uses them.
                     var mode = Mode; var alpha = Alpha; var gain = Gain;

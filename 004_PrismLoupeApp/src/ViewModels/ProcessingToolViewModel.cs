@@ -70,12 +70,12 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
     /// </summary>
     [ObservableProperty] private long _firstFrame = 1;
     [ObservableProperty] private long _lastFrame;
-    [ObservableProperty] private NumericConversionMode _numericMode = NumericConversionMode.Retain;
+    [ObservableProperty] private NumericConversionMode _numericMode = NumericConversionMode.PreserveNumericValue;
     [ObservableProperty] private OverflowPolicy _overflowPolicy;
     [ObservableProperty] private int _shiftCount = 1;
     [ObservableProperty] private bool _shiftLeft = true;
     [ObservableProperty] private int _repeatCount = 2;
-    [ObservableProperty] private FrameRepeatMode _repeatMode = FrameRepeatMode.RepeatSequence;
+    [ObservableProperty] private FrameRepeatMode _repeatMode = FrameRepeatMode.Sequence;
     /// <summary>
     /// Both fill values start at 128, the middle of the 8-bit range.
     /// </summary>
@@ -122,18 +122,18 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
         Mode = mode; _service = service; _calculator = calculator; _tasks = tasks; _settings = settings;
         if (mode == ProcessingToolMode.Endian)
         {
-            InputFormat = PixelFormatId.U16C1; OutputFormat = PixelFormatId.U16C1;
+            InputFormat = PixelFormatId.GrayU16; OutputFormat = PixelFormatId.GrayU16;
             EffectiveBitDepth = 16; StorageBitDepth = 16;
         }
         if (IsUvFill)
         {
-            InputFormats = [PixelFormatId.U8C1];
-            Formats = Formats.Where(f => f >= PixelFormatId.Yuv420Sp8).ToArray();
-            OutputFormat = PixelFormatId.Yuv420Sp8;
+            InputFormats = [PixelFormatId.GrayU8];
+            Formats = Formats.Where(f => f >= PixelFormatId.Nv12).ToArray();
+            OutputFormat = PixelFormatId.Nv12;
             return;
         }
-        if (IsShift) Formats = Formats.Where(f => f <= PixelFormatId.F32C1).ToArray();
-        if (mode == ProcessingToolMode.Endian) Formats = Formats.Where(f => f >= PixelFormatId.U16C1 && f <= PixelFormatId.F32C1).ToArray();
+        if (IsShift) Formats = Formats.Where(f => f <= PixelFormatId.GrayS32).ToArray();
+        if (mode == ProcessingToolMode.Endian) Formats = Formats.Where(f => f >= PixelFormatId.GrayU16 && f <= PixelFormatId.GrayS32).ToArray();
         InputFormats = Formats;
     }
 
@@ -146,10 +146,10 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
     public bool IsShift => Mode == ProcessingToolMode.Shift;
     public bool HasConversionOptions => IsConvert || IsShift;
     /// <summary>
-    /// Channel splitting is offered only in split mode and only for inputs at or after I420 in enum
+    /// Channel splitting is offered only in split mode and only for inputs at or after Rgb24 in enum
     /// order.
     /// </summary>
-    public bool CanSplitChannels => IsSplit && InputFormat >= PixelFormatId.I420;
+    public bool CanSplitChannels => IsSplit && InputFormat >= PixelFormatId.Rgb24;
     public string Title => Mode switch
     {
         ProcessingToolMode.Shift => "像素移位",
@@ -187,9 +187,9 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
     /// U16C1 grayscale PNG.
     /// </summary>
     private bool NumericPair =>
-        InputFormat <= PixelFormatId.F32C1 && OutputFormat <= PixelFormatId.F32C1 &&
+        InputFormat <= PixelFormatId.GrayS32 && OutputFormat <= PixelFormatId.GrayS32 &&
         (!MediaFile.IsEncoded(PathInput.Clean(OutputPath)) || IsGrayPng);
-    private bool IsGrayPng => OutputFormat == PixelFormatId.U16C1 && Bayer == BayerPattern.None &&
+    private bool IsGrayPng => OutputFormat == PixelFormatId.GrayU16 && Bayer == BayerPattern.None &&
         Path.GetExtension(PathInput.Clean(OutputPath)).Equals(".png", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
@@ -223,7 +223,7 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
             var encoded = MediaFile.IsEncoded(path);
             // Endian mode always reads the input as little-endian and writes it as big-endian (see
             // the destination spec below), whatever the byte-order selectors show.
-            var input = CreateSpec(InputFormat, Mode == ProcessingToolMode.Endian ? ByteOrder.Little : InputByteOrder, InputBitAlignment);
+            var input = CreateSpec(InputFormat, Mode == ProcessingToolMode.Endian ? ByteOrder.LittleEndian : InputByteOrder, InputBitAlignment);
             Status = MediaFile.IsVideo(InputPath) ? "正在解码视频到临时目录…" : "正在读取…";
             media = await MediaFile.OpenAsync(InputPath, input, _calculator, token);
             var source = media.Source;
@@ -249,7 +249,7 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
             // Progress<T> captures the context it is created on, so the percent updates reach the
             // bound property from the creating thread.
             var progress = new Progress<OperationProgress>(p => ProgressPercent = p.Fraction * 100d);
-            var overwrite = _settings.Current.ProcessingValue.OverwriteExisting ? OverwritePolicy.Replace : OverwritePolicy.RefuseExisting;
+            var overwrite = _settings.Current.ProcessingValue.OverwriteExisting ? OverwritePolicy.Overwrite : OverwritePolicy.Skip;
             var originalPath = media.OriginalPath;
 
             // Wraps each job in the task runner under a name and the output path. When the media
@@ -267,9 +267,9 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
 
             TransformResult result;
             // Per-channel output needs both the user option and a decoded input format at or after
-            // I420; no transform request is passed, so frames are split as they are.
+            // Rgb24; no transform request is passed, so frames are split as they are.
             if (IsSplit) result = await RunTask("文件拆分",
-                (current, p, ct) => FrameSplitter.WriteAsync(current, range, path, planes && input.PixelFormat >= PixelFormatId.I420, null, _calculator, p, ct));
+                (current, p, ct) => FrameSplitter.WriteAsync(current, range, path, planes && input.PixelFormat >= PixelFormatId.Rgb24, null, _calculator, p, ct));
             else if (IsRepeat)
             {
                 // Values are copied before the task starts, so later edits in the UI do not alter
@@ -282,8 +282,8 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
             else
             {
                 // Encoded outputs other than a grayscale PNG are produced from U8C3 frames.
-                var format = encoded ? PixelFormatId.U8C3 : OutputFormat;
-                if (encoded && IsGrayPng) format = PixelFormatId.U16C1;
+                var format = encoded ? PixelFormatId.Rgb24 : OutputFormat;
+                if (encoded && IsGrayPng) format = PixelFormatId.GrayU16;
                 // Resize keeps the input spec with the target size and drops the row stride, which
                 // belonged to the old width. Other tools build the output spec from the selectors,
                 // and Endian keeps the input bit alignment.
@@ -292,7 +292,7 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
                     Width = TargetWidth,
                     Height = TargetHeight,
                     RowStrideBytes = null
-                } : CreateSpec(format, Mode == ProcessingToolMode.Endian ? ByteOrder.Big : OutputByteOrder,
+                } : CreateSpec(format, Mode == ProcessingToolMode.Endian ? ByteOrder.BigEndian : OutputByteOrder,
                     Mode == ProcessingToolMode.Endian ? InputBitAlignment : OutputBitAlignment, true);
                 if (IsShift)
                 {
@@ -322,7 +322,7 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
                     UValue = UValue,
                     VValue = VValue,
                     AutoStretch = IsConvert
-                        && (kind is >= FrameTransformKind.YuvConvert and <= FrameTransformKind.Color16To8
+                        && (kind is FrameTransformKind.RgbLayout or FrameTransformKind.RgbToYuv or FrameTransformKind.YuvLayout or FrameTransformKind.YuvToRgb
                             ? StretchColor : AutoStretchC1ToColor)
                 };
                 result = await RunTask(resize ? "文件缩放" : IsShift ? "像素移位" : "图像转换",
@@ -357,8 +357,8 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
     {
         var (effective, storage) = format switch
         {
-            PixelFormatId.U16C1 or PixelFormatId.I16C1 => Mode == ProcessingToolMode.Endian ? (16, 16) : output && HasConversionOptions ? (OutputEffectiveBitDepth, 16) : (EffectiveBitDepth, 16),
-            PixelFormatId.I32C1 or PixelFormatId.F32C1 => (32, 32),
+            PixelFormatId.GrayU16 or PixelFormatId.GrayS16 => Mode == ProcessingToolMode.Endian ? (16, 16) : output && HasConversionOptions ? (OutputEffectiveBitDepth, 16) : (EffectiveBitDepth, 16),
+            PixelFormatId.GrayU32 or PixelFormatId.GrayS32 => (32, 32),
             _ => (8, 8)
         };
         return new ImageSpec
@@ -366,7 +366,7 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
             Width = Width,
             Height = Height,
             PixelFormat = format,
-            Bayer = !output && (format == PixelFormatId.U8C1 || format == PixelFormatId.U16C1) ? Bayer : BayerPattern.None,
+            Bayer = !output && (format == PixelFormatId.GrayU8 || format == PixelFormatId.GrayU16) ? Bayer : BayerPattern.None,
             EffectiveBitDepth = effective,
             StorageBitDepth = storage,
             ByteOrder = order,
@@ -375,28 +375,28 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Classifies each side by enum range, with gray as U8C1 to F32C1 and planar as I420 to U16P3.
+    /// Classifies each side by enum range, with gray as GrayU8 to GrayS32 and planar (YUV) as Nv12 to Yvu444P.
     /// Mixed gray and planar pairs are checked first, then a side outside both ranges is handled by
-    /// what the other side is; when neither side falls in either range, the result is RoundTrip.
+    /// what the other side is; when neither side falls in either range, the result is RgbLayout.
     /// </summary>
     private FrameTransformKind ResolveKind(PixelFormatId output)
     {
-        if (Mode == ProcessingToolMode.Endian) return FrameTransformKind.Endian;
-        if (IsShift) return FrameTransformKind.NumericShift;
-        if (Mode == ProcessingToolMode.UvFill) return FrameTransformKind.FillUvPlanes;
-        bool inputGray = InputFormat is >= PixelFormatId.U8C1 and <= PixelFormatId.F32C1;
-        bool outputGray = output is >= PixelFormatId.U8C1 and <= PixelFormatId.F32C1;
+        if (Mode == ProcessingToolMode.Endian) return FrameTransformKind.EndianSwap;
+        if (IsShift) return FrameTransformKind.Shift;
+        if (Mode == ProcessingToolMode.UvFill) return FrameTransformKind.UvFill;
+        bool inputGray = InputFormat is >= PixelFormatId.GrayU8 and <= PixelFormatId.GrayS32;
+        bool outputGray = output is >= PixelFormatId.GrayU8 and <= PixelFormatId.GrayS32;
         if (inputGray && outputGray) return FrameTransformKind.NumericConvert;
-        bool inputPlanar = InputFormat is >= PixelFormatId.I420 and <= PixelFormatId.U16P3;
-        bool outputPlanar = output is >= PixelFormatId.I420 and <= PixelFormatId.U16P3;
-        if (inputPlanar && outputPlanar) return FrameTransformKind.YuvConvert;
-        if (inputGray && outputPlanar) return FrameTransformKind.Gray8ToColor;
-        if (inputPlanar && outputGray) return FrameTransformKind.Color8ToGray;
-        if (inputGray) return FrameTransformKind.Gray8To16;
-        if (outputGray) return FrameTransformKind.Gray16To8;
-        if (inputPlanar) return FrameTransformKind.Color8To16;
-        if (outputPlanar) return FrameTransformKind.Color16To8;
-        return FrameTransformKind.RoundTrip;
+        bool inputPlanar = InputFormat is >= PixelFormatId.Nv12 and <= PixelFormatId.Yvu444P;
+        bool outputPlanar = output is >= PixelFormatId.Nv12 and <= PixelFormatId.Yvu444P;
+        if (inputPlanar && outputPlanar) return FrameTransformKind.YuvLayout;
+        if (inputGray && outputPlanar) return FrameTransformKind.GrayToYuv;
+        if (inputPlanar && outputGray) return FrameTransformKind.YuvToGray;
+        if (inputGray) return FrameTransformKind.GrayToRgb;
+        if (outputGray) return FrameTransformKind.RgbToGray;
+        if (inputPlanar) return FrameTransformKind.YuvToRgb;
+        if (outputPlanar) return FrameTransformKind.RgbToYuv;
+        return FrameTransformKind.RgbLayout;
     }
 
     public bool ShowRawTools => Mode is ProcessingToolMode.Convert or ProcessingToolMode.Resize;
@@ -433,8 +433,8 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
                 var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat | BitmapCreateOptions.DelayCreation,
                     BitmapCacheOption.None).Frames[0];
                 Width = frame.PixelWidth; Height = frame.PixelHeight;
-                InputFormat = frame.Format == PixelFormats.Gray16 ? PixelFormatId.U16C1
-                    : frame.Format == PixelFormats.Gray8 ? PixelFormatId.U8C1 : PixelFormatId.U8C3;
+                InputFormat = frame.Format == PixelFormats.Gray16 ? PixelFormatId.GrayU16
+                    : frame.Format == PixelFormats.Gray8 ? PixelFormatId.GrayU8 : PixelFormatId.Rgb24;
                 // Setting InputFormat has already reset StorageBitDepth, so the effective depth
                 // follows it.
                 EffectiveBitDepth = StorageBitDepth; Bayer = BayerPattern.None;
@@ -483,7 +483,7 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
     /// output to agree on this.
     /// </summary>
     internal static bool IsSignedNumeric(PixelFormatId id) => id is
-        PixelFormatId.I8C1 or PixelFormatId.I16C1 or PixelFormatId.F32C1;
+        PixelFormatId.GrayS8 or PixelFormatId.GrayS16 or PixelFormatId.GrayS32;
 
     private void SuggestRawPath()
     {
@@ -552,22 +552,22 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
     {
         // Resets both depths from the format range, with U16C1 to I16C1 at 16 bits and I32C1 or
         // F32C1 at 32, so a spec applied afterwards must set its own effective depth again.
-        if (value is >= PixelFormatId.U16C1 and <= PixelFormatId.I16C1) (EffectiveBitDepth, StorageBitDepth) = (16, 16);
-        else if (value is PixelFormatId.I32C1 or PixelFormatId.F32C1) (EffectiveBitDepth, StorageBitDepth) = (32, 32);
+        if (value is >= PixelFormatId.GrayU16 and <= PixelFormatId.GrayS16) (EffectiveBitDepth, StorageBitDepth) = (16, 16);
+        else if (value is PixelFormatId.GrayU32 or PixelFormatId.GrayS32) (EffectiveBitDepth, StorageBitDepth) = (32, 32);
         else (EffectiveBitDepth, StorageBitDepth) = (8, 8);
-        if (value != PixelFormatId.U8C1 && value != PixelFormatId.U16C1) Bayer = BayerPattern.None;
+        if (value != PixelFormatId.GrayU8 && value != PixelFormatId.GrayU16) Bayer = BayerPattern.None;
         if (!CanSplitChannels) SplitChannels = false;
         // Shift mirrors a single-channel input into the output, except during a run, where a
         // decoded spec is applied. Endian and UvFill copy every new input format to OutputFormat.
-        if (IsShift && !IsBusy && value <= PixelFormatId.F32C1) OutputFormat = value;
+        if (IsShift && !IsBusy && value <= PixelFormatId.GrayS32) OutputFormat = value;
         if (Mode is ProcessingToolMode.Endian or ProcessingToolMode.UvFill) OutputFormat = value;
     }
     /// <summary>
     /// Derives the output effective depth from the same ranges that set the input depths.
     /// </summary>
     partial void OnOutputFormatChanged(PixelFormatId value) => OutputEffectiveBitDepth =
-        value is >= PixelFormatId.U16C1 and <= PixelFormatId.I16C1 ? 16
-        : value is PixelFormatId.I32C1 or PixelFormatId.F32C1 ? 32 : 8;
+        value is >= PixelFormatId.GrayU16 and <= PixelFormatId.GrayS16 ? 16
+        : value is PixelFormatId.GrayU32 or PixelFormatId.GrayS32 ? 32 : 8;
     partial void OnTargetWidthChanged(int value) => EditTarget(false);
     partial void OnTargetHeightChanged(int value) => EditTarget(true);
     /// <summary>

@@ -31,11 +31,11 @@ public sealed partial class TaskCenterViewModel : ObservableObject
     }
 
     private bool CanCancel() { var status = SelectedTask?.Status; return status is AppTaskStatus.Queued or AppTaskStatus.Running; }
-    private bool CanRetry() { var status = SelectedTask?.Status; return status is AppTaskStatus.Failed or AppTaskStatus.Cancelled; }
+    private bool CanRetry() { var status = SelectedTask?.Status; return status is AppTaskStatus.Failed or AppTaskStatus.Canceled; }
     /// <summary>
     /// Removal is allowed only for completed, failed or cancelled tasks.
     /// </summary>
-    private bool CanRemove() => CanRetry() || SelectedTask?.Status == AppTaskStatus.Completed;
+    private bool CanRemove() => CanRetry() || SelectedTask?.Status == AppTaskStatus.Succeeded;
 
     [RelayCommand(CanExecute = nameof(CanCancel))]
     private void Cancel() { if (SelectedTask is not null) _queue.Cancel(SelectedTask.Id); }

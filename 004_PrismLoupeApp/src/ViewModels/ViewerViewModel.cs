@@ -142,9 +142,9 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 		_renderer = renderer;
 		// Histogram, checksum and export services are wrapped with the task runner; the raw
 		// services are not kept.
-		_histograms = new ViewerHistogramCoordinator(histograms, tasks);
-		_checksums = new ViewerChecksumCoordinator(checksums, tasks);
-		_exporter = new ViewerExportCoordinator(exporter, tasks);
+		_histograms = new HistogramTaskService(histograms, tasks);
+		_checksums = new ChecksumTaskService(checksums, tasks);
+		_exporter = new ExportTaskService(exporter, tasks);
 		_recentFiles = recentFiles;
 		_settings = settings;
 		// Assigned to the backing field, so OnIsHistogramEnabledChanged does not run during
@@ -194,7 +194,7 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 			PixelPinned = false;
 			// YUV mode is chosen by whether the first plane is Y; other layouts force the channel
 			// back to Y.
-			HasYuv = _source.FrameLayout.Planes[0].Component == PlaneComponent.Y;
+			HasYuv = _source.FrameLayout.Planes[0].Component == PlaneComponent.Luma;
 			if (!HasYuv) Channel = YuvView.Y;
 			Bitmap = null;
 			_preview = null;
@@ -236,9 +236,9 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 	}
 	internal BitmapSource ComparisonImage(string path, CancellationToken token)
 	{
-		var (spec, bytes) = PrismLoupe.App.Services.MediaFile.ReadImage(path, useCache: true);
+		var (spec, bytes) = PrismLoupe.App.Services.MediaFile.ReadImage(path, forDisplay: true);
 		token.ThrowIfCancellationRequested();
-		if (spec.PixelFormat == PixelFormatId.ARGB8)
+		if (spec.PixelFormat == PixelFormatId.Bgra32)
 			return CreateBitmap(spec.Width, spec.Height, bytes);
 		return ComparisonBitmap(bytes, spec, _calculator.Calculate(spec), token);
 	}
@@ -250,13 +250,13 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 	private BitmapSource ComparisonBitmap(ReadOnlySpan<byte> frame, ImageSpec spec, FrameLayout layout, CancellationToken token, YuvView channel = YuvView.Y)
 	{
 		token.ThrowIfCancellationRequested();
-		var pixels = channel != YuvView.Y && layout.Planes[0].Component == PlaneComponent.Y
+		var pixels = channel != YuvView.Y && layout.Planes[0].Component == PlaneComponent.Luma
 			? PrismLoupe.Processing.Color.YuvConverter.RenderChannel(frame, spec, layout, channel, token)
-			: spec.PixelFormat <= PixelFormatId.Int32 ? RenderViewerFrame(frame, spec).Bgra32
+			: spec.PixelFormat <= PixelFormatId.GrayS32 ? RenderViewerFrame(frame, spec).Bgra32
 			: PrismLoupe.Processing.Analysis.PreviewRenderer.RenderColorPixels(frame, spec, layout, token);
 		token.ThrowIfCancellationRequested();
 		var bitmap = CreateBitmap(spec.Width, spec.Height, pixels);
-		if (layout.Planes[0].Component is PlaneComponent.Gray or PlaneComponent.Y)
+		if (layout.Planes[0].Component is PlaneComponent.Gray or PlaneComponent.Luma)
 			PixelSource.Attach(bitmap, new PixelSource(frame.ToArray(), spec, layout, channel));
 		return bitmap;
 	}
@@ -317,7 +317,7 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 						token.ThrowIfCancellationRequested();
 						var original = buffer.Memory.ToArray();
 						var image = CreateBitmap(rendered.Width, rendered.Height, rendered.Bgra32);
-						if (source.FrameLayout.Planes[0].Component is PlaneComponent.Gray or PlaneComponent.Y)
+						if (source.FrameLayout.Planes[0].Component is PlaneComponent.Gray or PlaneComponent.Luma)
 							PixelSource.Attach(image, new PixelSource(original, source.ImageSpec, source.FrameLayout, YuvView.Y));
 						return new DisplayFrame(rendered, image, original);
 					}, token);
@@ -404,7 +404,7 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 			// export.
 			var overwrite = _settings.Current.ProcessingValue.OverwriteExisting
 				? OverwritePolicy.Overwrite
-				: OverwritePolicy.FailIfExists;
+				: OverwritePolicy.Skip;
 			// Covers only the displayed frame: frame 3 gives the pair (2, 3).
 			var range = new FrameRange(CurrentFrameOneBased - 1, CurrentFrameOneBased);
 			var output = await MediaFile.WriteAsync(
@@ -474,8 +474,8 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 	/// </summary>
 	private (long Minimum, long Maximum) HistogramRange()
 	{
-		var signed = PixelFormat is PixelFormatId.Int8 or PixelFormatId.Int16 or PixelFormatId.Int32;
-		if (PixelFormat is < PixelFormatId.UInt8 or > PixelFormatId.Int32) return (0, 255);
+		var signed = PixelFormat is PixelFormatId.GrayS8 or PixelFormatId.GrayS16 or PixelFormatId.GrayS32;
+		if (PixelFormat is < PixelFormatId.GrayU8 or > PixelFormatId.GrayS32) return (0, 255);
 		var bits = EffectiveBitDepth;
 		if (signed) return (-(1L << (bits - 1)), (1L << (bits - 1)) - 1);
 		return (0, (1L << bits) - 1);
@@ -512,7 +512,7 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 	private PreviewFrame RenderViewerFrame(ReadOnlySpan<byte> frame, ImageSpec spec)
 	{
 		var rendered = _renderer.Render(frame, spec, ColorMatrix.Bt709, ColorRange.Full);
-		if (spec.Bayer != BayerPattern.None || spec.PixelFormat is not (PixelFormatId.UInt16 or PixelFormatId.Int16 or PixelFormatId.UInt32 or PixelFormatId.Int32)) return rendered;
+		if (spec.Bayer != BayerPattern.None || spec.PixelFormat is not (PixelFormatId.GrayU16 or PixelFormatId.GrayS16 or PixelFormatId.GrayU32 or PixelFormatId.GrayS32)) return rendered;
 		var pixels = rendered.Bgra32; var plane = _calculator.Calculate(spec).Planes[0];
 		var bytes = spec.StorageBitDepth / 8; var min = rendered.Statistics.Minimum;
 		var scale = rendered.Statistics.Maximum - min; var p = 0;
@@ -533,8 +533,8 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 	{
 		// 16-bit formats keep the chosen effective depth in 16-bit storage, 32-bit formats are
 		// fixed at 32/32, and the rest are 8/8. Bayer is kept only for UInt8 and UInt16.
-		var (bits, storage) = PixelFormat switch { PixelFormatId.UInt16 or PixelFormatId.Int16 => (EffectiveBitDepth, 16), PixelFormatId.UInt32 or PixelFormatId.Int32 => (32, 32), _ => (8, 8) };
-		return new() { Width = Width, Height = Height, PixelFormat = PixelFormat, Bayer = PixelFormat is PixelFormatId.UInt8 or PixelFormatId.UInt16 ? Bayer : BayerPattern.None, EffectiveBitDepth = bits, StorageBitDepth = storage, ByteOrder = ByteOrder, BitAlignment = BitAlignment };
+		var (bits, storage) = PixelFormat switch { PixelFormatId.GrayU16 or PixelFormatId.GrayS16 => (EffectiveBitDepth, 16), PixelFormatId.GrayU32 or PixelFormatId.GrayS32 => (32, 32), _ => (8, 8) };
+		return new() { Width = Width, Height = Height, PixelFormat = PixelFormat, Bayer = PixelFormat is PixelFormatId.GrayU8 or PixelFormatId.GrayU16 ? Bayer : BayerPattern.None, EffectiveBitDepth = bits, StorageBitDepth = storage, ByteOrder = ByteOrder, BitAlignment = BitAlignment };
 	}
 	partial void OnChannelChanged(YuvView value)
 	{
@@ -555,7 +555,7 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 	/// Each format change resets the bit depths to that format's storage width and clears Bayer for
 	/// formats other than UInt8 and UInt16.
 	/// </summary>
-	partial void OnPixelFormatChanged(PixelFormatId value) { if (value is not (PixelFormatId.UInt8 or PixelFormatId.UInt16)) Bayer = BayerPattern.None; (EffectiveBitDepth, StorageBitDepth) = value switch { PixelFormatId.UInt16 or PixelFormatId.Int16 => (16, 16), PixelFormatId.UInt32 or PixelFormatId.Int32 => (32, 32), _ => (8, 8) }; }
+	partial void OnPixelFormatChanged(PixelFormatId value) { if (value is not (PixelFormatId.GrayU8 or PixelFormatId.GrayU16)) Bayer = BayerPattern.None; (EffectiveBitDepth, StorageBitDepth) = value switch { PixelFormatId.GrayU16 or PixelFormatId.GrayS16 => (16, 16), PixelFormatId.GrayU32 or PixelFormatId.GrayS32 => (32, 32), _ => (8, 8) }; }
 	partial void OnCurrentFrameOneBasedChanged(long value) => OnPropertyChanged(nameof(Md5Description));
 	partial void OnIsHistogramEnabledChanged(bool value)
 	{

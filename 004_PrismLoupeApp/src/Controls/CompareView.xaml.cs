@@ -1,0 +1,6 @@
+using System.Windows;
+namespace PrismLoupe.App.Controls;
+public partial class CompareView : Window
+{
+    public CompareView() => InitializeComponent();
+}
