@@ -1,31 +1,34 @@
-using Microsoft.Extensions.DependencyInjection;
+using System.Text;
 using PrismLoupe.Core.Compare;
-using PrismLoupe.Infrastructure;
 
 namespace PrismLoupe.Tests;
 
-public sealed class CompareTests : IDisposable
+public sealed class CompareTests : ServiceTest
 {
-    private readonly string _directory = Directory.CreateTempSubdirectory("prismloupe-").FullName;
-    private readonly ServiceProvider _services = new ServiceCollection().AddPrismLoupeInfrastructure().BuildServiceProvider();
-
-    public void Dispose() { _services.Dispose(); Directory.Delete(_directory, true); }
-
-    private string Write(string name, string text)
-    {
-        var path = Path.Combine(_directory, name);
-        File.WriteAllText(path, text);
-        return path;
-    }
-
     [Fact]
     public async Task TextCompareMarksChangedRemovedAndAddedLines()
     {
-        var left = Write("a.txt", "one\ntwo\nthree\n");
-        var right = Write("b.txt", "one\ntwO\nthree\nfour\n");
-        var result = await _services.GetRequiredService<ITextCompareService>().CompareAsync(left, right, new TextCompareOptions(), null, CancellationToken.None);
+        var left = Write("a.txt", Encoding.UTF8.GetBytes("one\ntwo\nthree\n"));
+        var right = Write("b.txt", Encoding.UTF8.GetBytes("one\ntwO\nthree\nfour\n"));
+        var result = await Get<ITextCompareService>().CompareAsync(left, right, new TextCompareOptions(), null, CancellationToken.None);
         Assert.Equal(2, result.DifferenceCount);
         Assert.Equal(TextDifferenceKind.Changed, result.Lines[1].Kind);
         Assert.Equal(TextDifferenceKind.Added, result.Lines[^1].Kind);
+    }
+
+    [Fact]
+    public async Task HexCompareFindsDifferenceBlocksAndReadsRows()
+    {
+        var left = Write("a.bin", [1, 2, 3, 4, 5, 6, 7, 8]);
+        var right = Write("b.bin", [1, 2, 0xFF, 0xFF, 5, 6, 7, 8, 9]);
+        var service = Get<IHexCompareService>();
+        var result = await service.CompareAsync(left, right, 16, null, CancellationToken.None);
+        // The extra byte on the right is a difference of its own.
+        Assert.Equal([new ByteDifferenceBlock(2, 2), new ByteDifferenceBlock(8, 1)], result.Blocks);
+        Assert.Equal(3, result.DifferentBytes);
+        Assert.Equal(9, result.DisplayLength);
+        var row = await service.ReadRowAsync(right, 0, 8, CancellationToken.None);
+        Assert.Equal(8, row.ByteCount);
+        Assert.StartsWith("01 02 FF FF", row.Hex, StringComparison.OrdinalIgnoreCase);
     }
 }
