@@ -84,7 +84,6 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 	/// </summary>
 	private readonly Dictionary<long, DisplayFrame> _cache = [];
 	private readonly LinkedList<long> _cacheOrder = [];
-	private const int CacheCapacity = 5;
 	private readonly IFrameLayoutCalculator _calculator;
 	private readonly IFrameReader _reader;
 	private readonly IPreviewRenderer _renderer;
@@ -493,14 +492,14 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 	};
 	/// <summary>
 	/// Re-adding an index moves it to the newest end. Eviction removes the oldest entries while
-	/// there are more than five, or while the count times the newest frame's size exceeds 200 MiB.
-	/// The newest frame is always kept. A 4K frame costs about 83 MB (two Bgra32 copies plus 16-bit
+	/// there are more than the CacheFrames setting allows, or while the count times the newest
+	/// frame's size exceeds 200 MiB. The newest frame is always kept. A 4K frame costs about 83 MB (two Bgra32 copies plus 16-bit
 	/// raw), so only two fit.
 	/// </summary>
 	private void AddCache(long index, DisplayFrame frame)
 	{
 		_cache[index] = frame; _cacheOrder.Remove(index); _cacheOrder.AddLast(index);
-		while (_cacheOrder.Count > 1 && (_cacheOrder.Count > CacheCapacity || _cacheOrder.Count * (frame.Preview.Bgra32.Length * 2L + frame.Original.Length) > 200 * 1024 * 1024))
+		while (_cacheOrder.Count > 1 && (_cacheOrder.Count > _settings.Current.ViewerValue.CacheFrames || _cacheOrder.Count * (frame.Preview.Bgra32.Length * 2L + frame.Original.Length) > 200 * 1024 * 1024))
 		{
 			var oldest = _cacheOrder.First!.Value; _cacheOrder.RemoveFirst(); _cache.Remove(oldest);
 		}
