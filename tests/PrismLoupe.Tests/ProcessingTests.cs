@@ -23,6 +23,9 @@ public sealed class ProcessingTests : ServiceTest
         // Luma of pure red is 54.2 and of pure blue 18.4.
         Assert.Equal(1, preview.Histograms["Luma"][54]);
         Assert.Equal(1, preview.Histograms["Luma"][18]);
+        // Yvu444P stores V before U, so swapping the chroma bytes must give the Yuv444P picture.
+        Assert.Equal(Get<IPreviewRenderer>().Render([81, 90, 240], Spec(PixelFormatId.Yuv444P, 1, 1)).Bgra32,
+            Get<IPreviewRenderer>().Render([81, 240, 90], Spec(PixelFormatId.Yvu444P, 1, 1)).Bgra32);
 
         var source = Source(Write("gray.raw", [0, 0, 7, 7, 9, 9]), Spec(PixelFormatId.GrayU8, 2, 1));
         var scan = await Get<IHistogramService>().ScanGrayAsync(source, 2, null, CancellationToken.None);

@@ -156,5 +156,5 @@ public sealed class PreviewRenderer : IPreviewRenderer
     /// PixelFormatId.
     /// </summary>
     private static bool IsNumericGray(PixelFormatId format) => format >= PixelFormatId.GrayU8 && format <= PixelFormatId.GrayS32;
-    private static bool IsYuv(PixelFormatId format) => format >= PixelFormatId.Nv12 && format <= PixelFormatId.Yuv444P;
+    private static bool IsYuv(PixelFormatId format) => format >= PixelFormatId.Nv12 && format <= PixelFormatId.Yvu444P;
 }

@@ -103,6 +103,7 @@ public partial class HistogramWindow : Window
     {
         if (e.PropertyName != nameof(ViewerViewModel.Bitmap))
             return;
+        FrameNumber.Text = $"{_viewer.DisplayedIndex + 1} / {_source?.CompleteFrameCount}";
         // A new source or a cleared bitmap needs a full reset. A new frame of the same source only
         // rescans for the current-frame scope, since other scopes cover fixed frames, or when
         // nothing has been computed yet.
@@ -127,6 +128,7 @@ public partial class HistogramWindow : Window
         _source = _viewer.LoadedSource;
         FrameNav.Visibility = Scope.Visibility =
             _source is not null && _source.CompleteFrameCount > 1 ? Visibility.Visible : Visibility.Collapsed;
+        FrameNumber.Text = $"{_viewer.DisplayedIndex + 1} / {_source?.CompleteFrameCount}";
         if (Scope.Visibility == Visibility.Collapsed)
         {
             Scope.SelectedIndex = 0;

@@ -1147,7 +1147,7 @@ public partial class SideBySideWindow : Window
     {
         public string Path { get; } = path;
         public ImageSpec Spec { get; } = spec;
-        public YuvView Channel { get; init; }
+        public YuvView Channel { get; init; } = YuvView.Y;
         public string Key => Channel == YuvView.Y ? Path : Path + "|" + Channel;
         public string Name => (Channel == YuvView.Y ? "" : Channel + "  ·  ") + System.IO.Path.GetFileName(Path);
         public override string ToString() => Name;

@@ -52,6 +52,14 @@ public partial class ViewerView : UserControl
         _sliderTimer.Start();
     }
 
+    private void FrameBox_OnKeyDown(object sender, KeyEventArgs e)
+    {
+        // Enter writes the typed number to the view model before jumping to it.
+        if (e.Key != Key.Enter || DataContext is not ViewModels.ViewerViewModel viewModel) return;
+        ((TextBox)sender).GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+        if (viewModel.JumpCommand.CanExecute(null)) viewModel.JumpCommand.Execute(null);
+    }
+
     private void Fit_OnClick(object sender, RoutedEventArgs e)
     {
         if (DataContext is not ViewModels.ViewerViewModel viewModel || PreviewImage.Source is null)

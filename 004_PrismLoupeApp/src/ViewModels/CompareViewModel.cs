@@ -61,6 +61,7 @@ public sealed partial class CompareViewModel(ITextCompareService text, IHexCompa
         {
             Status = "对比失败：" + exception.Message;
         }
+        catch (OperationCanceledException) { Status = "对比已取消。"; }
     }
 
     [RelayCommand]

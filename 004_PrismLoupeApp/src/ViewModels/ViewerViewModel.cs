@@ -192,9 +192,9 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 			OriginalFrame = null;
 			PixelPinned = false;
 			// YUV mode is chosen by whether the first plane is Y; other layouts force the channel
-			// back to Y.
+			// back to Color.
 			HasYuv = _source.FrameLayout.Planes[0].Component == PlaneComponent.Luma;
-			if (!HasYuv) Channel = YuvView.Y;
+			if (!HasYuv) Channel = YuvView.Color;
 			Bitmap = null;
 			_preview = null;
 			CurrentMd5 = PixelInfo = "—";
@@ -326,9 +326,9 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 			var channel = Channel;
 			var image = display.Bitmap;
 			var yuv = display.Original;
-			// Non-Y channel views are rendered from the cached raw bytes on each load and are not
-			// cached themselves.
-			if (HasYuv && channel != YuvView.Y)
+			// Channel views other than Color are rendered from the cached raw bytes on each load and
+			// are not cached themselves.
+			if (HasYuv && channel != YuvView.Color)
 			{
 				image = await Task.Run(() =>
 				{
@@ -436,9 +436,9 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 			var (yy, uu, vv, cx, cy) = PrismLoupe.Processing.Color.YuvConverter.ReadPixel(
 				OriginalFrame, _source.ImageSpec, _source.FrameLayout, x, y);
 			text += $"  Y={yy} U={uu} V={vv}  UV({cx}, {cy})";
-			// RGB comes from _preview, the full render, so it is shown only when the Y view is on
-			// screen.
-			if (Channel == PrismLoupe.Processing.Color.YuvView.Y)
+			// RGB comes from _preview, the full render, so it is shown only when the Color view is
+			// on screen.
+			if (Channel == PrismLoupe.Processing.Color.YuvView.Color)
 				text += $"  R={pixel[index + 2]} G={pixel[index + 1]} B={pixel[index]}";
 		}
 		else text += $"  R={pixel[index + 2]} G={pixel[index + 1]} B={pixel[index]} A={pixel[index + 3]}";
