@@ -14,6 +14,10 @@ public sealed class CompareTests : ServiceTest
         Assert.Equal(2, result.DifferenceCount);
         Assert.Equal(TextDifferenceKind.Changed, result.Lines[1].Kind);
         Assert.Equal(TextDifferenceKind.Added, result.Lines[^1].Kind);
+        // Character ranges index the original lines, indent included, whatever the whitespace mode.
+        var indented = await Get<ITextCompareService>().CompareAsync(Write("c.txt", "  ab1\n"u8.ToArray()),
+            Write("d.txt", "  ab2\n"u8.ToArray()), new TextCompareOptions(Whitespace: WhitespaceMode.Trim), null, CancellationToken.None);
+        Assert.Equal(new CharacterDifference(4, 1), indented.Lines[0].LeftCharacterDifference);
     }
 
     [Fact]

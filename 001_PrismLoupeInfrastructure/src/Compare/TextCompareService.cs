@@ -96,7 +96,7 @@ public sealed class TextCompareService : ITextCompareService
             {
                 var k = kinds is not null ? kinds[i - baseA, j - baseB] : (TextDifferenceKind?)null;
                 (CharacterDifference d, CharacterDifference l) = i < endA && j < endB && k is not (TextDifferenceKind.Added or TextDifferenceKind.Removed)
-                    ? CharacterRange(a[i], b[j], options) : default;
+                    ? CharacterRange(left[i], right[j], options) : default;
                 // Without a table, lines pair in order while both sides remain, then leftovers
                 // become Deleted and then Added. For 3 left lines and 1 right line this gives
                 // Modified, Deleted, Deleted.

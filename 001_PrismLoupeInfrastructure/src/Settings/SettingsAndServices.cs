@@ -64,7 +64,8 @@ public sealed class JsonSettingsService : ISettingsService
             {
                 File.Move(SettingsPath, backupPath, true);
             }
-            catch (IOException)
+            catch (Exception moveException)
+                when (moveException is IOException or UnauthorizedAccessException)
             {
             }
 
