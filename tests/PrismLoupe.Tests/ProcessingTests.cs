@@ -26,6 +26,8 @@ public sealed class ProcessingTests : ServiceTest
         // Yvu444P stores V before U, so swapping the chroma bytes must give the Yuv444P picture.
         Assert.Equal(Get<IPreviewRenderer>().Render([81, 90, 240], Spec(PixelFormatId.Yuv444P, 1, 1)).Bgra32,
             Get<IPreviewRenderer>().Render([81, 240, 90], Spec(PixelFormatId.Yvu444P, 1, 1)).Bgra32);
+        // A BGGR mosaic starts with blue, so red at the first pixel comes from its diagonal neighbour.
+        Assert.Equal([10, 20, 30, 255], Get<IPreviewRenderer>().Render([10, 20, 20, 30], Spec(PixelFormatId.GrayU8, 2, 2) with { Bayer = BayerPattern.BGGR }).Bgra32[..4]);
 
         var source = Source(Write("gray.raw", [0, 0, 7, 7, 9, 9]), Spec(PixelFormatId.GrayU8, 2, 1));
         var scan = await Get<IHistogramService>().ScanGrayAsync(source, 2, null, CancellationToken.None);
@@ -48,6 +50,11 @@ public sealed class ProcessingTests : ServiceTest
 
         var words = Source(Write("words.raw", [1, 2, 3, 4]), Spec(PixelFormatId.GrayU16, 2, 1, 16));
         Assert.Equal([2, 1, 4, 3], await TransformAsync(words, words.ImageSpec with { ByteOrder = ByteOrder.BigEndian }, FrameTransformKind.EndianSwap));
+
+        // A 16-bit mosaic blends whole samples within a colour phase, so 255 and 257 give 256.
+        var mosaic = Source(Write("bayer.raw", [255, 0, 9, 0, 1, 1, 9, 0, 9, 0, 9, 0, 9, 0, 9, 0]), Spec(PixelFormatId.GrayU16, 4, 2, 16) with { Bayer = BayerPattern.RGGB });
+        var blended = await TransformAsync(mosaic, mosaic.ImageSpec with { Width = 6 }, FrameTransformKind.Resize);
+        Assert.Equal(256, BinaryPrimitives.ReadUInt16LittleEndian(blended.AsSpan(4)));
     }
 
     [Fact]
@@ -61,6 +68,10 @@ public sealed class ProcessingTests : ServiceTest
         var gray = Source(Write("gray.raw", [1, 2, 3, 4]), Spec(PixelFormatId.GrayU8, 2, 2));
         var nv12 = await TransformAsync(gray, Spec(PixelFormatId.Nv12, 2, 2), FrameTransformKind.UvFill, r => r with { UValue = 90, VValue = 200 });
         Assert.Equal([1, 2, 3, 4, 90, 200], nv12);
+        // A padded Rgb24 destination keeps its own row stride.
+        var padded = Spec(PixelFormatId.Rgb24, 2, 2) with { RowStrideBytes = 8 };
+        Assert.Equal(16, (await TransformAsync(gray, padded, FrameTransformKind.GrayToRgb)).Length);
+        Assert.Equal(16, (await TransformAsync(Source(Write("uv.nv12", nv12), Spec(PixelFormatId.Nv12, 2, 2)), padded, FrameTransformKind.YuvToRgb)).Length);
 
         var planes = SamplePlane.List(Get<IFrameLayoutCalculator>().Calculate(Spec(PixelFormatId.Bgr24, 2, 1)));
         Assert.Equal(["R", "G", "B"], planes.Select(p => p.Name));

@@ -72,7 +72,7 @@ public sealed class PreviewRenderer : IPreviewRenderer
         for (int i = 0; i < pixels.Length; i += 4) pixels[i + 3] = pixels[i];
         // mode is later XORed with each pixel's position in its 2x2 tile to give a site number;
         // for Rggb, pixel (0,0) is site 0.
-        int mode = spec.Bayer switch { BayerPattern.RGGB => 0, BayerPattern.BGGR => 1, BayerPattern.GRBG => 2, BayerPattern.GBRG => 3, _ => throw new ArgumentOutOfRangeException(nameof(spec)) }, stride = spec.Width * 4;
+        int mode = spec.Bayer switch { BayerPattern.RGGB => 0, BayerPattern.BGGR => 3, BayerPattern.GRBG => 1, BayerPattern.GBRG => 2, _ => throw new ArgumentOutOfRangeException(nameof(spec)) }, stride = spec.Width * 4;
         for (int y = 0; y < spec.Height; y++)
         {
             // On the top and bottom rows the missing neighbour is replaced by the one on the

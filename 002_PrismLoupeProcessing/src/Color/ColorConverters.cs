@@ -78,8 +78,8 @@ public sealed class RgbLayoutConverter
         if (pixelFormat is PixelFormatId.Rgb24Planar or PixelFormatId.Bgr24Planar)
         {
             var r = ReadSample(source, layout.Planes[0], x, y); var g = ReadSample(source, layout.Planes[1], x, y); var b = ReadSample(source, layout.Planes[2], x, y);
-            // For PlanarGbr24 the code treats plane 0 as blue and plane 2 as red, so those two
-            // samples swap.
+            // Bgr24Planar's layout puts blue in plane 0 and red in plane 2, so those two samples
+            // swap.
             return pixelFormat == PixelFormatId.Rgb24Planar ? (r, g, b) : (b, g, r);
         }
         throw new ArgumentException("RGB packed or planar format required.");
@@ -324,7 +324,7 @@ public sealed class YuvConverter
     }
     /// <summary>
     /// Gives the horizontal and vertical chroma divisors: (2, 2) for 4:2:0, (2, 1) for 4:2:2, and
-    /// (1, 1) for 4:4:4 and the luma-only formats. Any other format throws, so the YUV methods that
+    /// (1, 1) for 4:4:4. Any other format throws, so the YUV methods that
     /// call this reject RGB formats.
     /// </summary>
     private static (int WidthSamples, int HeightSamples) Subsampling(PixelFormatId format) => format switch

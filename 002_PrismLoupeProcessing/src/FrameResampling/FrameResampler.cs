@@ -3,8 +3,8 @@
  * the plane at the same index in the destination layout. For each plane, BuildSamples precomputes,
  * per output column and per output row, the byte offsets of two neighbouring source samples and a
  * blend weight. The inner loop adds these together to get four corner offsets. It copies the
- * sample when all four corners coincide, blends decoded numbers for non-mosaic gray planes, and
- * otherwise blends each byte separately. Cancellation is checked once per output row.
+ * sample when all four corners coincide, blends decoded numbers for gray planes, mosaic ones
+ * included, and otherwise blends each byte separately. Cancellation is checked once per output row.
  */
 using PrismLoupe.Core.Imaging;
 using PrismLoupe.Core.Operations;
@@ -44,8 +44,7 @@ internal static class FrameResampler
             var sourcePlane = sourceLayout.Planes[index];
             var destinationPlane = destinationLayout.Planes[index];
             var sampleBytes = sourcePlane.BytesPerSample;
-            var linear = sourcePlane.Component == PlaneComponent.Gray &&
-                source.Bayer == BayerPattern.None;
+            var linear = sourcePlane.Component == PlaneComponent.Gray;
             // Horizontal offsets are scaled by bytes per sample and vertical offsets by the row
             // stride, so their sum is a byte offset within the plane.
             var horizontal = BuildSamples(sourcePlane.WidthSamples, destinationPlane.WidthSamples,

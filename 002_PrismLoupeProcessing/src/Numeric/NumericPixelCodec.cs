@@ -156,7 +156,7 @@ public static class NumericPixelCodec
 
     /// <summary>
     /// Finds each row's start from OffsetBytes and RowStrideBytes and tracks the smallest and
-    /// largest sample. UnsignedInteger samples are read as single bytes, while other formats are
+    /// largest sample. GrayU8 samples are read as single bytes, while other formats are
     /// decoded in steps of BytesPerSample. A constant frame returns the spec's full range when
     /// fallbackForConstant is set. With zero width or height the loops never run, so
     /// (long.MaxValue, long.MinValue) comes back.

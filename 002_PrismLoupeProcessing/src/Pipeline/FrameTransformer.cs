@@ -375,11 +375,11 @@ public sealed class FrameTransformer
     private byte[] YuvToRgb(ReadOnlySpan<byte> frame, ImageSpec source, ImageSpec destination,
         ColorMatrix matrix, ColorRange range)
     {
-        // The YUV converter always produces Rgb24, which is converted further only when the
-        // destination is another format.
+        // The YUV converter always produces packed Rgb24, which is converted further only when the
+        // destination is another format or has its own row stride.
         var converted = _yuv.YuvToRgb24(frame, source, matrix, range);
         var rgb = Rgb(source);
-        return destination.PixelFormat == PixelFormatId.Rgb24
+        return destination.PixelFormat == PixelFormatId.Rgb24 && !destination.RowStrideBytes.HasValue
             ? converted
             : _rgb.Convert(converted, rgb, destination);
     }
@@ -387,7 +387,7 @@ public sealed class FrameTransformer
     /// <summary>
     /// Expands a gray frame to RGB. Each sample is scaled from the nominal range, or from the
     /// frame's own range when stretching, to 0..255 and written to all three channels. The output
-    /// keeps the source's dimensions and is converted on unless the destination is Rgb24.
+    /// keeps the source's dimensions and is converted on unless the destination is packed Rgb24.
     /// </summary>
     private byte[] GrayToRgb(ReadOnlySpan<byte> frame, ImageSpec source, ImageSpec destination,
         bool autoStretch = false)
@@ -417,7 +417,7 @@ public sealed class FrameTransformer
                 output[destinationOffset + 1] = value;
                 output[destinationOffset + 2] = value;
             }
-        return destination.PixelFormat == PixelFormatId.Rgb24 ? output : _rgb.Convert(output, rgb, destination);
+        return destination.PixelFormat == PixelFormatId.Rgb24 && !destination.RowStrideBytes.HasValue ? output : _rgb.Convert(output, rgb, destination);
     }
 
     /// <summary>
