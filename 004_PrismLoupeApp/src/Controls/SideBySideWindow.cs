@@ -462,7 +462,7 @@ public partial class SideBySideWindow : Window
     void ApplyRaw_OnClick(object sender, RoutedEventArgs e)
     {
         // Width and height must be positive, and 16-bit formats need 10–16 effective bits.
-        // Example: Bayer12 with 12 bits passes, while 9 or 17 is rejected.
+        // Example: GrayU16 with 12 bits passes, while 9 or 17 is rejected.
         if (!int.TryParse(RawWidth.Text, out int w) || !int.TryParse(RawHeight.Text, out int h) || w <= 0 || h <= 0 ||
             RawFormat.SelectedItem is not PixelFormatId format || !int.TryParse(RawBits.Text, out int bits) ||
             (Storage(format) == 16 && (bits < 10 || bits > 16)))
@@ -470,7 +470,7 @@ public partial class SideBySideWindow : Window
             Hint.Text = "请输入正整数宽高，16 位格式的有效位深为 10–16。";
             return;
         }
-        // The Bayer pattern is kept only for Gray8 and Bayer10; other formats get None.
+        // The Bayer pattern is kept only for GrayU8 and GrayU16; other formats get None.
         _rawSpec = new ImageSpec
         {
             Width = w,

@@ -29,8 +29,8 @@ public sealed partial class OverlayRawSettings : ObservableObject
     public bool HasByteOrder => Storage(Format) > 8;
 
     /// <summary>
-    /// Gives 16 bits for MonoPacked10 and RawBayer10, 32 for the two 32-bit RGB/BGR formats and 8
-    /// for every other format.
+    /// Gives 16 bits for the 16-bit gray formats, 32 for the 32-bit gray formats and 8 for every
+    /// other format.
     /// </summary>
     private static int Storage(PixelFormatId value) => value switch
     {

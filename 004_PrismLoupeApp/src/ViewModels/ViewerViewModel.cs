@@ -377,11 +377,11 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 		{
 			Status = "正在计算" + Md5Scope + " MD5…";
 			// The whole-file scope hashes the file at the original path, so bytes after the last
-			// full frame are included; the other scope hashes the displayed frame at
-			// CurrentFrameOneBased − 1.
+			// full frame are included; the other scope hashes the displayed frame, whatever number
+			// has been typed but not yet jumped to.
 			var result = Md5Scope == "整个文件"
 				? await _checksums.ComputeWholeFileMd5Async(_media!.OriginalPath, null, token)
-				: await _checksums.ComputeFrameMd5Async(_source, CurrentFrameOneBased - 1, null, token);
+				: await _checksums.ComputeFrameMd5Async(_source, _displayedIndex, null, token);
 			CurrentMd5 = result;
 			Status = Md5Scope + " MD5 计算完成。";
 		}
@@ -405,7 +405,7 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 				? OverwritePolicy.Overwrite
 				: OverwritePolicy.Skip;
 			// Covers only the displayed frame: frame 3 gives the pair (2, 3).
-			var range = new FrameRange(CurrentFrameOneBased - 1, CurrentFrameOneBased);
+			var range = new FrameRange(_displayedIndex, _displayedIndex + 1);
 			var output = await MediaFile.WriteAsync(
 				ExportPath, source.ImageSpec, 1, overwrite,
 				async raw => (await _exporter.ExportCombinedAsync(source, range, raw, overwrite, null, token)).OutputPaths.Single(), token);
