@@ -5,9 +5,6 @@
  */
 using PrismLoupe.Core.Imaging;
 using PrismLoupe.Core.Operations;
-using System;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace PrismLoupe.Core.Analysis;
 

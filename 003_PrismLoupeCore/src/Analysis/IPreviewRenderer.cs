@@ -3,7 +3,6 @@
  * PreviewFrame, with BT.709 limited range as the default color interpretation.
  */
 using PrismLoupe.Core.Imaging;
-using System;
 
 namespace PrismLoupe.Core.Analysis;
 

@@ -2,9 +2,6 @@
  * Bundles a rendered preview: its dimensions, a BGRA32 pixel buffer, frame statistics and
  * histograms keyed by name.
  */
-using PrismLoupe.Core.Imaging;
-using System.Collections.Generic;
-
 namespace PrismLoupe.Core.Analysis;
 
 public sealed record PreviewFrame(

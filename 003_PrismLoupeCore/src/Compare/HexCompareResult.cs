@@ -3,9 +3,6 @@
  * other lacks. FileOffset maps a display position through the last gap at or before it, and
  * DisplayPosition inverts it by binary search.
  */
-using System;
-using System.Collections.Generic;
-
 namespace PrismLoupe.Core.Compare;
 
 /// <summary>One bounded contiguous byte-difference block.</summary>

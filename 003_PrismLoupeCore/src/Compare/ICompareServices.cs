@@ -3,11 +3,7 @@
  * label each difference. Both compare methods take two file paths, report OperationProgress and
  * accept a cancellation token.
  */
-using System.Buffers;
-using PrismLoupe.Core.Generation;
-using PrismLoupe.Core.IO;
 using PrismLoupe.Core.Operations;
-using PrismLoupe.Core.Tasks;
 
 namespace PrismLoupe.Core.Compare;
 

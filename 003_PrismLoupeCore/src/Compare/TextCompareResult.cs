@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace PrismLoupe.Core.Compare;
 
 /// <summary>Complete line-level text comparison.</summary>

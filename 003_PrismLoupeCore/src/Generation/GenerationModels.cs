@@ -2,7 +2,6 @@
  * Immutable records for a dataset generation job: mode, output spec and frame count must be set
  * when the request is created, and the result reports output path, byte length, seed and warnings.
  */
-using System.Diagnostics.CodeAnalysis;
 using PrismLoupe.Core.Imaging;
 
 namespace PrismLoupe.Core.Generation;

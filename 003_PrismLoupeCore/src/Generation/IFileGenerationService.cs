@@ -6,8 +6,6 @@
  */
 using PrismLoupe.Core.Analysis;
 using PrismLoupe.Core.Operations;
-using System.Buffers.Binary;
-using System.Security.Cryptography;
 
 namespace PrismLoupe.Core.Generation;
 

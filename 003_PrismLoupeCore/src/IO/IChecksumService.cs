@@ -5,10 +5,6 @@
  */
 using PrismLoupe.Core.Imaging;
 using PrismLoupe.Core.Operations;
-using System;
-using System.Security.Cryptography;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace PrismLoupe.Core.IO;
 

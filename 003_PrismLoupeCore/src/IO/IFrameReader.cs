@@ -4,8 +4,6 @@
  */
 using PrismLoupe.Core.Imaging;
 using PrismLoupe.Core.Operations;
-using PrismLoupe.Core.Tasks;
-using System.Buffers;
 
 namespace PrismLoupe.Core.IO;
 

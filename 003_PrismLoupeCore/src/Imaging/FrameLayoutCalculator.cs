@@ -447,7 +447,7 @@ public sealed class FrameLayoutCalculator : IFrameLayoutCalculator
             int Height,
             int BytesPerPixel,
             int ActiveRowBytes,
-            int DisplayStrideBytes) []definitions)
+            int RowStrideBytes)[] definitions)
     {
         var planes = new List<PlaneLayout>(definitions.Length);
         long offset = 0;
@@ -456,14 +456,14 @@ public sealed class FrameLayoutCalculator : IFrameLayoutCalculator
             // Size counts stride times height, so padding on every row, the last one included,
             // belongs to the plane. Long arithmetic with checked keeps large frames from wrapping.
             var planeSize = checked(
-                (long)definition.DisplayStrideBytes * definition.Height);
+                (long)definition.RowStrideBytes * definition.Height);
             planes.Add(new PlaneLayout(
                 definition.Component,
                 definition.Width,
                 definition.Height,
                 definition.BytesPerPixel,
                 definition.ActiveRowBytes,
-                definition.DisplayStrideBytes,
+                definition.RowStrideBytes,
                 offset,
                 planeSize));
             offset = checked(offset + planeSize);

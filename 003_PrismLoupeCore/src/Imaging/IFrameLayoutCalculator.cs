@@ -2,9 +2,6 @@
  * Declares deriving a FrameLayout from an ImageSpec, and a FileSource from a file path, its length
  * in bytes and an ImageSpec.
  */
-using PrismLoupe.Core.Operations;
-using PrismLoupe.Core.Tasks;
-
 namespace PrismLoupe.Core.Imaging;
 
 public interface IFrameLayoutCalculator

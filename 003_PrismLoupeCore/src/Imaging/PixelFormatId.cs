@@ -1,17 +1,59 @@
 /*
- * Defines the choice of YUV color matrix, BT.601 or BT.709, and whether samples use limited or
- * full range.
+ * Defines the supported pixel format identifiers, grouped into signed and unsigned grayscale
+ * integers, packed and planar RGB orderings, and semi-planar and planar YUV, together with the
+ * plane components a layout can name.
  */
 namespace PrismLoupe.Core.Imaging;
 
-public enum ColorMatrix
+public enum PixelFormatId
 {
-    Bt601,
-    Bt709
+    GrayU8,
+    GrayS8,
+    GrayU16,
+    GrayS16,
+    GrayU32,
+    GrayS32,
+
+    Rgb24,
+    Bgr24,
+    Rgb24Planar,
+    Bgr24Planar,
+    Argb32,
+    Rgba32,
+    Bgra32,
+    Abgr32,
+
+    Nv12,
+    Nv21,
+    Nv16,
+    Nv61,
+    I420,
+    Yv12,
+    I422,
+    Yv16,
+    Yuv444SpUv,
+    Yuv444SpVu,
+    Yuv444P,
+    Yvu444P
 }
 
-public enum ColorRange
+public enum PlaneComponent
 {
-    Limited,
-    Full
+    Gray,
+    Red,
+    Green,
+    Blue,
+    Alpha,
+    Luma,
+    ChromaU,
+    ChromaV,
+    ChromaUv,
+    ChromaVu,
+
+    PackedRgb,
+    PackedBgr,
+    PackedArgb,
+    PackedRgba,
+    PackedBgra,
+    PackedAbgr
 }

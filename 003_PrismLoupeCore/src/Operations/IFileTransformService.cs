@@ -6,10 +6,6 @@
  * services report progress and accept cancellation.
  */
 using PrismLoupe.Core.Imaging;
-using PrismLoupe.Core.IO;
-using PrismLoupe.Core.Tasks;
-using System.Buffers;
-using System.Runtime.CompilerServices;
 
 namespace PrismLoupe.Core.Operations;
 

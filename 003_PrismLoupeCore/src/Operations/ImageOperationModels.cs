@@ -17,9 +17,9 @@ public sealed record FrameTransformRequest
 
     public required FrameTransformKind Kind { get; init; }
 
-    public PrismLoupe.Core.Imaging.NumericConversionMode NumericMode { get; init; } = PrismLoupe.Core.Imaging.NumericConversionMode.Shift;
+    public NumericConversionMode NumericMode { get; init; } = NumericConversionMode.Shift;
 
-    public PrismLoupe.Core.Imaging.OverflowPolicy OverflowPolicy { get; init; } = PrismLoupe.Core.Imaging.OverflowPolicy.Saturate;
+    public OverflowPolicy OverflowPolicy { get; init; } = OverflowPolicy.Saturate;
 
     /// <summary>
     /// Zero unless set; ShiftLeft picks the direction and defaults to left.
@@ -28,9 +28,9 @@ public sealed record FrameTransformRequest
 
     public bool ShiftLeft { get; init; } = true;
 
-    public PrismLoupe.Core.Imaging.ColorMatrix ColorMatrix { get; init; } = PrismLoupe.Core.Imaging.ColorMatrix.Bt709;
+    public ColorMatrix ColorMatrix { get; init; } = ColorMatrix.Bt709;
 
-    public PrismLoupe.Core.Imaging.ColorRange ColorRange { get; init; }
+    public ColorRange ColorRange { get; init; }
 
     public byte UValue { get; init; } = 128;
 

@@ -1,8 +1,6 @@
 /*
  * Defines what an operation does when its output path already exists.
  */
-using PrismLoupe.Core.Imaging;
-
 namespace PrismLoupe.Core.Operations;
 
 public enum OverwritePolicy

@@ -17,15 +17,15 @@ public sealed record PrismLoupeSettings(
     /// <summary>
     /// When General is null, a new default instance is built on every read rather than cached.
     /// </summary>
-    public GeneralSettings GeneralValue => General ?? new GeneralSettings("zh-CN", 12, 2, "Light", "Auto");
+    public GeneralSettings GeneralValue => General ?? new GeneralSettings();
 
-    public ViewerSettings ViewerValue => Viewer ?? new ViewerSettings(5, false, "BT.709 Limited");
+    public ViewerSettings ViewerValue => Viewer ?? new ViewerSettings();
 
-    public ProcessingSettings ProcessingValue => Processing ?? new ProcessingSettings(true, 4, false, false);
+    public ProcessingSettings ProcessingValue => Processing ?? new ProcessingSettings();
 
-    public ResourceSettings ResourcesValue => Resources ?? new ResourceSettings("assets/scenes", "assets/default/default_3840x2160_u8c1.raw");
+    public ResourceSettings ResourcesValue => Resources ?? new ResourceSettings();
 
-    public AdvancedSettings AdvancedValue => Advanced ?? new AdvancedSettings("Information", 10, 7);
+    public AdvancedSettings AdvancedValue => Advanced ?? new AdvancedSettings();
 
     public IReadOnlyList<string> RecentFilesValue => RecentFiles ?? Array.Empty<string>();
 }

@@ -3,9 +3,6 @@
  * supports loading, saving and resetting, plus a recent-files list with add and clear. Every async
  * method's cancellation token is optional.
  */
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace PrismLoupe.Core.Settings;
 
 public interface ISettingsService

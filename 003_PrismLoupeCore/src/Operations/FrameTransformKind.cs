@@ -1,10 +1,6 @@
 /*
  * Defines the kinds of frame transform a request can name and the modes for repeating frames.
  */
-using PrismLoupe.Core.Imaging;
-using System.Buffers;
-using System.Buffers.Binary;
-
 namespace PrismLoupe.Core.Operations;
 
 public enum FrameTransformKind

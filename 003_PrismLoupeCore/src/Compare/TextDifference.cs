@@ -3,11 +3,6 @@
  * exact-whitespace matching that ignores newline style, and each difference pairs nullable left
  * and right line numbers, text and character spans.
  */
-using System.Text;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Xml.Serialization;
-
 namespace PrismLoupe.Core.Compare;
 
 public sealed record TextCompareOptions(

@@ -2,10 +2,6 @@
  * Defines the enums for how a source image is fitted into the frame area and which scene category
  * a generated scene draws from.
  */
-using PrismLoupe.Core.Imaging;
-using System.Buffers.Binary;
-using System.IO.MemoryMappedFiles;
-
 namespace PrismLoupe.Core.Generation;
 
 public enum ImageFitMode
