@@ -6,7 +6,6 @@
  * and the scan both open files through Open.
  */
 using System.Buffers;
-using System.IO;
 using System.Text;
 using PrismLoupe.Core.Compare;
 using PrismLoupe.Core.Operations;
@@ -65,13 +64,13 @@ public sealed class HexCompareService : IHexCompareService
                 // When aligning and more data follows, scanning stops ProbeSize before the chunk
                 // end, so FindShift always sees a full window; the remaining bytes are reread in
                 // the next chunk.
-                int stopAt = align && x + l < leftLength ? l - ProbeSize : l;
-                int stopB = align && y + r < rightLength ? r - ProbeSize : r;
+                int stopLeft = align && x + l < leftLength ? l - ProbeSize : l;
+                int stopRight = align && y + r < rightLength ? r - ProbeSize : r;
                 int aligned = Math.Min(l, r);
                 // A fully equal chunk is skipped in one comparison. Without alignment this
                 // consumes the whole chunk, so the byte loop below does not run.
                 if (lb.AsSpan(0,aligned).SequenceEqual(rb.AsSpan(0,aligned))) { Close(offset); i=j=aligned; offset += aligned; }
-                while (i < stopAt && j < stopB)
+                while (i < stopLeft && j < stopRight)
                 {
                     if (lb[i] == rb[j]) Close(offset);
                     else

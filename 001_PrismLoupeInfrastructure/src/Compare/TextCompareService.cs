@@ -53,20 +53,20 @@ public sealed class TextCompareService : ITextCompareService
         return Compare(Lines(left), Lines(right), "剪贴板", "剪贴板", options, progress, token);
     }
 
-    private static TextCompareResult Compare(string[] left, string[] right, string le, string re, TextCompareOptions options, IProgress<OperationProgress>? progress, CancellationToken token)
+    private static TextCompareResult Compare(string[] left, string[] right, string leftEncoding, string rightEncoding, TextCompareOptions options, IProgress<OperationProgress>? progress, CancellationToken token)
     {
         // With exact whitespace and case-sensitive matching, the input array itself is compared
         // and nothing is allocated.
         static string[] Text(string[] lines, TextCompareOptions options, CancellationToken token) => options.Whitespace == WhitespaceMode.Exact && !options.IgnoreCase
             ? lines
-            : [.. lines.Select((x, k) => { token.ThrowIfCancellationRequested(); return Normalize(x, options); })];
+            : [.. lines.Select(x => { token.ThrowIfCancellationRequested(); return Normalize(x, options); })];
         // The comparison runs on the normalized arrays a and b, while the rows keep the original
         // left and right text. The total count of lines on both sides is the progress denominator.
         string[] a = Text(left, options, token), b = Text(right, options, token); int i = 0, j = 0, changes = 0; long count = (long)a.Length + b.Length; var rows = new List<TextDifference>(Math.Max(a.Length, b.Length)); token.ThrowIfCancellationRequested();
         while (i < a.Length && j < b.Length && a[i] == b[j]) Same();
         // Suffix trimming stops at p so it can't overlap the prefix. For a=[A,B,C] and b=[A,C],
         // p=1, the suffix C leaves l=2 and r=1, the middle is skipped, and Changed(2,1) emits B as
-        // Deleted.
+        // Removed.
         int p = i, l = a.Length, r = b.Length; while (l > p && r > p && a[l - 1] == b[r - 1]) { l--; r--; } bool fast = false;
         if (l > p && r > p)
         {
@@ -83,7 +83,7 @@ public sealed class TextCompareService : ITextCompareService
         // on both sides, so j reaches b.Length when i reaches a.Length.
         Changed(l, r); while (i < a.Length) Same();
         progress?.Report(new OperationProgress("构建文本差异", count, count));
-        return new TextCompareResult(rows, changes, le, re) { UsedFastAlignment = fast };
+        return new TextCompareResult(rows, changes, leftEncoding, rightEncoding) { UsedFastAlignment = fast };
         // Row line numbers are 1-based; i and j are 0-based cursors.
         void Same() { rows.Add(new TextDifference(TextDifferenceKind.Equal, i + 1, j + 1, left[i], right[j])); i++; j++; Report(); }
         void Changed(int endA, int endB)
@@ -95,14 +95,14 @@ public sealed class TextCompareService : ITextCompareService
             while (i < endA || j < endB)
             {
                 var k = kinds is not null ? kinds[i - baseA, j - baseB] : (TextDifferenceKind?)null;
-                (CharacterDifference d, CharacterDifference l) = i < endA && j < endB && k is not (TextDifferenceKind.Added or TextDifferenceKind.Removed)
+                (CharacterDifference leftRange, CharacterDifference rightRange) = i < endA && j < endB && k is not (TextDifferenceKind.Added or TextDifferenceKind.Removed)
                     ? CharacterRange(left[i], right[j], options) : default;
                 // Without a table, lines pair in order while both sides remain, then leftovers
-                // become Deleted and then Added. For 3 left lines and 1 right line this gives
-                // Modified, Deleted, Deleted.
+                // become Removed and then Added. For 3 left lines and 1 right line this gives
+                // Changed, Removed, Removed.
                 if (i < endA && j < endB && k is not (TextDifferenceKind.Added or TextDifferenceKind.Removed))
                 {
-                    rows.Add(new(TextDifferenceKind.Changed, i + 1, j + 1, left[i], right[j], d, l)); i++; j++;
+                    rows.Add(new(TextDifferenceKind.Changed, i + 1, j + 1, left[i], right[j], leftRange, rightRange)); i++; j++;
                 }
                 else if (i < endA && k != TextDifferenceKind.Added) { rows.Add(new(TextDifferenceKind.Removed, i + 1, null, left[i], null)); i++; }
                 else { rows.Add(new(TextDifferenceKind.Added, null, j + 1, null, right[j])); j++; }
@@ -131,7 +131,7 @@ public sealed class TextCompareService : ITextCompareService
             int[] current = new int[d + 1]; traces.Add(current);
             for (int k = 0; k <= d; k++)
             {
-                int oldK = 2 * k - d; int x = d == 0 ? 0 : ForwardInsertion(traces[d - 1], k, out var insert), y = x - oldK;
+                int oldK = 2 * k - d; int x = d == 0 ? 0 : ForwardInsertion(traces[d - 1], k, out _), y = x - oldK;
                 while (x < a.Length && y < b.Length && a[x] == b[y]) { x++; y++; }
                 current[k] = x;
                 // Only a path that reaches both ends stops the search and is traced back.
@@ -236,7 +236,7 @@ public sealed class TextCompareService : ITextCompareService
                 // pair.
                 int match = diagonal + 150 - Similarity(a[i], b[j]), delete = next[j] + 100, insert = next[j + 1] + 100;
                 diagonal = next[j]; next[j] = Math.Min(match, Math.Min(insert, delete));
-                // Ties prefer Modified, then Deleted, then Added.
+                // Ties prefer Changed, then Removed, then Added.
                 actions[i, j] = next[j] == match ? TextDifferenceKind.Changed : next[j] == delete ? TextDifferenceKind.Removed : TextDifferenceKind.Added;
             }
         }
@@ -281,7 +281,7 @@ public sealed class TextCompareService : ITextCompareService
             table[i + 1, j + 1] = Same(a[start + i], b[start + j])
                 ? table[i, j] + 1 : Math.Max(table[i, j + 1], table[i + 1, j]);
 
-        CharacterDifference? first = null, last = null;
+        CharacterDifference? leftRuns = null, rightRuns = null;
         int x = leftLength, y = rightLength;
         // Walks back from the end, collecting each run of differing characters, then consumes one
         // matching pair.
@@ -295,12 +295,12 @@ public sealed class TextCompareService : ITextCompareService
                 if (y == 0 || (x > 0 && table[x - 1, y] >= table[x, y - 1])) x--; else y--;
             }
             // Runs are prepended through Next, so each list ends up in ascending order.
-            if (xEnd > x) first = new CharacterDifference(start + x, xEnd - x) { Next = first };
-            if (yEnd > y) last = new CharacterDifference(start + y, yEnd - y) { Next = last };
+            if (xEnd > x) leftRuns = new CharacterDifference(start + x, xEnd - x) { Next = leftRuns };
+            if (yEnd > y) rightRuns = new CharacterDifference(start + y, yEnd - y) { Next = rightRuns };
             if (x > 0 && y > 0) { x--; y--; }
         }
         // If no run was found, a zero-length range at start is returned.
-        return (first ?? new CharacterDifference(start, 0), last ?? new CharacterDifference(start, 0));
+        return (leftRuns ?? new CharacterDifference(start, 0), rightRuns ?? new CharacterDifference(start, 0));
     }
 
     /// <summary>

@@ -9,7 +9,6 @@
  */
 using System.Buffers;
 using System.Security.Cryptography;
-using Microsoft.Win32.SafeHandles;
 using PrismLoupe.Core.Imaging;
 using PrismLoupe.Core.IO;
 using PrismLoupe.Core.Operations;

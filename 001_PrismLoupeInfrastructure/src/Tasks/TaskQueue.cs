@@ -2,18 +2,17 @@
  * Runs submitted async operations on a fixed set of worker loops that read from a shared unbounded
  * channel. Enqueue and Retry write Work items to the channel, and each worker moves a record from
  * Queued to Running, runs its operation with a per-item linked cancellation token, then marks it
- * Completed, Failed or Canceled. The id maps, the task list and status changes are guarded by
+ * Succeeded, Failed or Canceled. The id maps, the task list and status changes are guarded by
  * _gate, and Changed is raised after the lock is released. Stale channel entries from cancelled or
  * retried tasks stay in the channel and are skipped by workers. DisposeAsync stops intake, cancels
  * queued work and waits for the workers.
  */
-using System.Collections.Concurrent;
 using System.Threading.Channels;
 using PrismLoupe.Core.Tasks;
 
 namespace PrismLoupe.Infrastructure.Tasks;
 
-public sealed class TaskQueue : ITaskQueue, IAsyncDisposable
+public sealed class TaskQueue : ITaskQueue
 {
     private readonly Channel<Work> _channel = Channel.CreateUnbounded<Work>(new UnboundedChannelOptions { SingleWriter = false, SingleReader = false });
     /// <summary>
