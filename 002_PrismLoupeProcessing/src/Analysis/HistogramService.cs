@@ -47,9 +47,9 @@ public sealed class HistogramService : IHistogramService
         // min is the format's lower bound from NumericPixelCodec.Range, subtracted first so that
         // the smallest value lands in bin 0. The sample is then shifted down by EffectiveBitDepth
         // - 8; for example, a 12-bit sample of 4095 with min 0 becomes 4095 >> 4 = 255.
-        var plane = source.FrameLayout.Planes[0]; long min = spec.PixelFormat <= PixelFormatId.GrayS32 ? NumericPixelCodec.Range(spec).Item1 : 0; int shift = spec.EffectiveBitDepth - 8;
+        var plane = source.FrameLayout.Planes[0]; long min = spec.PixelFormat <= PixelFormatId.GrayS32 ? NumericPixelCodec.Range(spec).Minimum : 0; int shift = spec.EffectiveBitDepth - 8;
         // Rows start at y * RowStrideBytes and span only ActiveRowBytes, so row padding is never
-        // counted. GrayU8 and formats after Abgr8 in the enum count one byte per bin; the
+        // counted. GrayU8 and formats after Abgr32 in the enum count one byte per bin; the
         // remaining formats step BytesPerSample through the row and decode each sample.
         for (int y = 0; y < spec.Height; y++) { token.ThrowIfCancellationRequested(); var row = data.Slice(y * plane.RowStrideBytes, plane.ActiveRowBytes); if (spec.PixelFormat == PixelFormatId.GrayU8 || spec.PixelFormat >= PixelFormatId.Rgb24) foreach (var value in row) bins[value]++; else for (int x = 0; x < row.Length; x += plane.BytesPerSample) bins[(NumericPixelCodec.Decode(row[x..], spec) - min) >> shift]++; }
     }

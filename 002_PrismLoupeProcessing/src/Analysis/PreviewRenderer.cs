@@ -7,10 +7,8 @@
  * from the rendered bytes. The public static RenderColorPixels exposes the colour path alone with
  * BT.709 full-range settings.
  */
-using System.Runtime.CompilerServices;
 using PrismLoupe.Core.Analysis;
 using PrismLoupe.Core.Imaging;
-using PrismLoupe.Core.Operations;
 using PrismLoupe.Processing.Color;
 using PrismLoupe.Processing.Numeric;
 namespace PrismLoupe.Processing.Analysis;
@@ -71,7 +69,7 @@ public sealed class PreviewRenderer : IPreviewRenderer
         // overwritten while neighbours still need their raw values.
         for (int i = 0; i < pixels.Length; i += 4) pixels[i + 3] = pixels[i];
         // mode is later XORed with each pixel's position in its 2x2 tile to give a site number;
-        // for Rggb, pixel (0,0) is site 0.
+        // for RGGB, pixel (0,0) is site 0.
         int mode = spec.Bayer switch { BayerPattern.RGGB => 0, BayerPattern.BGGR => 3, BayerPattern.GRBG => 1, BayerPattern.GBRG => 2, _ => throw new ArgumentOutOfRangeException(nameof(spec)) }, stride = spec.Width * 4;
         for (int y = 0; y < spec.Height; y++)
         {
@@ -121,7 +119,7 @@ public sealed class PreviewRenderer : IPreviewRenderer
             // Source rows are located at row * RowStrideBytes while target advances by Width * 4,
             // so padded source rows produce a packed destination.
             int source = row * layout.Planes[0].RowStrideBytes;
-            // Bgra8 already matches the output byte order, so each row is copied without per-pixel
+            // Bgra32 already matches the output byte order, so each row is copied without per-pixel
             // reads.
             if (spec.PixelFormat == PixelFormatId.Bgra32) { frame.Slice(source, spec.Width * 4).CopyTo(destination.Slice(target)); target += spec.Width * 4; continue; }
             for (int x = 0; x < spec.Width; x++) { var (r, g, b, a) = ReadColor(frame, spec.PixelFormat, layout, x, row); destination[target++] = b; destination[target++] = g; destination[target++] = r; destination[target++] = a; }
@@ -132,7 +130,7 @@ public sealed class PreviewRenderer : IPreviewRenderer
         // Three-byte packed formats get opaque alpha, while the four-byte formats below keep the
         // source's alpha byte.
         if (format is PixelFormatId.Rgb24 or PixelFormatId.Bgr24) { int p = PlanePixel(layout.Planes[0], x, y, 3); return format == PixelFormatId.Bgr24 ? (frame[p + 2], frame[p + 1], frame[p], (byte)255) : (frame[p], frame[p + 1], frame[p + 2], (byte)255); }
-        // Planar formats take one byte from each of the first three planes; Bgr8Planar swaps the
+        // Planar formats take one byte from each of the first three planes; Bgr24Planar swaps the
         // first and third.
         if (format is PixelFormatId.Rgb24Planar or PixelFormatId.Bgr24Planar) { byte first = SamplePlane(frame, layout.Planes[0], x, y), second = SamplePlane(frame, layout.Planes[1], x, y), third = SamplePlane(frame, layout.Planes[2], x, y); return format == PixelFormatId.Bgr24Planar ? (third, second, first, (byte)255) : (first, second, third, (byte)255); }
         int s = PlanePixel(layout.Planes[0], x, y, 4);

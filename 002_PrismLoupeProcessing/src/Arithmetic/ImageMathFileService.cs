@@ -11,22 +11,21 @@ using System.Buffers;
 using System.Runtime.ExceptionServices;
 using PrismLoupe.Core.Imaging;
 using PrismLoupe.Core.Operations;
-using TransformResult = PrismLoupe.Core.Operations.TransformResult;
 
 namespace PrismLoupe.Processing.Arithmetic;
 public sealed class ImageMathFileService : IImageMathFileService
 {
     private readonly ImageMathProcessor _processor;
     public ImageMathFileService(IFrameLayoutCalculator calculator) => _processor = new(calculator);
-    public async Task<TransformResult> MeanAsync(IReadOnlyList<FileSource> sources, FrameRange range, IReadOnlyList<double> weights, IntegerRoundingMode rounding, string outputPath, OverwritePolicy policy, IProgress<PrismLoupe.Core.Operations.OperationProgress>? progress, CancellationToken token)
+    public async Task<TransformResult> MeanAsync(IReadOnlyList<FileSource> sources, FrameRange range, IReadOnlyList<double> weights, IntegerRoundingMode rounding, string outputPath, OverwritePolicy policy, IProgress<OperationProgress>? progress, CancellationToken token)
     {
         // A null list throws, and so does a count outside 1 to 16.
         ArgumentNullException.ThrowIfNull(sources); if (sources.Count is < 1 or > 16) throw new ArgumentOutOfRangeException(nameof(sources));
-        Compatible(sources);
+        EnsureCompatible(sources);
         foreach (var source in sources) range.ValidateAgainst(source.CompleteFrameCount);
         // The checked multiply throws on overflow instead of wrapping; for example, 10 frames of 4
         // MiB give 41,943,040 bytes.
-        var spec = sources[0].ImageSpec; int frameBytes = Checked(sources[0]); long total = checked(range.Count * frameBytes);
+        var spec = sources[0].ImageSpec; int frameBytes = FrameBytes(sources[0]); long total = checked(range.Count * frameBytes);
         return await WriteOutputAsync(outputPath, policy, range.Count, total, async output =>
         {
             // Any exception is held in failure until the pooled buffers are returned and the
@@ -46,10 +45,10 @@ public sealed class ImageMathFileService : IImageMathFileService
                     token.ThrowIfCancellationRequested();
                     for (int k = 0; k < sources.Count; k++)
                     { streams[k].Seek(sources[k].FrameLayout.GetFrameOffset(i), SeekOrigin.Begin); await streams[k].ReadExactlyAsync(buffers[k].AsMemory(0, frameBytes), token).ConfigureAwait(false); }
-                    var output2 = _processor.Mean(memories, spec, weights, rounding); await output.WriteAsync(output2, token).ConfigureAwait(false);
+                    var mean = _processor.Mean(memories, spec, weights, rounding); await output.WriteAsync(mean, token).ConfigureAwait(false);
                     // Progress counts frames done from the range start: with start 5 and i = 7,
                     // three frames give 3 × frameBytes.
-                    progress?.Report(new PrismLoupe.Core.Operations.OperationProgress("多图均值", checked((i - range.StartIndexInclusive + 1) * frameBytes), total));
+                    progress?.Report(new OperationProgress("多图均值", checked((i - range.StartIndexInclusive + 1) * frameBytes), total));
                 }
             }
             catch (Exception ex) { failure = ex; }
@@ -57,11 +56,11 @@ public sealed class ImageMathFileService : IImageMathFileService
             if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
         }, token).ConfigureAwait(false);
     }
-    public async Task<TransformResult> ArithmeticAsync(FileSource first, FileSource second, FrameRange range, ImageArithmeticKind kind, OverflowPolicy overflow, string outputPath, OverwritePolicy policy, IProgress<PrismLoupe.Core.Operations.OperationProgress>? progress, CancellationToken token)
+    public async Task<TransformResult> ArithmeticAsync(FileSource first, FileSource second, FrameRange range, ImageArithmeticKind kind, OverflowPolicy overflow, string outputPath, OverwritePolicy policy, IProgress<OperationProgress>? progress, CancellationToken token)
     {
-        // Compatible checks the pair, so first.ImageSpec can stand for both inputs below.
-        Compatible(new[] { first, second }); range.ValidateAgainst(first.CompleteFrameCount); range.ValidateAgainst(second.CompleteFrameCount);
-        int frameBytes = Checked(first); long total = checked(range.Count * frameBytes);
+        // EnsureCompatible checks the pair, so first.ImageSpec can stand for both inputs below.
+        EnsureCompatible(new[] { first, second }); range.ValidateAgainst(first.CompleteFrameCount); range.ValidateAgainst(second.CompleteFrameCount);
+        int frameBytes = FrameBytes(first); long total = checked(range.Count * frameBytes);
         return await WriteOutputAsync(outputPath, policy, range.Count, total, async output =>
         {
             await using var left = Open(first.Path); await using var right = Open(second.Path);
@@ -76,7 +75,7 @@ public sealed class ImageMathFileService : IImageMathFileService
                     // requested.
                     var result = _processor.Arithmetic(leftBuffer.AsSpan(0, frameBytes), rightBuffer.AsSpan(0, frameBytes), first.ImageSpec, kind, overflow);
                     await output.WriteAsync(result, token).ConfigureAwait(false);
-                    progress?.Report(new PrismLoupe.Core.Operations.OperationProgress("图像加减", checked((i - range.StartIndexInclusive + 1) * frameBytes), total));
+                    progress?.Report(new OperationProgress("图像加减", checked((i - range.StartIndexInclusive + 1) * frameBytes), total));
                 }
             }
             finally { ArrayPool<byte>.Shared.Return(leftBuffer); ArrayPool<byte>.Shared.Return(rightBuffer); }
@@ -86,11 +85,11 @@ public sealed class ImageMathFileService : IImageMathFileService
     /// Sources count as compatible only when every ImageSpec is equal to the first under != and
     /// every frame has the same byte size.
     /// </summary>
-    private static void Compatible(IReadOnlyList<FileSource> sources) { ArgumentNullException.ThrowIfNull(sources); if (sources.Count == 0) throw new ArgumentException("Inputs required."); var first = sources[0].ImageSpec; long size = sources[0].FrameLayout.FrameSizeBytes; if (sources.Any(s => s.ImageSpec != first || s.FrameLayout.FrameSizeBytes != size)) throw new ArgumentException("输入的尺寸、格式、位深、大小端和 stride 必须完全兼容。"); }
+    private static void EnsureCompatible(IReadOnlyList<FileSource> sources) { ArgumentNullException.ThrowIfNull(sources); if (sources.Count == 0) throw new ArgumentException("Inputs required."); var first = sources[0].ImageSpec; long size = sources[0].FrameLayout.FrameSizeBytes; if (sources.Any(s => s.ImageSpec != first || s.FrameLayout.FrameSizeBytes != size)) throw new ArgumentException("输入的尺寸、格式、位深、大小端和 stride 必须完全兼容。"); }
     /// <summary>
     /// Frames must fit in an int because buffers are rented and sliced with int lengths.
     /// </summary>
-    private static int Checked(FileSource source) { if (source.FrameLayout.FrameSizeBytes > int.MaxValue) throw new NotSupportedException("Frame exceeds 2 GiB."); return (int)source.FrameLayout.FrameSizeBytes; }
+    private static int FrameBytes(FileSource source) { if (source.FrameLayout.FrameSizeBytes > int.MaxValue) throw new NotSupportedException("Frame exceeds 2 GiB."); return (int)source.FrameLayout.FrameSizeBytes; }
     /// <summary>
     /// Random access suits the seek before every frame read; the 1 MiB buffer is shared by all
     /// reads on the stream.

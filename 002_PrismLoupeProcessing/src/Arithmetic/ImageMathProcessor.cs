@@ -6,10 +6,6 @@
  * positions stay zero. Each sample is decoded to long by NumericPixelCodec, combined, and encoded
  * back under an overflow policy.
  */
-using System;
-using System.Buffers.Binary;
-using System.Collections.Generic;
-using System.Linq;
 using PrismLoupe.Core.Imaging;
 using PrismLoupe.Core.Operations;
 using PrismLoupe.Processing.Numeric;
@@ -69,7 +65,7 @@ public sealed class ImageMathProcessor
         return output;
     }
     /// <summary>
-    /// Relies on the gray formats forming a contiguous run in PixelFormatId from GrayU8 to GrayF32.
+    /// Relies on the gray formats forming a contiguous run in PixelFormatId from GrayU8 to GrayS32.
     /// The int.MaxValue check lets callers cast FrameSizeBytes to int for the output array.
     /// </summary>
     private FrameLayout Validate(ImageSpec spec, int length) { if (spec.PixelFormat is < PixelFormatId.GrayU8 or > PixelFormatId.GrayS32) throw new ArgumentException("Numeric gray format required."); var layout = _calculator.Calculate(spec); if (layout.FrameSizeBytes > int.MaxValue || length != layout.FrameSizeBytes) throw new ArgumentException("Frame length does not match the specification."); return layout; }

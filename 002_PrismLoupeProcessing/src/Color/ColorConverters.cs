@@ -38,7 +38,7 @@ public sealed class RgbLayoutConverter
             var (r, g, b) = ReadRgb(source, sourceSpec.PixelFormat, sourceLayout, x, y);
             WriteRgb(output, destinationSpec.PixelFormat, destinationLayout, x, y, r, g, b);
             // WriteRgb sets alpha to 255, so when both sides carry an alpha byte the source alpha
-            // is copied over it. Argb16Int and Bgra16Int keep alpha in the fourth byte and the
+            // is copied over it. Rgba32 and Bgra32 keep alpha in the fourth byte and the
             // others keep it in the first, matching ReadRgb and WriteRgb.
             if (sourceSpec.PixelFormat is >= PixelFormatId.Argb32 and <= PixelFormatId.Abgr32 && destinationSpec.PixelFormat is >= PixelFormatId.Argb32 and <= PixelFormatId.Abgr32)
             {
@@ -66,7 +66,7 @@ public sealed class RgbLayoutConverter
             var plane = layout.Planes[0];
             var offset = checked((int)(plane.OffsetBytes + (long)y * plane.RowStrideBytes + x * 4));
             // Any format in the range not named here falls to the default arm and is read as
-            // alpha, B, G, R, the mirror of Rgba16Int's alpha, R, G, B.
+            // alpha, B, G, R, the mirror of Argb32's alpha, R, G, B.
             return pixelFormat switch
             {
                 PixelFormatId.Argb32 => (source[offset + 1], source[offset + 2], source[offset + 3]),
@@ -183,31 +183,31 @@ public sealed class YuvConverter
         return output;
     }
     /// <summary>
-    /// The x parameter is used as the luma row, so yOffset is the start of that Y row and yUnit
+    /// yOffset is the start of the Y row and chromaRow
     /// selects the chroma row. With two planes, both U and V come from the interleaved plane and
     /// the returned stride is 2; with separate planes it is 1.
     /// </summary>
-    private static (int YOffset, int UOffset, int VOffset, int UVStride) GetOffsets(FrameLayout layout, int x, int yUnit)
+    private static (int YOffset, int UOffset, int VOffset, int UVStride) GetOffsets(FrameLayout layout, int row, int chromaRow)
     {
         var y = layout.Planes[0];
         var c0 = layout.Planes[1];
         var combinedUV = layout.Planes.Count == 2;
-        // A first chroma plane marked Cb or CbCr makes it the U source. Otherwise U comes from
+        // A first chroma plane marked ChromaU or ChromaUv makes it the U source. Otherwise U comes from
         // plane 2 when there are three planes, or from the second byte of each pair when there are
         // two.
         var uFirst = c0.Component is PlaneComponent.ChromaU or PlaneComponent.ChromaUv;
         var u = uFirst || combinedUV ? c0 : layout.Planes[2];
         var v = !uFirst || combinedUV ? c0 : layout.Planes[2];
-        var yOffset = checked((int)y.OffsetBytes + x * y.RowStrideBytes);
-        var uOffset = checked(checked((int)u.OffsetBytes + yUnit * u.RowStrideBytes) + (combinedUV && !uFirst ? 1 : 0));
-        var vOffset = checked(checked((int)v.OffsetBytes + yUnit * v.RowStrideBytes) + (combinedUV && uFirst ? 1 : 0));
+        var yOffset = checked((int)y.OffsetBytes + row * y.RowStrideBytes);
+        var uOffset = checked(checked((int)u.OffsetBytes + chromaRow * u.RowStrideBytes) + (combinedUV && !uFirst ? 1 : 0));
+        var vOffset = checked(checked((int)v.OffsetBytes + chromaRow * v.RowStrideBytes) + (combinedUV && uFirst ? 1 : 0));
         return (yOffset, uOffset, vOffset, combinedUV ? 2 : 1);
     }
     /// <summary>
     /// Returns the pixel's Y, U and V codes plus its chroma column x/sx and chroma row y/sy. For
     /// I420 at (5, 3) the chroma position is (2, 1).
     /// </summary>
-    public static (byte Y, byte U, byte V, int Sample, int Chroma) ReadPixel(ReadOnlySpan<byte> frame, ImageSpec spec, FrameLayout layout, int x, int y)
+    public static (byte Y, byte U, byte V, int ChromaX, int ChromaY) ReadPixel(ReadOnlySpan<byte> frame, ImageSpec spec, FrameLayout layout, int x, int y)
     {
         ValidateLength(frame, layout);
         // The uint casts also reject negative coordinates in the same comparison.
@@ -283,7 +283,7 @@ public sealed class YuvConverter
         for (var row = 0; row < spec.Height; row++) for (var x = 0; x < spec.Width; x++)
         {
             var sx = x / sampleX; var sy = row / sampleY; var i = row * spec.Width + x;
-            // Each pair is two bytes, and CrCb stores V first.
+            // Each pair is two bytes, and ChromaVu stores V first.
             if (uv is not null) { var o = checked((int)(uv.OffsetBytes + (long)sy * uv.RowStrideBytes + sx * 2)); var cr = uv.Component == PlaneComponent.ChromaVu; u[i] = data[o + (cr ? 1 : 0)]; v[i] = data[o + (cr ? 0 : 1)]; }
             else if (u0 is not null && v0 is not null) { u[i] = data[checked((int)(u0.OffsetBytes + (long)sy * u0.RowStrideBytes + sx))]; v[i] = data[checked((int)(v0.OffsetBytes + (long)sy * v0.RowStrideBytes + sx))]; }
             else throw new ArgumentException("YUV format required.");
@@ -292,7 +292,7 @@ public sealed class YuvConverter
     }
     /// <summary>
     /// Copies each Y row into place, then fills every chroma plane sample from the average of its
-    /// sx×sy block of full-resolution U and V. Interleaved planes receive the pair in CbCr or CrCb
+    /// sx×sy block of full-resolution U and V. Interleaved planes receive the pair in ChromaUv or ChromaVu
     /// order, spaced by BytesPerSample.
     /// </summary>
     private static byte[] Interleave(byte[] y, byte[] u, byte[] v, ImageSpec spec, FrameLayout layout)

@@ -66,7 +66,7 @@ public sealed class YuvFrameBuilder
                     plane.ActiveRowBytes);
                 if (plane.Component == PlaneComponent.ChromaU) { row.Fill(u); continue; }
                 if (plane.Component == PlaneComponent.ChromaV) { row.Fill(v); continue; }
-                // Any component other than U or V is written in pairs: UVInterleaved puts u first,
+                // Any component other than U or V is written in pairs: ChromaUv puts u first,
                 // and every other component puts v first.
                 for (var i = 0; i < row.Length; i += 2)
                 {

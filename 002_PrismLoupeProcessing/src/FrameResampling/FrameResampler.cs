@@ -10,7 +10,7 @@ using PrismLoupe.Core.Imaging;
 using PrismLoupe.Core.Operations;
 using PrismLoupe.Processing.Numeric;
 
-namespace FrameResampling;
+namespace PrismLoupe.Processing.FrameResampling;
 
 internal static class FrameResampler
 {

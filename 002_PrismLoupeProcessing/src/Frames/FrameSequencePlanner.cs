@@ -1,7 +1,7 @@
 /*
  * Expands a non-empty list of frame indices into a playback order using one of three repeat modes.
- * RepeatEachFrame and RepeatWholeSequence produce selectedFrames.Count times repeatCount entries,
- * and ReplicateFirst produces repeatCount entries.
+ * EachFrame and Sequence produce selectedFrames.Count times repeatCount entries,
+ * and FirstFrameOnly produces repeatCount entries.
  */
 using PrismLoupe.Core.Operations;
 
@@ -18,8 +18,8 @@ public static class FrameSequencePlanner
         // Capacity is count times repeats. The checked multiply throws OverflowException on an
         // overflowing product instead of wrapping.
         var result = new List<long>(checked(selectedFrames.Count * repeatCount));
-        // For frames [4, 7] and repeatCount 2, RepeatEachFrame gives 4, 4, 7, 7;
-        // RepeatWholeSequence gives 4, 7, 4, 7; and ReplicateFirst gives 4, 4.
+        // For frames [4, 7] and repeatCount 2, EachFrame gives 4, 4, 7, 7;
+        // Sequence gives 4, 7, 4, 7; and FirstFrameOnly gives 4, 4.
         switch (mode)
         {
             case FrameRepeatMode.EachFrame:

@@ -11,7 +11,6 @@
  */
 using System.Buffers;
 using System.Buffers.Binary;
-using FrameResampling;
 using PrismLoupe.Core.Generation;
 using PrismLoupe.Core.Imaging;
 using PrismLoupe.Core.Operations;
@@ -29,20 +28,20 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
     /// <summary>
     /// Size of each decoded clip frame; a clip frame holds 1280×720×3 = 2,764,800 RGB bytes.
     /// </summary>
-    private const int SceneWidth = 1280;
-    private const int SceneHeight = 720;
+    private const int ClipWidth = 1280;
+    private const int ClipHeight = 720;
     /// <summary>
-    /// Clip frames in one loop; RunAsync multiplies the frame index modulo this by 40 ms to get the
+    /// Clip frames in one loop; DecodeClipAsync multiplies the frame index modulo this by 40 ms to get the
     /// seek position, so the seek wraps after 3 s.
     /// </summary>
     private const int ClipLoopFrames = 75;
-    private const int SceneJpegWidth = 3840;
-    private const int SceneJpegHeight = 2160;
+    private const int SceneWidth = 3840;
+    private const int SceneHeight = 2160;
     /// <summary>
     /// 3840×2160 = 8,294,400 bytes, one byte per pixel. Render treats a source of exactly this
     /// length as one-channel, and the stored RGB scene file must be three times this length.
     /// </summary>
-    private const long SceneRawBytes = SceneJpegWidth * SceneJpegHeight;
+    private const long SceneRawBytes = SceneWidth * SceneHeight;
     private readonly IFrameLayoutCalculator _layoutCalculator = layoutCalculator;
     /// <summary>
     /// One-entry cache of decoded scene pixels. The field is volatile and each update replaces the
@@ -76,12 +75,12 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         // count.
         if (layout.FrameSizeBytes > int.MaxValue) throw new NotSupportedException("A generated frame larger than 2 GiB is not supported.");
         // ResolveTarget returns null only under the Skip policy when the file already exists.
-        var output = ResolveTarget(System.IO.Path.GetFullPath(outputPath), overwritePolicy);
+        var output = ResolveTarget(Path.GetFullPath(outputPath), overwritePolicy);
         if (output is null) throw new IOException("Output exists and the selected policy is Skip.");
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(output)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(output)!);
         // The dot prefix and GUID give a unique name in the same directory as the target, so the
         // final File.Move is a rename within one folder.
-        var temporaryPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(output)!, $".{System.IO.Path.GetFileName(output)}.{Guid.NewGuid():N}.tmp");
+        var temporaryPath = Path.Combine(Path.GetDirectoryName(output)!, $".{Path.GetFileName(output)}.{Guid.NewGuid():N}.tmp");
         var actualSeed = request.Seed ?? CreateSeed();
         var random = new SplitMix64(actualSeed);
         FileStream? stream = null;
@@ -103,7 +102,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         try
         {
             if (request.IsClip)
-                await RunAsync(request, 0, request.FrameCount, async clip =>
+                await DecodeClipAsync(request, 0, request.FrameCount, async clip =>
                 {
                     for (long frameIndex = 0; frameIndex < request.FrameCount; frameIndex++)
                     {
@@ -116,8 +115,8 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
                         // A static scene is rendered once at frame 0, and later iterations rewrite
                         // the buffer unchanged. Render clears the frame first, so skipping it is
                         // what keeps frame 0's pixels. Numeric output, any frame variation other
-                        // than Static, and every clip frame are rendered anew each time.
-                        if (clip is not null || frameIndex == 0 || request.Mode == GenerationMode.UniformRandom || request.FrameMode != Core.Generation.FrameVariation.Repeat)
+                        // than Repeat, and every clip frame are rendered anew each time.
+                        if (clip is not null || frameIndex == 0 || request.Mode == GenerationMode.UniformRandom || request.FrameMode != FrameVariation.Repeat)
                         {
                             Render(target, request, request.OutputSpec, layout, source, random, frameIndex, cancellationToken);
                         }
@@ -134,7 +133,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
                     var target = frame.AsSpan(0, checked((int)layout.FrameSizeBytes));
                     // Same static-frame rule as the clip loop; the pooled buffer keeps frame 0
                     // between iterations.
-                    if (frameIndex == 0 || request.Mode == GenerationMode.UniformRandom || request.FrameMode != Core.Generation.FrameVariation.Repeat)
+                    if (frameIndex == 0 || request.Mode == GenerationMode.UniformRandom || request.FrameMode != FrameVariation.Repeat)
                         Render(target, request, request.OutputSpec, layout, source, random, frameIndex, cancellationToken);
                     await stream.WriteAsync(frame.AsMemory(0, target.Length), cancellationToken).ConfigureAwait(false);
                     progress?.Report(new OperationProgress("生成文件", checked((frameIndex + 1) * (long)layout.FrameSizeBytes), outputBytes));
@@ -159,7 +158,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
             if (frame is not null) ArrayPool<byte>.Shared.Return(frame);
             // After a successful move the temporary name no longer exists, so this only deletes
             // the file after a failure.
-            if (System.IO.File.Exists(temporaryPath)) System.IO.File.Delete(temporaryPath);
+            if (File.Exists(temporaryPath)) File.Delete(temporaryPath);
         }
     }
 
@@ -179,7 +178,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         var scale = Math.Min(1.0, Math.Min(960.0 / outputSpec.Width, 540.0 / outputSpec.Height));
         var width = Math.Max(1, (int)Math.Round(outputSpec.Width * scale));
         var height = Math.Max(1, (int)Math.Round(outputSpec.Height * scale));
-        // Formats from Yuv420p8LimitedStudio onward in the enum's declared order get an even
+        // Formats from Nv12 onward in the enum's declared order get an even
         // width, for example 961 becomes 960. The height is rounded down to even only when the
         // full height is even, so an odd full height keeps its parity.
         if (outputSpec.PixelFormat >= PixelFormatId.Nv12) { width = Math.Max(2, width & ~1); if (outputSpec.Height % 2 == 0) height = Math.Max(2, height & ~1); }
@@ -192,7 +191,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         var frame = new byte[layout.FrameSizeBytes];
         var random = new SplitMix64(request.Seed ?? 0);
         if (request.IsClip)
-            await RunAsync(request, frameIndex, 1, async clip =>
+            await DecodeClipAsync(request, frameIndex, 1, async clip =>
             {
                 await clip!.ReadExactlyAsync(source.AsMemory(), token).ConfigureAwait(false);
             }, token).ConfigureAwait(false);
@@ -200,20 +199,20 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         {
             // Counts the random draws in one full-size frame. For 8-bit storage that is one per
             // active byte, and for 16-bit storage one per sample, which matches how RenderNumeric
-            // draws. For example, a 100×10 Gray10 frame has 2,000 active bytes and 1,000 draws.
-            // Absorb receives frameIndex times this count.
+            // draws. For example, a 100×10 10-bit GrayU16 frame has 2,000 active bytes and 1,000 draws.
+            // Skip receives frameIndex times this count.
             var samplesPerFrame = _layoutCalculator.Calculate(outputSpec).Planes.Sum(plane => (long)plane.ActiveRowBytes * plane.HeightSamples) / (outputSpec.StorageBitDepth / 8);
-            random.Absorb((ulong)(frameIndex * samplesPerFrame));
+            random.Skip((ulong)(frameIndex * samplesPerFrame));
         }
-        else if (request.FrameMode == Core.Generation.FrameVariation.Repeat)
+        else if (request.FrameMode == FrameVariation.Repeat)
             frameIndex = 0;
-        else if (request.FrameMode == Core.Generation.FrameVariation.LightNoise && frameIndex > 0)
-            random.Absorb((ulong)(frameIndex - 1) * (ulong)outputSpec.Width * (ulong)outputSpec.Height);
+        else if (request.FrameMode == FrameVariation.LightNoise && frameIndex > 0)
+            random.Skip((ulong)(frameIndex - 1) * (ulong)outputSpec.Width * (ulong)outputSpec.Height);
         Render(frame, request, thumbnailSpec, layout, source, random, frameIndex, token);
         token.ThrowIfCancellationRequested();
         // The preview is decoded with BT.709 coefficients and full range, whatever the output
         // format.
-        return new PrismLoupe.Processing.Analysis.PreviewRenderer(_layoutCalculator).Render(frame, thumbnailSpec, ColorMatrix.Bt709, ColorRange.Full);
+        return new PreviewRenderer(_layoutCalculator).Render(frame, thumbnailSpec, ColorMatrix.Bt709, ColorRange.Full);
     }
 
     private static void ValidateRequest(GenerationRequest request)
@@ -222,7 +221,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         if (request.FrameCount <= 0) throw new ArgumentOutOfRangeException(nameof(request.FrameCount), "帧数至少为 1。");
         // A dynamic scene with more than one frame shifts by PixelsPerFrame each frame, so the
         // shift must be positive. Clips, numeric output and single frames are exempt.
-        if (request.FrameCount > 1 && !request.IsClip && request.Mode != GenerationMode.UniformRandom && request.FrameMode == Core.Generation.FrameVariation.ScrollRight && request.PixelsPerFrame <= 0)
+        if (request.FrameCount > 1 && !request.IsClip && request.Mode != GenerationMode.UniformRandom && request.FrameMode == FrameVariation.ScrollRight && request.PixelsPerFrame <= 0)
         { throw new ArgumentOutOfRangeException(nameof(request.PixelsPerFrame), "每帧位移须大于 0。"); }
     }
 
@@ -236,7 +235,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
     {
         // Scenes live in a subfolder named after the lowercase category, under SceneRootPath or
         // assets/scenes beside the application.
-        return System.IO.Path.Combine(request.SceneRootPath ?? System.IO.Path.Combine(AppContext.BaseDirectory, "assets", "scenes"), request.SceneCategory.ToString().ToLowerInvariant());
+        return Path.Combine(request.SceneRootPath ?? Path.Combine(AppContext.BaseDirectory, "assets", "scenes"), request.SceneCategory.ToString().ToLowerInvariant());
     }
 
     private async Task<byte[]?> GenerateInputAsync(GenerationRequest request, CancellationToken cancellationToken)
@@ -244,7 +243,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         // Numeric mode needs no picture and gets null. File mode loads the one-channel raw
         // picture. Clip mode gets an empty 1280×720×3 buffer that the decoder fills per frame.
         // Scene mode gets the stored scene, or null when none exists, and Render then draws one.
-        return request.Mode == GenerationMode.UniformRandom ? null : request.Mode == GenerationMode.DefaultImage ? await ReadFileInputAsync(request.DefaultImagePath, cancellationToken).ConfigureAwait(false) : request.IsClip ? new byte[SceneWidth * SceneHeight * 3] : await ReadSceneAsync(request, cancellationToken).ConfigureAwait(false);
+        return request.Mode == GenerationMode.UniformRandom ? null : request.Mode == GenerationMode.DefaultImage ? await ReadFileInputAsync(request.DefaultImagePath, cancellationToken).ConfigureAwait(false) : request.IsClip ? new byte[ClipWidth * ClipHeight * 3] : await ReadSceneAsync(request, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -257,9 +256,9 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         var category = request.SceneCategory;
         var name = category.ToString().ToLowerInvariant();
         var sceneDirectory = SceneDirectory(request);
-        var jpeg = System.IO.Path.Combine(sceneDirectory, "scene.jpg");
+        var jpeg = Path.Combine(sceneDirectory, "scene.jpg");
         var isJpeg = File.Exists(jpeg);
-        var raw = isJpeg ? jpeg : System.IO.Path.Combine(sceneDirectory, name + "_3840x2160_rgb24.raw");
+        var raw = isJpeg ? jpeg : Path.Combine(sceneDirectory, name + "_3840x2160_rgb24.raw");
         if (!File.Exists(raw))
         {
             // Crowd has no procedural fallback, so a missing file is an error; other categories
@@ -273,10 +272,10 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         if (!isJpeg && info.Length != SceneRawBytes * 3) throw new InvalidDataException($"内置场景 {name} 的数据长度不正确。");
         var cache = _sceneCache;
         if (cache?.Path == raw && cache.Modified == info.LastWriteTimeUtc) return cache.Pixels;
-        var fullPixels = isJpeg ? new byte[checked(SceneJpegWidth * SceneJpegHeight * 3)] : await File.ReadAllBytesAsync(raw, cancellationToken).ConfigureAwait(false);
+        var fullPixels = isJpeg ? new byte[checked(SceneWidth * SceneHeight * 3)] : await File.ReadAllBytesAsync(raw, cancellationToken).ConfigureAwait(false);
         // FFmpeg scales the JPEG to 3840×2160 and pipes one rgb24 frame to stdout. The callback
         // reads exactly that many bytes, so a short output throws.
-        if (isJpeg) await Ffmpeg.RunAsync(["-i", raw, "-s", $"{SceneJpegWidth}x{SceneJpegHeight}", "-frames:v", (1).ToString(), "-pix_fmt", "rgb24", "-f", "rawvideo", "pipe:1"], true, async output =>
+        if (isJpeg) await Ffmpeg.RunAsync(["-i", raw, "-s", $"{SceneWidth}x{SceneHeight}", "-frames:v", "1", "-pix_fmt", "rgb24", "-f", "rawvideo", "pipe:1"], true, async output =>
         {
             await output!.ReadExactlyAsync(fullPixels.AsMemory(), cancellationToken).ConfigureAwait(false);
         }, cancellationToken).ConfigureAwait(false);
@@ -309,11 +308,11 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         var destinationWidth = request.OutputSpec.Width;
         // Horizontal shift in output pixels, wrapped to the output width. For example, with width
         // 1920 and 8 pixels per frame, frame 300 gives 300×8 = 2400, which wraps to 480.
-        var offset = !request.IsClip && request.FrameMode == Core.Generation.FrameVariation.ScrollRight ? (int)(frameIndex % destinationWidth * request.PixelsPerFrame % destinationWidth) : 0;
+        var offset = !request.IsClip && request.FrameMode == FrameVariation.ScrollRight ? (int)(frameIndex % destinationWidth * request.PixelsPerFrame % destinationWidth) : 0;
         // The source's own size is 1280×720 for clips and 3840×2160 otherwise; spec's size is the
         // size to fill, which is smaller for previews.
-        var resized = ResizeRgb(source, spec.Width, spec.Height, request.OutputSpec, request.FitMode, sourceChannels, offset, request.IsClip ? SceneWidth : SceneJpegWidth, request.IsClip ? SceneHeight : SceneJpegHeight);
-        if (!request.IsClip && !generated && frameIndex > 0 && request.FrameMode == Core.Generation.FrameVariation.LightNoise)
+        var resized = ResizeRgb(source, spec.Width, spec.Height, request.OutputSpec, request.FitMode, sourceChannels, offset, request.IsClip ? ClipWidth : SceneWidth, request.IsClip ? ClipHeight : SceneHeight);
+        if (!request.IsClip && !generated && frameIndex > 0 && request.FrameMode == FrameVariation.LightNoise)
         {
             // ResizeRgb can return the source array itself, which may be the cached scene.
             // Perturbing it in place would alter the cache and every later frame.
@@ -334,11 +333,11 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         // Describes the resized pixels as one 8-bit RGB frame so the frame transformer can convert
         // them to the output format.
         var image = new ImageSpec { Width = spec.Width, Height = spec.Height, PixelFormat = PixelFormatId.Rgb24, StorageBitDepth = 8, EffectiveBitDepth = 8 };
-        var source_ = _layoutCalculator.CalculateFileSource(request.SceneCategory.ToString(), resized.Length, image);
+        var sourceFile = _layoutCalculator.CalculateFileSource(request.SceneCategory.ToString(), resized.Length, image);
         // The conversion kind follows the enum's declared order: gray formats take RGB-to-gray,
         // RGB formats (before Nv12) an RGB layout change, and YUV formats RGB-to-YUV.
-        var operation = new PrismLoupe.Core.Operations.FrameTransformRequest { Source = source_, FrameRange = new(0, 1), DestinationSpec = spec, AutoStretch = request.AutoStretchRange, Kind = spec.PixelFormat <= PixelFormatId.GrayS32 ? PrismLoupe.Core.Operations.FrameTransformKind.RgbToGray : spec.PixelFormat < PixelFormatId.Nv12 ? PrismLoupe.Core.Operations.FrameTransformKind.RgbLayout : PrismLoupe.Core.Operations.FrameTransformKind.RgbToYuv };
-        var transformer = new PrismLoupe.Processing.Pipeline.FrameTransformer(_layoutCalculator);
+        var operation = new FrameTransformRequest { Source = sourceFile, FrameRange = new(0, 1), DestinationSpec = spec, AutoStretch = request.AutoStretchRange, Kind = spec.PixelFormat <= PixelFormatId.GrayS32 ? FrameTransformKind.RgbToGray : spec.PixelFormat < PixelFormatId.Nv12 ? FrameTransformKind.RgbLayout : FrameTransformKind.RgbToYuv };
+        var transformer = new FrameTransformer(_layoutCalculator);
         transformer.Transform(resized, operation, cancellationToken).CopyTo(frame);
     }
 
@@ -362,9 +361,9 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
                 {
                     var destinationX = destinationY + (long)x * destination.Width / source.Width;
                     // At preview size each thumbnail pixel samples one full-size pixel. The draws
-                    // for the skipped pixels in between are absorbed so this pixel gets the value
+                    // for the skipped pixels in between are skipped so this pixel gets the value
                     // a full-size run would draw for it.
-                    random.Absorb((ulong)(destinationX - position)); position = destinationX + 1;
+                    random.Skip((ulong)(destinationX - position)); position = destinationX + 1;
                 }
                 var delta = sign + (int)random.NextInt64Range(-2, 2);
                 var offset = (y * source.Width + x) * channels;
@@ -375,7 +374,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
 
     /// <summary>
     /// Fills only the active bytes of each row with random values; stride padding stays zero from
-    /// the earlier clear. Gray10 and Gray12 formats draw one value per sample within the format's
+    /// the earlier clear. GrayU16 and GrayS16 formats draw one value per sample within the format's
     /// range. All other formats draw one byte at a time, whatever their channel or sample
     /// structure.
     /// </summary>
@@ -404,7 +403,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
             for (var row = 0; row < plane.HeightSamples; row++)
             {
                 var bytes = frame.Slice(checked((int)(plane.OffsetBytes + (long)row * plane.RowStrideBytes)), plane.ActiveRowBytes);
-                // A Gray8Signed draw such as −5 is cast to byte 251, its two's-complement form.
+                // A GrayS8 draw such as −5 is cast to byte 251, its two's-complement form.
                 for (var offset = 0; offset < bytes.Length; offset++) bytes[offset] = (byte)random.NextInt64Range(minimum, maximum);
             }
     }
@@ -501,7 +500,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
 
     /// <summary>
     /// Signed formats default to −2^(n−1)..2^(n−1)−1 and unsigned ones to 0..2^n−1 for n effective
-    /// bits; for example, Gray10Signed allows −512..511 and Gray12 allows 0..4095. Explicit bounds
+    /// bits; for example, a 10-bit GrayS16 allows −512..511 and a 12-bit GrayU16 allows 0..4095. Explicit bounds
     /// must lie inside these limits and be ordered.
     /// </summary>
     private static (long minimum, long maximum) NumericRange(ImageSpec spec, long? minimum, long? maximum)
@@ -543,30 +542,30 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
     { for (var row = 0; row < layout.HeightSamples; row++) frame.Slice(checked((int)(layout.OffsetBytes + (long)row * layout.RowStrideBytes)), layout.ActiveRowBytes).Fill(value); }
 
     /// <summary>
-    /// Builds a sourceWidth×sourceHeight picture (the size being filled) from a source of
-    /// outputWidth×outputHeight pixels. It uses nearest-sample lookup tables laid out as if the
+    /// Builds a width×height picture (the size being filled) from a source of
+    /// sourceWidth×sourceHeight pixels. It uses nearest-sample lookup tables laid out as if the
     /// target were destination's size. Pixels the fit leaves empty stay zero. The source array
     /// itself is returned when no resampling or shift is needed.
     /// </summary>
-    private static byte[] ResizeRgb(byte[] source, int sourceWidth, int sourceHeight, ImageSpec destination, ImageFitMode fitMode, int channels, int horizontalOffset, int outputWidth, int outputHeight)
+    private static byte[] ResizeRgb(byte[] source, int width, int height, ImageSpec destination, ImageFitMode fitMode, int channels, int horizontalOffset, int sourceWidth, int sourceHeight)
     {
-        if (horizontalOffset == 0 && sourceWidth == outputWidth && sourceHeight == outputHeight && sourceWidth == destination.Width && sourceHeight == destination.Height) return source;
-        var resized = new byte[checked(sourceWidth * sourceHeight * channels)];
-        var horizontalRatio = (double)destination.Width / outputWidth; var verticalRatio = (double)destination.Height / outputHeight;
-        // Fit uses the smaller scale so the whole source fits inside; any mode other than Fit
+        if (horizontalOffset == 0 && width == sourceWidth && height == sourceHeight && width == destination.Width && height == destination.Height) return source;
+        var resized = new byte[checked(width * height * channels)];
+        var horizontalRatio = (double)destination.Width / sourceWidth; var verticalRatio = (double)destination.Height / sourceHeight;
+        // Letterbox uses the smaller scale so the whole source fits inside; any mode other than Letterbox
         // takes the larger, which is used by the fill branch in SourceMap.
         var ratio = fitMode == ImageFitMode.Letterbox ? Math.Min(horizontalRatio, verticalRatio) : Math.Max(horizontalRatio, verticalRatio);
-        var xMap = SourceMap(sourceWidth, destination.Width, outputWidth, horizontalOffset, fitMode, ratio);
-        var yMap = SourceMap(sourceHeight, destination.Height, outputHeight, 0, fitMode, ratio);
-        for (var y = 0; y < sourceHeight; y++)
+        var xMap = SourceMap(width, destination.Width, sourceWidth, horizontalOffset, fitMode, ratio);
+        var yMap = SourceMap(height, destination.Height, sourceHeight, 0, fitMode, ratio);
+        for (var y = 0; y < height; y++)
         {
             if (yMap[y] < 0) continue;
-            var sourceRow = yMap[y] * outputWidth;
-            for (var x = 0; x < sourceWidth; x++)
+            var sourceRow = yMap[y] * sourceWidth;
+            for (var x = 0; x < width; x++)
             {
                 if (xMap[x] < 0) continue;
                 var fromOffset = (sourceRow + xMap[x]) * channels;
-                var toOffset = (y * sourceWidth + x) * channels;
+                var toOffset = (y * width + x) * channels;
                 resized[toOffset] = source[fromOffset];
                 if (channels == 3) { resized[toOffset + 1] = source[fromOffset + 1]; resized[toOffset + 2] = source[fromOffset + 2]; }
             }
@@ -591,10 +590,10 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
     }
 
     /// <summary>
-    /// Maps each of length target positions to a source index, or −1 where Fit leaves it empty.
+    /// Maps each of length target positions to a source index, or −1 where Letterbox leaves it empty.
     /// Positions are first scaled to destinationExtent coordinates and shifted left by offset with
     /// wrap-around. Tile repeats the source and Stretch scales it to the full extent. Other modes
-    /// centre the scaled source; for example, width 1920 in Fill gives scale 0.889, so the scaled
+    /// centre the scaled source; for example, width 1920 in CenterCrop gives scale 0.889, so the scaled
     /// source is 3413 wide, start is −746, and position 0 reads source column 839.
     /// </summary>
     private static int[] SourceMap(int length, int destinationExtent, int sourceExtent, int offset, ImageFitMode fitMode, double ratio)
@@ -618,40 +617,40 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
     private static byte[] CreateScene(SceneCategory category, SplitMix64 random, long frameIndex)
     {
         var frame = new byte[SceneRawBytes];
-        for (var y = 0; y < SceneJpegHeight; y++)
+        for (var y = 0; y < SceneHeight; y++)
         {
-            var value = (byte)Math.Clamp(10 + y * 24 / SceneJpegHeight, 0, 255);
-            frame.AsSpan(y * SceneJpegWidth, SceneJpegWidth).Fill(value);
+            var value = (byte)Math.Clamp(10 + y * 24 / SceneHeight, 0, 255);
+            frame.AsSpan(y * SceneWidth, SceneWidth).Fill(value);
         }
-        if (category == SceneCategory.City) DrawCars(frame, random, frameIndex);
-        else if (category == SceneCategory.Galaxy) DrawFireworks(frame, random, frameIndex);
-        else DrawPedestrians(frame, random, frameIndex);
+        if (category == SceneCategory.City) DrawCity(frame, random, frameIndex);
+        else if (category == SceneCategory.Galaxy) DrawGalaxy(frame, random, frameIndex);
+        else DrawObjects(frame, random, frameIndex);
         return frame;
     }
 
-    private static void DrawCars(byte[] frame, SplitMix64 random, long frameIndex)
+    private static void DrawCity(byte[] frame, SplitMix64 random, long frameIndex)
     {
         // Buildings stand side by side from x 0 with random gaps. Each top lies 80..520 rows above
         // row 1188, and each body reaches the bottom edge.
         var roadTop = 1188; var x = 0;
-        while (x < SceneJpegWidth)
+        while (x < SceneWidth)
         {
             var width = (int)random.NextInt64Range(120, 300); var top = roadTop - (int)random.NextInt64Range(80, 520); var body = (byte)random.NextInt64Range(30, 82);
-            DrawRect(frame, x, top, Math.Min(width, SceneJpegWidth - x), SceneJpegHeight - top, body);
-            for (var windows = top + 35; windows < SceneJpegHeight - 30; windows += 54)
+            DrawRect(frame, x, top, Math.Min(width, SceneWidth - x), SceneHeight - top, body);
+            for (var windowY = top + 35; windowY < SceneHeight - 30; windowY += 54)
                 for (var wx = x + 24; wx < x + width - 20; wx += 42)
-                    if ((wx + windows + frameIndex) % 4 != 0) DrawRect(frame, wx, windows, 14, 20, (byte)random.NextInt64Range(150, 238));
+                    if ((wx + windowY + frameIndex) % 4 != 0) DrawRect(frame, wx, windowY, 14, 20, (byte)random.NextInt64Range(150, 238));
             x += width + (int)random.NextInt64Range(12, 36);
         }
     }
 
-    private static void DrawFireworks(byte[] frame, SplitMix64 random, long frameIndex)
+    private static void DrawGalaxy(byte[] frame, SplitMix64 random, long frameIndex)
     {
         // 4200 random specks; specks brighter than 225 get a radius-2 disc.
         for (var i = 0; i < 4200; i++)
         {
-            var x = (int)random.NextInt64Range(0, SceneJpegWidth - 1); var y = (int)random.NextInt64Range(0, SceneJpegHeight - 1); var value = (byte)random.NextInt64Range(95, 255);
-            frame[y * SceneJpegWidth + x] = value;
+            var x = (int)random.NextInt64Range(0, SceneWidth - 1); var y = (int)random.NextInt64Range(0, SceneHeight - 1); var value = (byte)random.NextInt64Range(95, 255);
+            frame[y * SceneWidth + x] = value;
             if (value > 225) DrawEllipse(frame, x, y, 2, value);
         }
         // The burst centre swings around (1920, 1080) by up to ±90 horizontally and ±55 vertically
@@ -672,7 +671,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         DrawEllipse(frame, cx, cy, 72, 245);
     }
 
-    private static void DrawPedestrians(byte[] frame, SplitMix64 random, long frameIndex)
+    private static void DrawObjects(byte[] frame, SplitMix64 random, long frameIndex)
     {
         for (var i = 0; i < 34; i++)
         {
@@ -690,9 +689,9 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
     /// </summary>
     private static void DrawRect(byte[] frame, int left, int top, int width, int height, byte value)
     {
-        var x0 = Math.Clamp(left, 0, SceneJpegWidth); var y0 = Math.Clamp(top, 0, SceneJpegHeight);
-        var x1 = Math.Clamp(left + width, 0, SceneJpegWidth); var y1 = Math.Clamp(top + height, 0, SceneJpegHeight);
-        for (var y = y0; y < y1; y++) frame.AsSpan(y * SceneJpegWidth + x0, x1 - x0).Fill(value);
+        var x0 = Math.Clamp(left, 0, SceneWidth); var y0 = Math.Clamp(top, 0, SceneHeight);
+        var x1 = Math.Clamp(left + width, 0, SceneWidth); var y1 = Math.Clamp(top + height, 0, SceneHeight);
+        for (var y = y0; y < y1; y++) frame.AsSpan(y * SceneWidth + x0, x1 - x0).Fill(value);
     }
 
     /// <summary>
@@ -701,13 +700,13 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
     /// </summary>
     private static void DrawEllipse(byte[] frame, int centerX, int centerY, int radius, byte value)
     {
-        var top = Math.Max(0, centerY - radius); var bottom = Math.Min(SceneJpegHeight - 1, centerY + radius);
+        var top = Math.Max(0, centerY - radius); var bottom = Math.Min(SceneHeight - 1, centerY + radius);
         var radiusSquared = radius * radius;
         for (var y = top; y <= bottom; y++)
         {
             var dy = y - centerY; var half = (int)Math.Sqrt(Math.Max(0, radiusSquared - dy * dy));
-            var left = Math.Max(0, centerX - half); var right = Math.Min(SceneJpegWidth - 1, centerX + half);
-            if (right >= left) frame.AsSpan(y * SceneJpegWidth + left, right - left + 1).Fill(value);
+            var left = Math.Max(0, centerX - half); var right = Math.Min(SceneWidth - 1, centerX + half);
+            if (right >= left) frame.AsSpan(y * SceneWidth + left, right - left + 1).Fill(value);
         }
     }
 
@@ -722,7 +721,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         var buffer = new byte[checked((int)SceneRawBytes)]; await using var stream = File.OpenRead(path); await stream.ReadExactlyAsync(buffer, cancellationToken).ConfigureAwait(false); return buffer;
     }
 
-    private static Task RunAsync(GenerationRequest request, long firstFrame, long frameCount, Func<Stream, Task> handler, CancellationToken cancellationToken)
+    private static Task DecodeClipAsync(GenerationRequest request, long firstFrame, long frameCount, Func<Stream, Task> handler, CancellationToken cancellationToken)
     {
         // The walking clip is found in the category's scene folder, named walk.mp4.
         var path = Path.Combine(SceneDirectory(request), "walk.mp4");
@@ -730,7 +729,7 @@ public sealed class FileGenerationService(IFrameLayoutCalculator layoutCalculato
         // Loops the clip forever and seeks by 40 ms per frame. For example, first frame 80 gives
         // 80 % 75 = 5 and a seek of 200 ms. FFmpeg emits frameCount raw 1280×720 rgb24 frames to
         // stdout with no audio, and the handler reads them.
-        return Ffmpeg.RunAsync(["-stream_loop", "-1", "-ss", $"{firstFrame % ClipLoopFrames * 40}ms", "-i", path, "-an", "-s", $"{SceneWidth}x{SceneHeight}", "-frames:v", frameCount.ToString(), "-fps_mode", "passthrough", "-pix_fmt", "rgb24", "-f", "rawvideo", "pipe:1"], true, handler, cancellationToken);
+        return Ffmpeg.RunAsync(["-stream_loop", "-1", "-ss", $"{firstFrame % ClipLoopFrames * 40}ms", "-i", path, "-an", "-s", $"{ClipWidth}x{ClipHeight}", "-frames:v", frameCount.ToString(), "-fps_mode", "passthrough", "-pix_fmt", "rgb24", "-f", "rawvideo", "pipe:1"], true, handler, cancellationToken);
     }
 
     /// <summary>

@@ -1,5 +1,5 @@
 /*
- * Seeded SplitMix64 random generator. Each draw advances the state by one fixed step, so Absorb can
+ * Seeded SplitMix64 random generator. Each draw advances the state by one fixed step, so Skip can
  * skip any number of draws at once and a preview reproduces the values of a full-size run.
  */
 namespace PrismLoupe.Processing.Generation;
@@ -14,7 +14,7 @@ public sealed class SplitMix64
     public SplitMix64(long seed) : this(unchecked((ulong)seed)) { }
 
     /// <summary>Skips the given number of draws.</summary>
-    public void Absorb(ulong draws) => _state = unchecked(_state + draws * Gamma);
+    public void Skip(ulong draws) => _state = unchecked(_state + draws * Gamma);
 
     public ulong NextUInt64()
     {

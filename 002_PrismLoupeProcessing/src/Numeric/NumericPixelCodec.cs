@@ -87,7 +87,7 @@ public static class NumericPixelCodec
     }
 
     /// <summary>
-    /// ReinterpretBits returns the value unchanged once the widths match. LinearNormalize maps the
+    /// ReinterpretBits returns the value unchanged once the widths match. ScaleFullRange maps the
     /// source range proportionally onto the destination range. Any other mode keeps the number and
     /// only applies the policy against the destination range.
     /// </summary>
@@ -254,7 +254,7 @@ public static class NumericPixelCodec
     }
 
     /// <summary>
-    /// Any policy other than Clamp or Reject wraps: it keeps the low bits and sign-extends when
+    /// Any policy other than Saturate or Error wraps: it keeps the low bits and sign-extends when
     /// signed. Example: 300 wrapped to unsigned 8 bits is 44, and 200 wrapped to signed 8 bits is
     /// -56.
     /// </summary>
@@ -285,8 +285,8 @@ public static class NumericPixelCodec
             or PixelFormatId.GrayS32;
 
     /// <summary>
-    /// The range test relies on the declared order of PixelFormatId, from UnsignedInteger through
-    /// DepthQuantized.
+    /// The range test relies on the declared order of PixelFormatId, from GrayU8 through
+    /// GrayS32.
     /// </summary>
     private static void EnsureNumeric(ImageSpec spec)
     {

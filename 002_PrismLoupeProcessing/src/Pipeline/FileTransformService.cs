@@ -98,7 +98,7 @@ public sealed class FileTransformService : IFileTransformService
         if (request.RepeatCount <= 0)
             throw new ArgumentOutOfRangeException(nameof(request.RepeatCount));
 
-        // For example, with a 3-frame range and RepeatCount 4, WholeEntries writes 4 frames and
+        // For example, with a 3-frame range and RepeatCount 4, FirstFrameOnly writes 4 frames and
         // the other modes write 12. This matches the sequence that EnumerateIndices yields.
         long frameCount = request.Mode == FrameRepeatMode.FirstFrameOnly
             ? request.RepeatCount
@@ -135,7 +135,7 @@ public sealed class FileTransformService : IFileTransformService
         string outputPath,
         OverwritePolicy policy,
         long frameCount,
-        long durableOutputBytes,
+        long outputBytes,
         Func<FileStream, Task> body,
         CancellationToken token)
     {
@@ -171,10 +171,10 @@ public sealed class FileTransformService : IFileTransformService
                 await output.FlushAsync(token).ConfigureAwait(false);
             }
 
-            // Overwriting is allowed only under Replace. Under the rename policy, a file that
+            // Overwriting is allowed only under Overwrite. Under the rename policy, a file that
             // appeared at the chosen name after the check makes Move throw.
             File.Move(temporary, destination, policy == OverwritePolicy.Overwrite);
-            return new TransformResult(destination, durableOutputBytes, frameCount, false);
+            return new TransformResult(destination, outputBytes, frameCount, false);
         }
         finally
         {
@@ -204,7 +204,7 @@ public sealed class FileTransformService : IFileTransformService
 
     /// <summary>
     /// Yields the source frame index for each output frame. For range [2,4) with RepeatCount 2:
-    /// WholeEntries gives 2,2; EachFrame gives 2,2,3,3; and the final loop gives 2,3,2,3.
+    /// FirstFrameOnly gives 2,2; EachFrame gives 2,2,3,3; and the final loop gives 2,3,2,3.
     /// </summary>
     private static IEnumerable<long> EnumerateIndices(FrameRepeatRequest request)
     {
@@ -236,7 +236,7 @@ public sealed class FileTransformService : IFileTransformService
 
     private static string? ResolveDestination(string path, OverwritePolicy policy)
     {
-        // A missing file, or the Replace policy, keeps the requested path.
+        // A missing file, or the Overwrite policy, keeps the requested path.
         if (!File.Exists(path) || policy == OverwritePolicy.Overwrite)
             return path;
         if (policy == OverwritePolicy.Skip)

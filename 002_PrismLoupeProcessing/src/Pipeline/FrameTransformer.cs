@@ -7,11 +7,11 @@
  * length and matching dimensions. Composite conversions go through a packed 8-bit Rgb24 spec made
  * by Rgb, and gray results are re-encoded through the numeric Convert with range normalization.
  */
-using FrameResampling;
 using PrismLoupe.Core.Imaging;
 using PrismLoupe.Core.Operations;
 using PrismLoupe.Processing.Analysis;
 using PrismLoupe.Processing.Color;
+using PrismLoupe.Processing.FrameResampling;
 using PrismLoupe.Processing.Numeric;
 using System.Buffers.Binary;
 
@@ -124,7 +124,7 @@ public sealed class FrameTransformer
         {
             FrameTransformKind.NumericConvert => Convert(sourceFrame, source, destination,
                 request.NumericMode, request.OverflowPolicy, request.AutoStretch),
-            FrameTransformKind.EndianSwap => Convert(sourceFrame, source, destination),
+            FrameTransformKind.EndianSwap => SwapEndian(sourceFrame, source, destination),
             FrameTransformKind.Shift => Shift(sourceFrame, source, destination,
                 request.ShiftCount, request.ShiftLeft, request.OverflowPolicy),
             FrameTransformKind.RgbLayout => _rgb.Convert(sourceFrame, source, destination),
@@ -211,7 +211,7 @@ public sealed class FrameTransformer
         // Both sizes are whole bytes per sample, taken from the storage bit depth.
         var sampleSize = source.StorageBitDepth / 8;
         var pixelSize = destination.StorageBitDepth / 8;
-        // Frame-based stretching applies only to RangeNormalize; other modes ignore autoStretch.
+        // Frame-based stretching applies only to ScaleFullRange; other modes ignore autoStretch.
         var rangeStretch = autoStretch && mode == NumericConversionMode.ScaleFullRange;
         // With stretching, the input range comes from the frame's actual samples; otherwise it is
         // the nominal range of the source format.
@@ -274,12 +274,12 @@ public sealed class FrameTransformer
                 for (var column = 0; column < source.Width; column++)
                 {
                     var word = rowBytes.Slice(column * 2, 2);
-                    var high = source.ByteOrder == ByteOrder.LittleEndian
+                    var sample = source.ByteOrder == ByteOrder.LittleEndian
                         ? BinaryPrimitives.ReadUInt16LittleEndian(word)
                         : BinaryPrimitives.ReadUInt16BigEndian(word);
                     // Rounds value*255/65535: 65535 gives 255, 32768 gives 128, 128 gives 0 and
                     // 129 gives 1.
-                    destinationRow[column] = (byte)((high * 255 + 32767) / 65535);
+                    destinationRow[column] = (byte)((sample * 255 + 32767) / 65535);
                 }
             }
             return output;
@@ -321,13 +321,13 @@ public sealed class FrameTransformer
         var pixelSize = destination.StorageBitDepth / 8;
         // The codec's Shift gets the destination spec for left shifts and the source spec for
         // right shifts.
-        var direction = left ? destination : source;
+        var shiftSpec = left ? destination : source;
         for (var row = 0; row < source.Height; row++)
             for (var column = 0; column < source.Width; column++)
             {
                 var sourceOffset = checked((int)(input.OffsetBytes + (long)row * input.RowStrideBytes + column * sampleSize));
                 var destinationOffset = checked((int)(destinationPlane.OffsetBytes + (long)row * destinationPlane.RowStrideBytes + column * pixelSize));
-                var shifted = NumericPixelCodec.Shift(NumericPixelCodec.Decode(frame.Slice(sourceOffset), source), bits, left, direction, policy);
+                var shifted = NumericPixelCodec.Shift(NumericPixelCodec.Decode(frame.Slice(sourceOffset), source), bits, left, shiftSpec, policy);
                 NumericPixelCodec.Encode(shifted, output.AsSpan(destinationOffset), destination, policy);
             }
         return output;
@@ -337,7 +337,7 @@ public sealed class FrameTransformer
     /// Swaps the byte order of every multi-byte sample, one row at a time, over each plane's active
     /// bytes. Because the output is a new zeroed array, any row padding stays zero.
     /// </summary>
-    private byte[] Convert(ReadOnlySpan<byte> frame, ImageSpec source, ImageSpec destination)
+    private byte[] SwapEndian(ReadOnlySpan<byte> frame, ImageSpec source, ImageSpec destination)
     {
         // The storage depths must match, and 8-bit data is rejected because it has no byte order
         // to swap.
@@ -464,10 +464,10 @@ public sealed class FrameTransformer
     private byte[] YuvRangeConvert(ReadOnlySpan<byte> frame, ImageSpec source, ImageSpec destination,
         ColorRange range, bool autoStretch)
     {
-        var layout = _calculator.Calculate(source).Planes[0];
+        var plane = _calculator.Calculate(source).Planes[0];
         var output = new byte[checked(source.Width * source.Height)];
         for (var row = 0; row < source.Height; row++)
-            frame.Slice(row * layout.RowStrideBytes, source.Width).CopyTo(output.AsSpan(row * source.Width));
+            frame.Slice(row * plane.RowStrideBytes, source.Width).CopyTo(output.AsSpan(row * source.Width));
         // Limited data is expanded from 16..235 to 0..255 unless stretching a frame that is not
         // flat, since Convert's frame-range stretch then spans the full output range anyway.
         if (range == ColorRange.Limited && (!autoStretch || output.Min() == output.Max()))
