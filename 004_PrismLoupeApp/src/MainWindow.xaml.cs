@@ -6,8 +6,6 @@
  * OpenFilesAsync, which tries the possible receivers in a fixed priority order. Each child
  * window's own Closed handler clears its field, so the next request builds a fresh window.
  */
-using System.IO;
-using System.Linq;
 using PrismLoupe.App.Services;
 using PrismLoupe.App.ViewModels;
 using PrismLoupe.App.Controls;
@@ -146,7 +144,7 @@ public partial class MainWindow : Window
         var main = (MainWindowViewModel)DataContext;
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
-            Filter = "所有文件|*.*|图像与视频|*.png;*.jpg;*.jpeg;*.pg;*.bmp;*.h264;*.264;*.avc;*.h265;*.265;*.hevc;*.raw;*.yuv;*.rgb;*.bin;*.dat",
+            Filter = MediaFile.Filter,
             AddExtension = false,
             Multiselect = true,
         };

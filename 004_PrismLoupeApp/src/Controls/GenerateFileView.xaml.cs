@@ -2,7 +2,6 @@
  * Ties the preview of a GenerateFileViewModel to this view's lifetime: the preview is switched on
  * while the view is loaded and switched off when it unloads.
  */
-using System.Windows;
 using System.Windows.Controls;
 using PrismLoupe.App.ViewModels;
 

@@ -7,8 +7,6 @@
  * layouts are cached in a static dictionary shared by all strips and flushed when the text brush
  * or DPI changes.
  */
-using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Windows;

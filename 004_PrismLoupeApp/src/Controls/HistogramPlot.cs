@@ -8,10 +8,7 @@
  * more bins than pixels, each screen column shows the peak of the bins it covers, and hovering
  * picks that same peak bin.
  */
-using System;
 using System.Globalization;
-using System.IO;
-using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;

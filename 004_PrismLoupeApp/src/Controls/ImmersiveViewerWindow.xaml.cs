@@ -144,7 +144,7 @@ public partial class ImmersiveViewerWindow : Window
 
     private void Zoom_OnClick(object sender, RoutedEventArgs e)
     {
-        PreviewInteraction.CenterPinAfterZoom(this.FullViewport, this.FullImage);
+        PreviewInteraction.CenterPinAfterZoom(this.FullViewport);
     }
 
     // Wheel zoom stays anchored at the pointer.

@@ -5,7 +5,6 @@
  * ImmersiveOverlayWindow, where the full-screen button closes that window instead.
  */
 using System.Windows;
-using System.Windows.Controls;
 using Microsoft.Win32;
 using PrismLoupe.App.Services;
 using PrismLoupe.App.ViewModels;
@@ -29,7 +28,7 @@ public partial class OverlaySurface {
     // Shares the view model, so the bitmaps, divider and direction carry over; ShowDialog blocks
     // until the window closes.
     new ImmersiveOverlayWindow{Owner=Window.GetWindow(this),DataContext=Model}.ShowDialog(); }
-  async void BrowseClick(object sender,RoutedEventArgs e){ var dialog=new OpenFileDialog{Filter="所有文件|*.*|图像与视频|*.png;*.jpg;*.jpeg;*.pg;*.bmp;*.h264;*.264;*.avc;*.h265;*.265;*.hevc;*.raw;*.yuv;*.rgb;*.bin;*.dat",Multiselect=true,AddExtension=false};
+  async void BrowseClick(object sender,RoutedEventArgs e){ var dialog=new OpenFileDialog{Filter=MediaFile.Filter,Multiselect=true,AddExtension=false};
     if(dialog.ShowDialog()==true)await Model.SetFilesAsync(dialog.FileNames); }
   /// <summary>
   /// Skips the request while a save or other work is running.

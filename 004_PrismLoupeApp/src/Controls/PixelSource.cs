@@ -26,7 +26,7 @@ public sealed class PixelSource(byte[] data, ImageSpec spec, FrameLayout layout,
 
     /// <summary>
     /// Gray frames give the decoded sample at (x, y); YUV frames give Y, U and V, followed by the
-    /// sample and chroma positions when chromaPosition is set.
+    /// chroma position when chromaPosition is set.
     /// </summary>
     public string Read(int x, int y, bool chromaPosition)
     {
@@ -36,7 +36,7 @@ public sealed class PixelSource(byte[] data, ImageSpec spec, FrameLayout layout,
             var offset = checked((int)(plane.OffsetBytes + (long)y * plane.RowStrideBytes + (long)x * plane.BytesPerSample));
             return $"Gray={NumericPixelCodec.Decode(Data.AsSpan(offset), Spec)}";
         }
-        var (luma, u, v, sample, chroma) = YuvConverter.ReadPixel(Data, Spec, Layout, x, y);
-        return chromaPosition ? $"Y={luma} U={u} V={v}  UV({sample}, {chroma})" : $"Y={luma} U={u} V={v}";
+        var (luma, u, v, chromaX, chromaY) = YuvConverter.ReadPixel(Data, Spec, Layout, x, y);
+        return chromaPosition ? $"Y={luma} U={u} V={v}  UV({chromaX}, {chromaY})" : $"Y={luma} U={u} V={v}";
     }
 }

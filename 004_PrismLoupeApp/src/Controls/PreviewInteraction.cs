@@ -18,7 +18,7 @@ internal static class PreviewInteraction
     /// Runs before the zoom command changes Zoom: the viewport centre is kept as a fraction of the
     /// content and restored once the new layout is in place.
     /// </summary>
-    public static void CenterPinAfterZoom(ScrollViewer viewport, Image image)
+    public static void CenterPinAfterZoom(ScrollViewer viewport)
     {
         var x = (viewport.HorizontalOffset + viewport.ViewportWidth / 2) / Math.Max(1, viewport.ExtentWidth);
         var y = (viewport.VerticalOffset + viewport.ViewportHeight / 2) / Math.Max(1, viewport.ExtentHeight);

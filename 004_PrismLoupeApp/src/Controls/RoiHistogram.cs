@@ -5,9 +5,6 @@
  * curves use the same axes. RoiSelection separately turns a drag into a rectangle kept inside the
  * image.
  */
-using System;
-using System.Linq;
-using System.Threading;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -63,7 +60,7 @@ namespace PrismLoupe.App.Controls
             // One peak for both curves keeps their heights comparable.
             var peak = Math.Max(a.Max(), b.Max());
             return new RoiHistogram(Curve(a, low, high, peak), Curve(b, low, high, peak),
-                nameA, nameB, $"{low + offset} – {high + offset}", Mean(a, low, high, bits, offset), Mean(b, low, high, bits, offset));
+                nameA, nameB, $"{low + offset} – {high + offset}", Mean(a, low, high, offset), Mean(b, low, high, offset));
         }
 
         /// <summary>
@@ -139,7 +136,7 @@ namespace PrismLoupe.App.Controls
         /// Sums bin index times count over the trimmed range, divides by the total count, then
         /// shifts by the offset back into source values.
         /// </summary>
-        private static double Mean(long[] bins, int low, int high, int bits, long offset)
+        private static double Mean(long[] bins, int low, int high, long offset)
         {
             double sum = 0;
             for (var i = low; i <= high; i++)

@@ -7,14 +7,8 @@
  * Code that changes the selectors itself sets _updating first, so that one Refresh runs at the end
  * instead of one per change.
  */
-using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.IO;
-using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -510,7 +504,7 @@ public partial class SideBySideWindow : Window
         // the chosen names stay as they are.
         var dlg = new Microsoft.Win32.OpenFileDialog
         {
-            Filter = "所有文件|*.*|图像与视频|*.png;*.jpg;*.jpeg;*.pg;*.bmp;*.h264;*.264;*.avc;*.h265;*.265;*.hevc;*.raw;*.yuv;*.rgb;*.bin;*.dat",
+            Filter = MediaFile.Filter,
             AddExtension = false,
             Multiselect = true
         };

@@ -5,7 +5,6 @@
  * Toggling the bottom analysis panel resizes its grid rows and recomputes the total layout height,
  * so the page scrolls rather than shrinking the image.
  */
-using PrismLoupe.Core.Imaging;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -105,7 +104,7 @@ public partial class ViewerView : UserControl
     /// <summary>
     /// 用户手动选择缩放梯度后，立即以居中为锚点重新布局并修正滚动位置。
     /// </summary>
-    private void Zoom_OnClick(object sender, RoutedEventArgs e) => PreviewInteraction.CenterPinAfterZoom(Viewport, PreviewImage);
+    private void Zoom_OnClick(object sender, RoutedEventArgs e) => PreviewInteraction.CenterPinAfterZoom(Viewport);
 
     /// <summary>
     /// 将滚轮缩放固定在鼠标执行滚轮操作时所在的图像位置，而不是锚定当前窗口中心。

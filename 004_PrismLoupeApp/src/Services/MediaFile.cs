@@ -8,9 +8,7 @@
  * frames first, then renders or repacks them and encodes into a hidden temp file in the target
  * folder before moving it into place.
  */
-using System.Buffers;
 using System.Buffers.Binary;
-using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using PrismLoupe.Core.Imaging;
@@ -276,14 +274,14 @@ public sealed class MediaFile : IDisposable
             var renderer = new PreviewRenderer(calculator);
             if (IsVideo(path))
             {
-                var codec = IsAvc(path);
+                var avc = IsAvc(path);
                 // 4:2:0 chroma needs an even width and height, so odd sizes fall back to 4:4:4.
                 var format = spec.Width % 2 == 0 && spec.Height % 2 == 0 ? "yuv420p" : "yuv444p";
                 // ffmpeg reads BGRA frames from standard input at a fixed 25 fps and writes a bare
                 // H.264 or H.265 stream using x264 or x265 at CRF 18.
                 await Ffmpeg.RunAsync(["-f", "rawvideo", "-pixel_format", "bgra", "-video_size", $"{spec.Width}x{spec.Height}",
-                    "-framerate", "25", "-i", "pipe:0", "-c:v", codec ? "libx264" : "libx265", "-preset", "fast",
-                    "-crf", "18", "-pix_fmt", format, "-f", codec ? "h264" : "hevc", temp], false, async pipe =>
+                    "-framerate", "25", "-i", "pipe:0", "-c:v", avc ? "libx264" : "libx265", "-preset", "fast",
+                    "-crf", "18", "-pix_fmt", format, "-f", avc ? "h264" : "hevc", temp], false, async pipe =>
                 {
                     // The length is a multiple of the frame size, so each read fills exactly one
                     // frame.
@@ -319,10 +317,10 @@ public sealed class MediaFile : IDisposable
                         // Each sample is decoded according to the spec, passed through Scale from
                         // 0..Max to 0..65535 and written back little-endian in place, overwriting
                         // frame, before becoming a Gray16 bitmap.
-                        var effective = NumericPixelCodec.Range(spec).Maximum;
+                        var maximum = NumericPixelCodec.Range(spec).Maximum;
                         for (var i = 0; i < frame.Length; i += 2)
                             BinaryPrimitives.WriteUInt16LittleEndian(frame.AsSpan(i),
-                                (ushort)NumericPixelCodec.Scale(NumericPixelCodec.Decode(frame.AsSpan(i), spec), 0, effective, 0, 65535));
+                                (ushort)NumericPixelCodec.Scale(NumericPixelCodec.Decode(frame.AsSpan(i), spec), 0, maximum, 0, 65535));
                         bitmap = BitmapSource.Create(spec.Width, spec.Height, 96, 96, PixelFormats.Gray16, null,
                             frame, spec.RowStrideBytes ?? spec.Width * 2);
                     }

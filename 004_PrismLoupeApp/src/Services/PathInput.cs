@@ -3,7 +3,6 @@
  * content may be either a file-drop list or text that must consist entirely of existing, fully
  * qualified paths.
  */
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 

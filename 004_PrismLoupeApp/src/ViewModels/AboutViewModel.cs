@@ -4,7 +4,6 @@
  * second command opens the download page only after such a check has found a newer version.
  */
 using System.Diagnostics;
-using System.IO;
 using System.Net.Http;
 using System.Reflection;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -8,8 +8,6 @@
  * the latest frame is shown. GenerateAsync runs the service inside the task runner and
  * MediaFile.WriteAsync, then reports progress and the final status.
  */
-using System.IO;
-using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -267,7 +265,7 @@ public sealed partial class GenerateFileViewModel : ObservableObject
     partial void OnModeChanged(GenerationMode value)
     {
         PreviewNumber = 1;
-        // Scene mode defaults to NoiseSeed variation and the other modes to Same.
+        // Scene mode defaults to LightNoise variation and the other modes to Repeat.
         Variation = value == GenerationMode.RandomScene ? FrameVariation.LightNoise : FrameVariation.Repeat;
         // IsClip and the flags built on it depend on Mode and SceneCategory, so they are notified
         // here.
@@ -292,8 +290,8 @@ public sealed partial class GenerateFileViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Each float format forces both bit depths to 16 or 32, and every other format resets them to
-    /// 8. For example, F16 gives (16, 16), which makes Is16Bit and HasByteOrder true.
+    /// Each 16- or 32-bit gray format forces both bit depths to 16 or 32, and every other format
+    /// resets them to 8. For example, GrayU16 gives (16, 16), which makes Is16Bit and HasByteOrder true.
     /// </summary>
     partial void OnPixelFormatChanged(PixelFormatId value) => (EffectiveBitDepth, StorageBitDepth) = value switch
     {

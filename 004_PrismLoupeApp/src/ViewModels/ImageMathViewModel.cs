@@ -8,7 +8,6 @@
  * resets progress, and changing the format resets the effective bit depth.
  */
 using System.Globalization;
-using System.IO;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -40,10 +39,10 @@ public sealed partial class ImageMathViewModel:ObservableObject
     [ObservableProperty] private double _progressPercent;
     [ObservableProperty] private string _status="填写输入、规格与输出路径后即可开始。";
     /// <summary>
-    /// Only formats whose enum value is at or below Gray32Float are offered, which is the same
+    /// Only formats whose enum value is at or below GrayS32 are offered, which is the same
     /// bound that opened files are checked against.
     /// </summary>
-    public IReadOnlyList<PixelFormatId> Formats { get; } = [..Enum.GetValues<PixelFormatId>().Where(f=>(int)f<=(int)PixelFormatId.GrayS32)];
+    public IReadOnlyList<PixelFormatId> Formats { get; } = [..Enum.GetValues<PixelFormatId>().Where(f=>f<=PixelFormatId.GrayS32)];
     public IReadOnlyList<ImageArithmeticKind> ArithmeticKinds { get; } = Enum.GetValues<ImageArithmeticKind>();
     public IReadOnlyList<IntegerRoundingMode> RoundingModes { get; } = Enum.GetValues<IntegerRoundingMode>();
     public ImageMathViewModel(ImageMathPageMode mode,IImageMathFileService service,IFrameLayoutCalculator calculator,IAppTaskRunner tasks,ISettingsService settings){Mode=mode;_service=service;_calculator=calculator;_tasks=tasks;_settings=settings;}
@@ -86,18 +85,18 @@ public sealed partial class ImageMathViewModel:ObservableObject
                         // check, so the finally block disposes it even when that check throws.
                         var input=await MediaFile.OpenAsync(path,rawSpec,_calculator,ct);
                         inputs.Add(input);
-                        if((int)input.Source.ImageSpec.PixelFormat>(int)PixelFormatId.GrayS32)throw new InvalidDataException("图像运算仅支持单通道数据，请先将彩色图转换为灰度图。");
+                        if(input.Source.ImageSpec.PixelFormat>PixelFormatId.GrayS32)throw new InvalidDataException("图像运算仅支持单通道数据，请先将彩色图转换为灰度图。");
                     }
                     var sources=inputs.Select(i=>i.Source).ToArray();
                     // For example, inputs with 100 and 80 complete frames give available 80. With
-                    // LastFrame 0, last2 becomes 80.
-                    long available=sources.Min(s=>s.CompleteFrameCount);long last2=last==0?available:last;
+                    // LastFrame 0, lastFrame becomes 80.
+                    long available=sources.Min(s=>s.CompleteFrameCount);long lastFrame=last==0?available:last;
                     // For example, first 0, or last 90 against 80 available, is rejected with the
                     // valid span in the message.
-                    if(first<1||last2<first||last2>available)throw new ArgumentException($"帧范围应在 1–{available} 之间。");
-                    // The 1-based first frame becomes a zero-based start, while last2 is passed
+                    if(first<1||lastFrame<first||lastFrame>available)throw new ArgumentException($"帧范围应在 1–{available} 之间。");
+                    // The 1-based first frame becomes a zero-based start, while lastFrame is passed
                     // unchanged.
-                    var range=new FrameRange(first-1,last2);
+                    var range=new FrameRange(first-1,lastFrame);
                     // The output takes the first input's spec. The callback receives a path, runs
                     // the matching service call into it, and returns the service's output path.
                     var savedPath=await MediaFile.WriteAsync(output,sources[0].ImageSpec,range.Count,policy,async path=>
@@ -120,10 +119,10 @@ public sealed partial class ImageMathViewModel:ObservableObject
 
     private ImageSpec CreateSpec()
     {
-        // Gray16 formats map to 16 bits, Gray32Float and Rgb32Float map to 32, and everything else
+        // GrayU16 and GrayS16 map to 16 bits, GrayU32 and GrayS32 map to 32, and everything else
         // maps to 8.
         var bits=Format==PixelFormatId.GrayS16||Format==PixelFormatId.GrayU16?16:Format==PixelFormatId.GrayS32||Format==PixelFormatId.GrayU32?32:8;
-        // Only 16-bit formats keep the user's effective depth. For example, Gray16Unsigned with 12
+        // Only 16-bit formats keep the user's effective depth. For example, GrayU16 with 12
         // gives storage 16 and effective 12. Other formats use the storage depth.
         var effective=bits==16?EffectiveBitDepth:bits;
         return new(){Width=Width,Height=Height,PixelFormat=Format,EffectiveBitDepth=effective,StorageBitDepth=bits};

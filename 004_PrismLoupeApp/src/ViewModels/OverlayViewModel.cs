@@ -15,17 +15,16 @@ using PrismLoupe.Core.Imaging;
 using PrismLoupe.Core.IO;
 using PrismLoupe.Core.Settings;
 using PrismLoupe.Processing.Analysis;
-using System.IO;
 using System.Windows.Media.Imaging;
 
 namespace PrismLoupe.App.ViewModels;
 
 public sealed partial class OverlayViewModel : ObservableObject, IDisposable
 {
-    private readonly IFrameLayoutCalculator calculator;
-    private readonly IFrameReader reader;
-    private readonly IPreviewRenderer renderer;
-    private readonly ISettingsService settings;
+    private readonly IFrameLayoutCalculator _calculator;
+    private readonly IFrameReader _reader;
+    private readonly IPreviewRenderer _renderer;
+    private readonly ISettingsService _settings;
     /// <summary>
     /// Opened media files for A and B; ClearImages disposes them, and a load reopens them when
     /// either is null.
@@ -69,7 +68,7 @@ public sealed partial class OverlayViewModel : ObservableObject, IDisposable
     [ObservableProperty] private double _alpha = .5, _divider = .5;
     [ObservableProperty] private bool _vertical = true;
     /// <summary>
-    /// &amp;&amp; binds tighter than ||, so Side always shows the divider and AlphaBlend shows it
+    /// &amp;&amp; binds tighter than ||, so Swipe always shows the divider and AlphaBlend shows it
     /// only when PartialBlend is set.
     /// </summary>
     public bool ShowDivider => Mode == OverlayMode.Swipe || Mode == OverlayMode.AlphaBlend && PartialBlend;
@@ -81,7 +80,7 @@ public sealed partial class OverlayViewModel : ObservableObject, IDisposable
     public bool MultiFrame => FrameCount > 1;
     public OverlayViewModel(IFrameLayoutCalculator calculator, IFrameReader reader,
         IPreviewRenderer renderer, ISettingsService settings)
-    { this.calculator = calculator; this.reader = reader; this.renderer = renderer; this.settings = settings; }
+    { _calculator = calculator; _reader = reader; _renderer = renderer; _settings = settings; }
 
     /// <summary>
     /// B starts from A's current settings when separation is switched on.
@@ -191,9 +190,9 @@ public sealed partial class OverlayViewModel : ObservableObject, IDisposable
                 if (!File.Exists(pathA) || !File.Exists(pathB)) throw new InvalidDataException("请选择两张图像。");
                 var optionsA = RawA.Spec;
                 var optionsB = SeparateRaw ? RawB.Spec : optionsA;
-                _left = await MediaFile.OpenAsync(pathA, optionsA, calculator, token);
+                _left = await MediaFile.OpenAsync(pathA, optionsA, _calculator, token);
                 token.ThrowIfCancellationRequested();
-                _right = await MediaFile.OpenAsync(pathB, optionsB, calculator, token);
+                _right = await MediaFile.OpenAsync(pathB, optionsB, _calculator, token);
                 token.ThrowIfCancellationRequested();
                 var a = _left.Source.ImageSpec; var b = _right.Source.ImageSpec;
                 if (a.Width != b.Width || a.Height != b.Height)
@@ -226,9 +225,9 @@ public sealed partial class OverlayViewModel : ObservableObject, IDisposable
     private async Task<(PreviewFrame Frame, BitmapSource Image)> ReadAsync(FileSource source, long index, CancellationToken token)
     {
         // A single-frame source is read at index 0 for any requested index.
-        using var data = await reader.ReadFrameAsync(source, source.CompleteFrameCount == 1 ? 0 : index, null, token);
+        using var data = await _reader.ReadFrameAsync(source, source.CompleteFrameCount == 1 ? 0 : index, null, token);
         return await Task.Run(() => {
-            var frame = renderer.Render(data.Memory.Span, source.ImageSpec, ColorMatrix.Bt709, ColorRange.Full);
+            var frame = _renderer.Render(data.Memory.Span, source.ImageSpec, ColorMatrix.Bt709, ColorRange.Full);
             return (frame, Image(frame));
         }, token);
     }
@@ -263,7 +262,7 @@ public sealed partial class OverlayViewModel : ObservableObject, IDisposable
                 // _dirty is cleared before the work, so a change made during Task.Run causes one
                 // more pass.
                 _dirty = false;
-                // Side mode needs no compositing and shows B's preview directly.
+                // Swipe mode needs no compositing and shows B's preview directly.
                 if (Mode == OverlayMode.Swipe) { _layer = second; Bitmap = _secondBitmap; }
                 else {
                     // Settings are read on the calling thread before the pool thread uses them.
@@ -308,7 +307,7 @@ public sealed partial class OverlayViewModel : ObservableObject, IDisposable
             // overwrite either input.
             if (new[] { FirstPath, SecondPath }.Any(p => string.Equals(Path.GetFullPath(PathInput.Clean(p)), path, StringComparison.OrdinalIgnoreCase)))
                 throw new InvalidOperationException("请另选文件名，保留原图。");
-            var overwrite = settings.Current.ProcessingValue.OverwriteExisting;
+            var overwrite = _settings.Current.ProcessingValue.OverwriteExisting;
             var final = ResolveOutputPath(path, overwrite);
             var folder = Path.GetDirectoryName(final)!; Directory.CreateDirectory(folder);
             // The hidden temp file sits in the target folder, so File.Move is a rename there; the

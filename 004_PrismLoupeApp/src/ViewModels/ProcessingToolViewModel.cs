@@ -8,8 +8,6 @@
  * destination specs, and runs the job through the task runner while progress flows into
  * ProgressPercent.
  */
-using System.Collections.Generic;
-using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Media;
@@ -112,9 +110,9 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
     private string? _suggestedPath, _rawOutputBase;
 
     /// <summary>
-    /// Endian mode starts at U16C1 with 16 bits. UvFill accepts only U8C1 input and offers outputs
-    /// from Yuv420Sp8 onward in enum order; it returns early so that InputFormats keeps that single
-    /// entry. Shift keeps formats up to F32C1, and Endian keeps U16C1 through F32C1.
+    /// Endian mode starts at GrayU16 with 16 bits. UvFill accepts only GrayU8 input and offers outputs
+    /// from Nv12 onward in enum order; it returns early so that InputFormats keeps that single
+    /// entry. Shift keeps formats up to GrayS32, and Endian keeps GrayU16 through GrayS32.
     /// </summary>
     public ProcessingToolViewModel(ProcessingToolMode mode, IFileTransformService service,
         IFrameLayoutCalculator calculator, IAppTaskRunner tasks, ISettingsService settings)
@@ -183,8 +181,8 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
     public IReadOnlyList<PixelFormatId> InputFormats { get; }
     public bool CanConvertNumeric => IsConvert && NumericPair;
     /// <summary>
-    /// Both formats must lie at or before F32C1 in enum order, and the output must be raw or a
-    /// U16C1 grayscale PNG.
+    /// Both formats must lie at or before GrayS32 in enum order, and the output must be raw or a
+    /// GrayU16 grayscale PNG.
     /// </summary>
     private bool NumericPair =>
         InputFormat <= PixelFormatId.GrayS32 && OutputFormat <= PixelFormatId.GrayS32 &&
@@ -281,7 +279,7 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
             }
             else
             {
-                // Encoded outputs other than a grayscale PNG are produced from U8C3 frames.
+                // Encoded outputs other than a grayscale PNG are produced from Rgb24 frames.
                 var format = encoded ? PixelFormatId.Rgb24 : OutputFormat;
                 if (encoded && IsGrayPng) format = PixelFormatId.GrayU16;
                 // Resize keeps the input spec with the target size and drops the row stride, which
@@ -300,7 +298,7 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
                     if (!NumericPair || IsSignedNumeric(input.PixelFormat) != IsSignedNumeric(format))
                         throw new InvalidOperationException("移位需要同为有符号或无符号的单通道输入和输出。");
                     // Left shifts are bounded by the destination storage bits and right shifts by
-                    // the input storage bits; for U16C1 the count must be 0 to 15.
+                    // the input storage bits; for GrayU16 the count must be 0 to 15.
                     var limit = ShiftLeft ? destination.StorageBitDepth : input.StorageBitDepth;
                     if (ShiftCount < 0 || ShiftCount >= limit)
                         throw new InvalidOperationException($"移位位数应在 0 至 {limit - 1} 之间。");
@@ -351,7 +349,7 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
     /// Width and height always come from the input fields; resize overrides them afterwards. 16-bit
     /// formats take their effective depth from the output field for conversion outputs and from the
     /// input field otherwise, except in Endian mode, where both depths are fixed at 16. Bayer is
-    /// kept only on input specs for U8C1 or U16C1.
+    /// kept only on input specs for GrayU8 or GrayU16.
     /// </summary>
     private ImageSpec CreateSpec(PixelFormatId format, ByteOrder order, BitAlignment alignment, bool output = false)
     {
@@ -429,7 +427,7 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
             {
                 using var stream = File.OpenRead(path);
                 // DelayCreation reads the header of the first frame without decoding its pixels;
-                // Gray16 maps to U16C1, Gray8 to U8C1, and any other format to U8C3.
+                // Gray16 maps to GrayU16, Gray8 to GrayU8, and any other format to Rgb24.
                 var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat | BitmapCreateOptions.DelayCreation,
                     BitmapCacheOption.None).Frames[0];
                 Width = frame.PixelWidth; Height = frame.PixelHeight;
@@ -479,7 +477,7 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
     }
 
     /// <summary>
-    /// F32C1 counts as signed alongside I8C1 and I16C1, and the shift check requires input and
+    /// GrayS32 counts as signed alongside GrayS8 and GrayS16, and the shift check requires input and
     /// output to agree on this.
     /// </summary>
     internal static bool IsSignedNumeric(PixelFormatId id) => id is
@@ -550,8 +548,8 @@ public sealed partial class ProcessingToolViewModel : ObservableObject
     partial void OnHeightChanged(int value) => UpdateTarget();
     partial void OnInputFormatChanged(PixelFormatId value)
     {
-        // Resets both depths from the format range, with U16C1 to I16C1 at 16 bits and I32C1 or
-        // F32C1 at 32, so a spec applied afterwards must set its own effective depth again.
+        // Resets both depths from the format range, with GrayU16 to GrayS16 at 16 bits and GrayU32 or
+        // GrayS32 at 32, so a spec applied afterwards must set its own effective depth again.
         if (value is >= PixelFormatId.GrayU16 and <= PixelFormatId.GrayS16) (EffectiveBitDepth, StorageBitDepth) = (16, 16);
         else if (value is PixelFormatId.GrayU32 or PixelFormatId.GrayS32) (EffectiveBitDepth, StorageBitDepth) = (32, 32);
         else (EffectiveBitDepth, StorageBitDepth) = (8, 8);

@@ -1,7 +1,6 @@
 /*
  * Scene option whose preview path lies under Root, in a folder named by the lowercased category.
  */
-using System.IO;
 using PrismLoupe.Core.Generation;
 
 namespace PrismLoupe.App.ViewModels;

@@ -2,8 +2,6 @@
  * Enumerations naming the modes of processing tools, comparison views, hex byte side, overlays and
  * image-math pages.
  */
-using CommunityToolkit.Mvvm.ComponentModel;
-
 namespace PrismLoupe.App.ViewModels;
 
 public enum ProcessingToolMode { Convert, Endian, Repeat, UvFill, Resize, Split, Shift }

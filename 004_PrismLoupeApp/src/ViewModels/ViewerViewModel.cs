@@ -10,15 +10,8 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CommunityToolkit.Mvvm.Messaging;
 using PrismLoupe.App.Controls;
 using PrismLoupe.App.Services;
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using PrismLoupe.Core.Analysis;
@@ -32,7 +25,7 @@ namespace PrismLoupe.App.ViewModels;
 
 public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 {
-	private PrismLoupe.App.Services.MediaFile? _media;
+	private MediaFile? _media;
 	/// <summary>
 	/// Zero-based index of the frame on screen; -1 means nothing is shown yet, so the first
 	/// LoadFrameAsync is never skipped as already displayed.
@@ -226,8 +219,8 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 			if (_media is not null) FilePath = _media.OriginalPath;
 		}
 	}
-	internal Task<PrismLoupe.App.Services.MediaFile> OpenComparisonAsync(string path, ImageSpec spec, PrismLoupe.App.Services.MediaFile.InputKind kind, CancellationToken token) =>
-		PrismLoupe.App.Services.MediaFile.OpenAsync(path, spec, _calculator, kind, token);
+	internal Task<MediaFile> OpenComparisonAsync(string path, ImageSpec spec, MediaFile.InputKind kind, CancellationToken token) =>
+		MediaFile.OpenAsync(path, spec, _calculator, kind, token);
 	internal async Task<BitmapSource> ReadComparisonAsync(FileSource source, long index, CancellationToken token, YuvView channel = YuvView.Y)
 	{
 		using var buffer = await _reader.ReadFrameAsync(source, index, null, token).ConfigureAwait(false);
@@ -235,7 +228,7 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 	}
 	internal BitmapSource ComparisonImage(string path, CancellationToken token)
 	{
-		var (spec, bytes) = PrismLoupe.App.Services.MediaFile.ReadImage(path, forDisplay: true);
+		var (spec, bytes) = MediaFile.ReadImage(path, forDisplay: true);
 		token.ThrowIfCancellationRequested();
 		if (spec.PixelFormat == PixelFormatId.Bgra32)
 			return CreateBitmap(spec.Width, spec.Height, bytes);
@@ -243,14 +236,14 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 	}
 	/// <summary>
 	/// Picks one of three renderers: a single YUV channel, the viewer render for formats ordered up
-	/// to Int32, or the color renderer for the rest. A copy of the bytes is attached to gray or Y
+	/// to GrayS32, or the color renderer for the rest. A copy of the bytes is attached to gray or Y
 	/// images for pixel readouts.
 	/// </summary>
 	private BitmapSource ComparisonBitmap(ReadOnlySpan<byte> frame, ImageSpec spec, FrameLayout layout, CancellationToken token, YuvView channel = YuvView.Y)
 	{
 		token.ThrowIfCancellationRequested();
 		var pixels = channel != YuvView.Y && layout.Planes[0].Component == PlaneComponent.Luma
-			? PrismLoupe.Processing.Color.YuvConverter.RenderChannel(frame, spec, layout, channel, token)
+			? YuvConverter.RenderChannel(frame, spec, layout, channel, token)
 			: spec.PixelFormat <= PixelFormatId.GrayS32 ? RenderViewerFrame(frame, spec).Bgra32
 			: PrismLoupe.Processing.Analysis.PreviewRenderer.RenderColorPixels(frame, spec, layout, token);
 		token.ThrowIfCancellationRequested();
@@ -332,7 +325,7 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 			{
 				image = await Task.Run(() =>
 				{
-					var pixels = PrismLoupe.Processing.Color.YuvConverter.RenderChannel(
+					var pixels = YuvConverter.RenderChannel(
 						yuv, source.ImageSpec, source.FrameLayout, channel, token);
 					return CreateBitmap(source.ImageSpec.Width, source.ImageSpec.Height, pixels);
 				}, token);
@@ -433,12 +426,12 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 		var text = (PixelPinned ? "已锁定  " : "") + $"({x}, {y})";
 		if (HasYuv && OriginalFrame is not null && _source is not null)
 		{
-			var (yy, uu, vv, cx, cy) = PrismLoupe.Processing.Color.YuvConverter.ReadPixel(
+			var (yy, uu, vv, cx, cy) = YuvConverter.ReadPixel(
 				OriginalFrame, _source.ImageSpec, _source.FrameLayout, x, y);
 			text += $"  Y={yy} U={uu} V={vv}  UV({cx}, {cy})";
 			// RGB comes from _preview, the full render, so it is shown only when the Color view is
 			// on screen.
-			if (Channel == PrismLoupe.Processing.Color.YuvView.Color)
+			if (Channel == YuvView.Color)
 				text += $"  R={pixel[index + 2]} G={pixel[index + 1]} B={pixel[index]}";
 		}
 		else text += $"  R={pixel[index + 2]} G={pixel[index + 1]} B={pixel[index]} A={pixel[index + 3]}";
@@ -460,7 +453,7 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 		for (var i = 0; i < bins.Length; i++)
 		{
 			var normalized = max <= 0 ? 0 : Math.Log(1 + bins[i]) / max;
-			points.Add(new System.Windows.Point(i, 138 - normalized * 132));
+			points.Add(new Point(i, 138 - normalized * 132));
 		}
 		points.Freeze();
 		HistogramCurvePoints = points;
@@ -469,7 +462,7 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 	}
 	/// <summary>
 	/// Value range of the bit depth: signed 16 bits give −32768 to 32767, unsigned 10 bits give 0
-	/// to 1023. Formats ordered outside UInt8 to Int32 use 0–255.
+	/// to 1023. Formats ordered outside GrayU8 to GrayS32 use 0–255.
 	/// </summary>
 	private (long Minimum, long Maximum) HistogramRange()
 	{
@@ -531,7 +524,7 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 	private ImageSpec CreateSpec()
 	{
 		// 16-bit formats keep the chosen effective depth in 16-bit storage, 32-bit formats are
-		// fixed at 32/32, and the rest are 8/8. Bayer is kept only for UInt8 and UInt16.
+		// fixed at 32/32, and the rest are 8/8. Bayer is kept only for GrayU8 and GrayU16.
 		var (bits, storage) = PixelFormat switch { PixelFormatId.GrayU16 or PixelFormatId.GrayS16 => (EffectiveBitDepth, 16), PixelFormatId.GrayU32 or PixelFormatId.GrayS32 => (32, 32), _ => (8, 8) };
 		return new() { Width = Width, Height = Height, PixelFormat = PixelFormat, Bayer = PixelFormat is PixelFormatId.GrayU8 or PixelFormatId.GrayU16 ? Bayer : BayerPattern.None, EffectiveBitDepth = bits, StorageBitDepth = storage, ByteOrder = ByteOrder, BitAlignment = BitAlignment };
 	}
@@ -552,7 +545,7 @@ public sealed partial class ViewerViewModel : ObservableObject, IDisposable
 	}
 	/// <summary>
 	/// Each format change resets the bit depths to that format's storage width and clears Bayer for
-	/// formats other than UInt8 and UInt16.
+	/// formats other than GrayU8 and GrayU16.
 	/// </summary>
 	partial void OnPixelFormatChanged(PixelFormatId value) { if (value is not (PixelFormatId.GrayU8 or PixelFormatId.GrayU16)) Bayer = BayerPattern.None; (EffectiveBitDepth, StorageBitDepth) = value switch { PixelFormatId.GrayU16 or PixelFormatId.GrayS16 => (16, 16), PixelFormatId.GrayU32 or PixelFormatId.GrayS32 => (32, 32), _ => (8, 8) }; }
 	partial void OnCurrentFrameOneBasedChanged(long value) => OnPropertyChanged(nameof(Md5Description));
