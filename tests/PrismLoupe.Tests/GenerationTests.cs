@@ -7,7 +7,7 @@ namespace PrismLoupe.Tests;
 public sealed class GenerationTests : ServiceTest
 {
     /// <summary>The placeholder scenes shipped beside the app.</summary>
-    private static readonly string SceneRoot = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "004_PrismLoupeApp", "assets", "scenes"));
+    private static readonly string SceneRoot = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "PrismLoupe.App", "assets", "scenes"));
 
     private Task<GenerationResult> GenerateAsync(GenerationRequest request, string name) =>
         Get<IFileGenerationService>().GenerateAsync(request, Path.Combine(Folder, name), OverwritePolicy.Overwrite, null, CancellationToken.None);
