@@ -23,7 +23,7 @@ public interface IFrameExporter
         FrameRange frameRange,
         string outputDirectory,
         string baseFileName,
-        string @extension,
+        string extension,
         OverwritePolicy overwritePolicy,
         IProgress<OperationProgress>? progress,
         CancellationToken cancellationToken);

@@ -11,7 +11,7 @@ using PrismLoupe.Core.IO;
 using PrismLoupe.Core.Operations;
 using PrismLoupe.Processing.Numeric;
 namespace PrismLoupe.Processing.Analysis;
-/// <summary>Derived-displayed integer-only 256-bin histogram scanner.</summary>
+/// <summary>Integer-only 256-bin histogram scanner.</summary>
 public sealed class HistogramService : IHistogramService
 {
     private readonly IFrameReader _reader;
